@@ -264,7 +264,7 @@ namespace renraNor
                     kind = "viewerHealth",
                     sessionId = _pdfClassSessionId,
                     ready = _pdfClassReady,
-                    pid = Environment.ProcessId,
+                    pid = System.Diagnostics.Process.GetCurrentProcess().Id,
                     timestampUtc = DateTime.UtcNow.ToString("O")
                 }));
                 PdfClassDebugLog.Write("Viewer health emitted. session=" + _pdfClassSessionId + ", ready=" + _pdfClassReady);

@@ -16,18 +16,14 @@ using System.Net.WebSockets;
 using System.IO.Pipes; // PipeDirection
 using System.Resources;
 using System.Net.Http;
-using System.Net.Http.Json;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.IO;
-using System.Reflection.PortableExecutable;
 using System.Diagnostics.Eventing.Reader;
 using System.IO.Compression;
-using System.Runtime.Loader;
-using Svg;
 
 
 namespace renraNor

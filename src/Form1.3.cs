@@ -18,7 +18,6 @@ using WinFormsApp17;
 using Microsoft.Web.WebView2.WinForms;
 using System.ComponentModel.Design;
 using System.Runtime.CompilerServices;
-using System.Runtime.Loader;
 using System.Text.Json.Nodes;
 using Microsoft.Win32.SafeHandles;
 using System.Web;

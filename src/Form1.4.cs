@@ -5,8 +5,6 @@ using Microsoft.Win32;
 using PdfSharpCore.Pdf;
 using PdfSharpCore.Pdf.IO;
 using PdfiumViewer;
-using SkiaSharp;
-using Svg.Skia;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -32,9 +30,6 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using WinFormsApp17;
-using static renraNor.WebUtils;
-using static renraNor.WebViewUtilities;
-using static WinFormsApp17.PolicyForm;
 
 namespace renraNor
 {

@@ -11,7 +11,6 @@ using Microsoft.Win32;
 using System.IO;
 using Microsoft.VisualBasic.FileIO;
 using HtmlAgilityPack;
-using static WinFormsApp17.MyUserControl;
 using WinFormsApp17;
 using renraNor;
 using System.Text.RegularExpressions;
@@ -20,9 +19,7 @@ using System.Web;
 using System.Collections.Concurrent;
 using System.Security.Claims;
 using System.IO.Pipes;
-using Svg.Skia;
 
-using SkiaSharp;
 using PdfSharpCore.Drawing;
 using PdfSharpCore.Pdf.IO;
 using PdfSharpCore.Utils;

@@ -9,8 +9,6 @@ using HtmlAgilityPack;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Win32;
-using SkiaSharp;
-using Svg.Skia;
 using FormTimer = System.Windows.Forms.Timer;
 
 
@@ -732,7 +730,7 @@ public partial class Form1 : Form
             httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (Windows NT 10.0; Win64; x64)");
             var htmlContent = await httpClient.GetStringAsync(url);
 
-            var document = new HtmlDocument();
+            var document = new HtmlAgilityPack.HtmlDocument();
             document.LoadHtml(htmlContent);
 
             // 파비콘 링크를 찾는 XPath

@@ -14,7 +14,6 @@ using Microsoft.Web.WebView2.WinForms;
 using static System.Net.Mime.MediaTypeNames;
 using System.Security.Principal;
 using Microsoft.Win32;
-using Svg;
 using WinFormsApp17;
 using Application = System.Windows.Forms.Application;
 using MessageBox = System.Windows.Forms.MessageBox;
@@ -626,7 +625,7 @@ public partial class Form1 : Form
         List<string> historyEntries = new List<string>();
         if (File.Exists(historyFilePath))
         {
-            string[] lines = await File.ReadAllLinesAsync(historyFilePath);
+            string[] lines = File.ReadAllLines(historyFilePath);
             historyEntries = lines.ToList();
         }
 
@@ -643,14 +642,14 @@ public partial class Form1 : Form
             {
                 // URL already exists, update the date
                 historyEntries[i] = $"{url}|{todayDate}";
-                await File.WriteAllLinesAsync(historyFilePath, historyEntries);
+                File.WriteAllLines(historyFilePath, historyEntries);
                 return;
             }
         }
 
         // If URL is new, add it to the history with today's date
         historyEntries.Add($"{url}|{todayDate}");
-        await File.WriteAllLinesAsync(historyFilePath, historyEntries);
+        File.WriteAllLines(historyFilePath, historyEntries);
 
         // Update the AutoCompleteCustomSource
         urlTextBox.AutoCompleteCustomSource.Add(url);
@@ -662,7 +661,7 @@ public partial class Form1 : Form
         if (File.Exists(historyFilePath))
         {
             // 기록을 읽어옵니다.
-            string[] lines = await File.ReadAllLinesAsync(historyFilePath);
+            string[] lines = File.ReadAllLines(historyFilePath);
             var historyEntries = lines.ToList();
 
             // 기록을 처리합니다.
@@ -697,7 +696,7 @@ public partial class Form1 : Form
             urlTextBox.AutoCompleteCustomSource = autoCompleteSource;
 
             // 업데이트된 기록을 파일에 다시 씁니다.
-            await File.WriteAllLinesAsync(historyFilePath, updatedEntries);
+            File.WriteAllLines(historyFilePath, updatedEntries);
         }
     }
 

@@ -11,7 +11,6 @@ using System.Text.Encodings.Web;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml.Linq;
-using Svg;
 using WFToolTip = System.Windows.Forms.ToolTip;
 using System.Text.Json;
 
@@ -205,6 +204,18 @@ namespace renraNor
             {
                 // PDF Class는 별도 window가 아니라 같은 프로그램 내부의 "PDF Class" 탭만 사용한다.
                 // 들어갈 때는 PDF Class 탭만 보이게 하고, 학생의 인터넷 연결상태만 별도로 검사해 저장한다.
+                // 처음 들어갈 때의 화면 상태를 RestorePdfClassLayout 이 되돌릴 수 있게 저장한다.
+                if (!_pdfClassLayoutApplied)
+                {
+                    _pdfClassOldSplit1Panel1Collapsed = splitContainer1.Panel1Collapsed;
+                    _pdfClassOldSplit1Panel2Collapsed = splitContainer1.Panel2Collapsed;
+                    _pdfClassOldSplit2Panel1Collapsed = splitContainer2.Panel1Collapsed;
+                    _pdfClassOldSplit2Panel2Collapsed = splitContainer2.Panel2Collapsed;
+                    _pdfClassOldBrowserToolbarVisible = paneltoolstrip?.Visible ?? false;
+                    _pdfClassOldPanelTabDock = paneltabcontrol.Dock;
+                    _pdfClassOldPanelTabBounds = paneltabcontrol.Bounds;
+                    _pdfClassOldPanelTabAutoScroll = paneltabcontrol.AutoScroll;
+                }
                 ApplyPdfClassInternetOnlyLessonCondition();
 
                 paneltabcontrol.Visible = true;

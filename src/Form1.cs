@@ -113,7 +113,7 @@ namespace renraNor
                             }
                             else
                             {
-                                await CloseTab(url);
+                                await CloseRemoteTabAsync(url);
                             }
                         }
                     }
@@ -353,7 +353,7 @@ namespace renraNor
                             if (!exists)
                             {
                                 openedUrls.Remove(url);
-                                await CloseTab(url);
+                                await CloseRemoteTabAsync(url);
                             }
                         }
                     }
