@@ -85,7 +85,7 @@ namespace renraNor.Tests
     }
 
     /// <summary>
-    /// The test host's HOME (test.runsettings) holds the program's folders and its registry; each
+    /// The test host's HOME (bin/testhome, set in obj/test.runsettings) holds the program's folders and its registry; each
     /// test starts from an empty one and from Form1's static values as they were at start.
     /// </summary>
     internal static class TestHome
@@ -100,8 +100,8 @@ namespace renraNor.Tests
 
         public static void Reset()
         {
-            if (!Profile.StartsWith(Path.GetTempPath().TrimEnd('/')))
-                throw new InvalidOperationException("Tests need the temporary HOME from test.runsettings, not " + Profile);
+            if (Path.GetFileName(Profile) != "testhome")
+                throw new InvalidOperationException("Tests need the throwaway HOME from obj/test.runsettings, not " + Profile);
 
             foreach (string dir in new[] { "cloudplatform", "branelix", "Desktop", "cloudplatformviewer", ".local" })
             {
