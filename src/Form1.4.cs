@@ -286,6 +286,7 @@ namespace renraNor
                 tabControl.MouseClick += TabControl_MouseClick;
                 tabControl.MouseMove += this.tabControl_MouseMove;
                 tabControl.Selecting += TabControl_Selecting;
+                tabControl.SelectedIndexChanged += TabControl_SelectedIndexChanged;
                 tabControl.BringToFront();
 
                 // 패널에 TabControl 추가
@@ -332,6 +333,7 @@ namespace renraNor
             // Runs only after InitializeAsync finishes, so the shell is marked ready with its
             // startup tabs already created.
             MarkPdfClassShellReady();
+            StartBrowserHostTimers();
             LogPdfClassUiState("WebSetup:exit");
         }
 

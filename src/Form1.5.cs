@@ -322,6 +322,7 @@ namespace renraNor
                 }
 
                 newTab.Name = $"tab_{tabNumber}";
+                WebViewProcessTracker.Add(newTab.Name, Process.GetProcessesByName("msedgewebview2").Select(p => (uint)p.Id).Where(pid => !beforePids.Contains(pid)));
 
 
 

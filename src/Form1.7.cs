@@ -187,7 +187,10 @@ public partial class Form1 : Form
         TabPage? clickedTab = tabControl.TabPages.Cast<TabPage>().Where((p, i) => tabControl.GetTabRect(i).Contains(e.Location)).First();
         if (clickedTab.Text == "+")
         {
-
+            // 새 탭을 열고 "+" 탭은 다시 맨 뒤로 보낸다.
+            await CreateNewTab(newhomepage, lastSelectedTabTag, true);
+            tabControl.TabPages.Remove(clickedTab);
+            tabControl.TabPages.Add(clickedTab);
             return;
         }
 
