@@ -101,7 +101,7 @@ namespace renraNor
                 string userProfilePath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                 string baseDirectory = Path.Combine(userProfilePath, "cloudplatform");
                 string fileName = Path.GetFileName(url);
-                bool isAtRoot = !fileName.Contains("/");
+                bool isAtRoot = !url.Contains("/");
                 if ((fileName.EndsWith(".html", StringComparison.OrdinalIgnoreCase) ||
                      fileName.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) && isAtRoot)
                 {
