@@ -742,7 +742,7 @@ public partial class Form1 : Form
                 if (!iconHref.StartsWith("http"))
                 {
                     var baseUri = new Uri(url);
-                    iconHref = iconHref.StartsWith("//") ? baseUri.Scheme + ":" + iconHref : baseUri.Scheme + "://" + baseUri.Host + iconHref;
+                    iconHref = iconHref.StartsWith("//") ? baseUri.Scheme + ":" + iconHref : baseUri.Scheme + "://" + baseUri.Authority + iconHref;
                 }
 
                 return iconHref;
@@ -750,7 +750,7 @@ public partial class Form1 : Form
 
             // 기본 favicon.ico 경로 반환
             var uri = new Uri(url);
-            return uri.Scheme + "://" + uri.Host + "/favicon.ico";
+            return uri.Scheme + "://" + uri.Authority + "/favicon.ico";
         }
         catch
         {
