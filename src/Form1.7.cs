@@ -191,6 +191,10 @@ public partial class Form1 : Form
             await CreateNewTab(newhomepage, lastSelectedTabTag, true);
             tabControl.TabPages.Remove(clickedTab);
             tabControl.TabPages.Add(clickedTab);
+            // 마우스가 "+" 위에 머물러 있으면 새 탭 선택이 닫기 단추 클릭으로 취소되므로 다시 고른다.
+            isCloseButtonHovered = false;
+            closeButtonIndex = 9999;
+            tabControl.SelectedTab = FindEquivalentOpenTab(newhomepage) ?? tabControl.SelectedTab;
             return;
         }
 
