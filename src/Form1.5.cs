@@ -110,9 +110,10 @@ namespace renraNor
                     // so later comparisons see spaces and non-ASCII names as plain characters
                     // rather than %-escapes.
                     url = HttpUtility.UrlDecode(new Uri(localPath).AbsoluteUri);
-                    // Records the full local path, while the t.bin record below uses openedKey,
-                    // which stays equal to the original url.
-                    openedUrls.Add(localPath);
+                    // Records openedKey, the original url, as the t.bin record below does: the
+                    // full local path never matches a t.bin line, so the sync dropped it and
+                    // opened the file again on every change of t.bin.
+                    openedUrls.Add(openedKey);
                     isLocalHtmlOrPdfAtRoot = true;
                 }
                 else if (Path.GetExtension(url).Equals(".html") ||
