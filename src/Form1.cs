@@ -291,6 +291,8 @@ namespace renraNor
                                     duplicateFileUrls.Add(url);
                                 continue;
                             }
+                            // 새로 여는 줄도 자기 그룹의 첫 줄로 기록해야 같은 동기화에서 뒤따르는 중복 줄이 지워진다.
+                            seenGroupKeys.Add(groupKey);
 
                             // For a .html URL whose path exists under cloudplatform, the local
                             // copy is opened; otherwise the URL itself is opened.
