@@ -298,7 +298,7 @@ namespace renraNor
                             // copy is opened; otherwise the URL itself is opened.
                             if (Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && Path.GetExtension(uri.LocalPath).Equals(".html", StringComparison.OrdinalIgnoreCase))
                             {
-                                string htmlFilePath = Path.Combine(cloudplatformPath, uri.LocalPath);
+                                string htmlFilePath = Path.Combine(cloudplatformPath, Path.GetFileName(uri.LocalPath));
 
                                 // The HTML file exists
                                 if (System.IO.File.Exists(htmlFilePath))
