@@ -104,7 +104,8 @@ namespace renraNor
                         {
                             if (IsPdfClassRemoteFocusTarget(url))
                             {
-                                string pdfSessionId = url;
+                                // t.bin 의 기록 줄(PDF_CLASS|세션|주소)이면 세션 id 만 넘겨야 현재 수업으로 알아본다.
+                                string pdfSessionId = ExtractPdfClassSessionIdFromTabRecord(url) ?? url;
                                 if (pdfSessionId.StartsWith("pdfclass://", StringComparison.OrdinalIgnoreCase))
                                 {
                                     pdfSessionId = pdfSessionId.Substring("pdfclass://".Length);
