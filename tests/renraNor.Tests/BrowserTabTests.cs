@@ -104,6 +104,10 @@ namespace renraNor.Tests
                 Assert.False(Ui.Run(() => page.SimulateNewWindowRequest("https://accounts.google.com/o/oauth2/auth?client=x").Handled));
                 Thread.Sleep(500);
                 Assert.Equal(4, Titles(form).Count);
+
+                // Selecting a tab shows its address and makes it the last page.
+                Ui.Run(() => tabs.SelectedIndex = 0);
+                Assert.Equal((Site + "a", Site + "a"), Ui.Run(() => (Priv.Get<ToolStripTextBox>(form, "urlTextBox").Text, Priv.Get<string>(form, "lastpage"))));
             }
         }
 
