@@ -104,7 +104,8 @@ namespace renraNor
                         {
                             if (IsPdfClassRemoteFocusTarget(url))
                             {
-                                string pdfSessionId = url;
+                                // t.bin 의 기록 줄(PDF_CLASS|세션|주소)이면 세션 id 만 넘겨야 현재 수업으로 알아본다.
+                                string pdfSessionId = ExtractPdfClassSessionIdFromTabRecord(url) ?? url;
                                 if (pdfSessionId.StartsWith("pdfclass://", StringComparison.OrdinalIgnoreCase))
                                 {
                                     pdfSessionId = pdfSessionId.Substring("pdfclass://".Length);
@@ -291,12 +292,14 @@ namespace renraNor
                                     duplicateFileUrls.Add(url);
                                 continue;
                             }
+                            // 새로 여는 줄도 자기 그룹의 첫 줄로 기록해야 같은 동기화에서 뒤따르는 중복 줄이 지워진다.
+                            seenGroupKeys.Add(groupKey);
 
                             // For a .html URL whose path exists under cloudplatform, the local
                             // copy is opened; otherwise the URL itself is opened.
                             if (Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && Path.GetExtension(uri.LocalPath).Equals(".html", StringComparison.OrdinalIgnoreCase))
                             {
-                                string htmlFilePath = Path.Combine(cloudplatformPath, uri.LocalPath);
+                                string htmlFilePath = Path.Combine(cloudplatformPath, Path.GetFileName(uri.LocalPath));
 
                                 // The HTML file exists
                                 if (System.IO.File.Exists(htmlFilePath))
