@@ -138,6 +138,9 @@ namespace renraNor
                                 Math.Max(8.5f, Font.Size - 0.5f),
                                 FontStyle.Regular),
                             Cursor = Cursors.Default,
+                            // Mono sizes an auto-sized bordered label too short for its text with
+                            // GDI text rendering and then draws no text; GDI+ rendering sizes it right.
+                            UseCompatibleTextRendering = Type.GetType("Mono.Runtime") != null,
                             Tag = resourceId
                         };
 
