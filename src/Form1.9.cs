@@ -366,14 +366,15 @@ namespace renraNor
             {
                 // Every viewer records its own navigation id, including background ones, so
                 // switching to it later can restore the id.
-                PdfClassResourceViewerState state = FindPdfClassResourceViewer(sender as Microsoft.Web.WebView2.WinForms.WebView2);
+                // This event comes from the CoreWebView2, not from the WebView2 control.
+                PdfClassResourceViewerState state = _pdfClassResourceViewers.Values.FirstOrDefault(x => ReferenceEquals(x.WebView.CoreWebView2, sender));
                 if (state != null)
                 {
                     state.NavigationId = e.NavigationId;
                 }
                 // Only the active viewer drives the shared navigation id. A background preload
                 // must not make the active view's completion look stale.
-                if (sender != _pdfClassWebView)
+                if (sender != _pdfClassWebView?.CoreWebView2)
                 {
                     PdfClassDebugLog.Write("PDF_NAVIGATION_START_BACKGROUND navigationId=" + e.NavigationId.ToString() + ", uri=" + e.Uri, null);
                     return;
