@@ -273,6 +273,10 @@ namespace renraNor
             _pdfClassReady = false;
             _pdfClassNavigationRecoveryAttempt = 0;
             _pdfClassPending.Clear();
+            if (!incomingIsWeb)
+            {
+                QueuePdfClassCommand(135, payload);
+            }
 
             // The tab is added and selected before the slow WebView2 initialization below, so the
             // lesson tab appears at once.
@@ -354,10 +358,6 @@ namespace renraNor
             // The source is set only after the event handlers are attached, so the first
             // navigation's start and completion are seen.
             webView.Source = new Uri(contentUrl);
-            if (!incomingIsWeb)
-            {
-                QueuePdfClassCommand(135, payload);
-            }
         }
 
         private void PdfClassNavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs e)
