@@ -273,6 +273,10 @@ namespace renraNor
             _pdfClassReady = false;
             _pdfClassNavigationRecoveryAttempt = 0;
             _pdfClassPending.Clear();
+            if (!incomingIsWeb)
+            {
+                QueuePdfClassCommand(135, payload);
+            }
 
             // The tab is added and selected before the slow WebView2 initialization below, so the
             // lesson tab appears at once.
@@ -354,10 +358,6 @@ namespace renraNor
             // The source is set only after the event handlers are attached, so the first
             // navigation's start and completion are seen.
             webView.Source = new Uri(contentUrl);
-            if (!incomingIsWeb)
-            {
-                QueuePdfClassCommand(135, payload);
-            }
         }
 
         private void PdfClassNavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs e)
@@ -366,14 +366,15 @@ namespace renraNor
             {
                 // Every viewer records its own navigation id, including background ones, so
                 // switching to it later can restore the id.
-                PdfClassResourceViewerState state = FindPdfClassResourceViewer(sender as Microsoft.Web.WebView2.WinForms.WebView2);
+                // This event comes from the CoreWebView2, not from the WebView2 control.
+                PdfClassResourceViewerState state = _pdfClassResourceViewers.Values.FirstOrDefault(x => ReferenceEquals(x.WebView.CoreWebView2, sender));
                 if (state != null)
                 {
                     state.NavigationId = e.NavigationId;
                 }
                 // Only the active viewer drives the shared navigation id. A background preload
                 // must not make the active view's completion look stale.
-                if (sender != _pdfClassWebView)
+                if (sender != _pdfClassWebView?.CoreWebView2)
                 {
                     PdfClassDebugLog.Write("PDF_NAVIGATION_START_BACKGROUND navigationId=" + e.NavigationId.ToString() + ", uri=" + e.Uri, null);
                     return;
