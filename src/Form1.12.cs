@@ -270,7 +270,9 @@ namespace renraNor
                     }
                     else
                     {
-                        Hide();
+                        // Load runs inside the first Show, which makes the form visible after it
+                        // returns, so the hide is queued to run after that.
+                        BeginInvoke(new Action(Hide));
                         frmDown frmDownForm = new frmDown(TeacherID);
                         frmDownForm.Show();
                     }
