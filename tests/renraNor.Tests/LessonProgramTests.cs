@@ -158,13 +158,18 @@ namespace renraNor.Tests
                 // Class end: owned forms and the annotation editor close, the closing handler asks; No keeps the window.
                 TestHome.Clf().SetValue("inClass", "0");
                 var owned = Ui.Run(() => { var f = new Form(); f.Show(run.Form); return f; });
-                var editor = Ui.Run(() => (Form)Activator.CreateInstance(typeof(Form1).Assembly.GetType("renraNor.PdfAnnotationForm"), "/nowhere/book.pdf", "학생", TestHome.Profile, null));
-                Ui.Run(() => Priv.Set(run.Form, "_activePdfAnnotationEditor", editor));
+                string pdf = Path.Combine(Path.GetDirectoryName(typeof(Form1).Assembly.Location), "../../../../../stubs/lesson/book.pdf");
+                var editor = Ui.Run(() => (Form)Activator.CreateInstance(typeof(Form1).Assembly.GetType("renraNor.PdfAnnotationForm"), pdf, "학생", TestHome.Profile, null));
+                Ui.Run(() => { Priv.Set(run.Form, "_activePdfAnnotationEditor", editor); editor.Show(run.Form); });
+                // A stroke on the page is unsaved work, which a user's close of the editor would ask about.
+                Assert.True(Ui.WaitUntil(() => Priv.Get<System.Collections.IList>(editor, "_canvases").Count > 0));
+                Ui.Run(() => Priv.Call(Priv.Get<System.Collections.IList>(editor, "_canvases")[0], "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 20, 20, 0)));
+                Assert.True(Ui.Run(() => (bool)Priv.Call(editor, "HasUnsavedAnnotations")));
                 Ui.Run(() => run.Form.BeginInvoke(close));
                 Form box = null;
                 Assert.True(Ui.WaitUntil(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm")) != null));
                 string text = Ui.Run(() => Priv.Get<string>(box, "msgbox_text"));
-                bool closed = Ui.Run(() => owned.IsDisposed && (editor.IsDisposed || !editor.Visible) && Priv.Get<Form>(run.Form, "_activePdfAnnotationEditor") == null);
+                bool closed = Ui.Run(() => owned.IsDisposed && editor.IsDisposed && Priv.Get<Form>(run.Form, "_activePdfAnnotationEditor") == null);
                 Ui.Run(() => box.DialogResult = DialogResult.No);
                 Assert.Equal(("작업중이던 내용이 사라집니다.\r정말 종료하시겠습니까? ", true), (text, closed));
                 Assert.True(Ui.WaitUntil(() => box.IsDisposed || !box.Visible));
@@ -192,7 +197,7 @@ namespace renraNor.Tests
             File.Copy(Path.Combine(TestHome.Cloud, "clf.zip"), Path.Combine(home, "cloudplatform", "clf.zip"));
             File.Copy(Built.Value, Path.Combine(home, "cloudplatformviewer", Name + ".exe"));
 
-            var before = Ui.Run(() => XClose.Find("renraNor"));
+            var before = Ui.Run(() => XWindows());
             var info = new ProcessStartInfo("mono", "\"" + typeof(Form1).Assembly.Location + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             info.EnvironmentVariables["HOME"] = home;
             Process child = Process.Start(info);
@@ -203,9 +208,8 @@ namespace renraNor.Tests
                 string pids = Path.Combine(home, ".local", "share", "CloudPlatForm", "txtPid.txt");
                 Assert.True(Ui.WaitUntil(() => File.Exists(pids) && File.ReadAllText(pids).Contains(Name), 30000));
                 int program = Running().Single();
-                IntPtr[] windows = null;
-                Assert.True(Ui.WaitUntil(() => (windows = XClose.Find("renraNor").Except(before).ToArray()).Length > 0));
-                Ui.Run(() => Array.ForEach(windows, XClose.Send));
+                Assert.True(Ui.WaitUntil(() => XWindows(before).Length > 0));
+                Ui.Run(() => XWindows(before, true));
 
                 string Value(string n)
                 {
@@ -316,49 +320,41 @@ namespace renraNor.Tests
                 try { p.Kill(); p.WaitForExit(2000); } catch { }
         }
 
-        /// <summary>Sends WM_DELETE_WINDOW, what a window manager's close box sends, through Xlib (on the UI thread, where Mono calls Xlib).</summary>
-        private static class XClose
+        /// <summary>
+        /// Top-level X windows titled renraNor; with close, each not in skip gets WM_DELETE_WINDOW, what a window
+        /// manager's close box sends. Called on the UI thread, where Mono calls Xlib.
+        /// </summary>
+        private static IntPtr[] XWindows(IntPtr[] skip = null, bool close = false)
         {
-            private const string X = "libX11.so.6";
-            [DllImport(X)] private static extern IntPtr XOpenDisplay(IntPtr name);
-            [DllImport(X)] private static extern IntPtr XDefaultRootWindow(IntPtr d);
-            [DllImport(X)] private static extern int XQueryTree(IntPtr d, IntPtr w, out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
-            [DllImport(X)] private static extern int XFetchName(IntPtr d, IntPtr w, out IntPtr name);
-            [DllImport(X)] private static extern IntPtr XInternAtom(IntPtr d, string name, bool onlyIfExists);
-            [DllImport(X)] private static extern int XSendEvent(IntPtr d, IntPtr w, bool propagate, IntPtr mask, long[] e);
-            [DllImport(X)] private static extern int XFree(IntPtr p);
-            [DllImport(X)] private static extern int XCloseDisplay(IntPtr d);
-
-            public static IntPtr[] Find(string title)
+            IntPtr d = XOpenDisplay(IntPtr.Zero);
+            var found = new List<IntPtr>();
+            XQueryTree(d, XDefaultRootWindow(d), out _, out _, out IntPtr children, out int count);
+            for (int i = 0; i < count; i++)
             {
-                IntPtr d = XOpenDisplay(IntPtr.Zero);
-                var found = new List<IntPtr>();
-                XQueryTree(d, XDefaultRootWindow(d), out _, out _, out IntPtr children, out int count);
-                for (int i = 0; i < count; i++)
-                {
-                    IntPtr w = Marshal.ReadIntPtr(children, i * IntPtr.Size);
-                    if (XFetchName(d, w, out IntPtr name) == 0) continue;
-                    if (Marshal.PtrToStringAnsi(name) == title) found.Add(w);
-                    XFree(name);
-                }
-                if (children != IntPtr.Zero) XFree(children);
-                XCloseDisplay(d);
-                return found.ToArray();
+                IntPtr w = Marshal.ReadIntPtr(children, i * IntPtr.Size);
+                if (XFetchName(d, w, out IntPtr name) == 0) continue;
+                if (Marshal.PtrToStringAnsi(name) == "renraNor" && skip?.Contains(w) != true) found.Add(w);
+                XFree(name);
             }
-
-            public static void Send(IntPtr window)
+            XFree(children);
+            foreach (IntPtr w in close ? found : new List<IntPtr>())
             {
-                IntPtr d = XOpenDisplay(IntPtr.Zero);
-                // XClientMessageEvent as longs: type, serial, send_event, display, window, message_type, format, data.l[0..].
+                // XClientMessageEvent as longs: type, serial, send_event, display, window, message_type, format, data.l[0].
                 var e = new long[24];
-                e[0] = 33;
-                e[4] = (long)window;
-                e[5] = (long)XInternAtom(d, "WM_PROTOCOLS", false);
-                e[6] = 32;
-                e[7] = (long)XInternAtom(d, "WM_DELETE_WINDOW", false);
-                XSendEvent(d, window, false, IntPtr.Zero, e);
-                XCloseDisplay(d);
+                (e[0], e[4], e[5], e[6], e[7]) = (33, (long)w, (long)XInternAtom(d, "WM_PROTOCOLS", false), 32, (long)XInternAtom(d, "WM_DELETE_WINDOW", false));
+                XSendEvent(d, w, false, IntPtr.Zero, e);
             }
+            XCloseDisplay(d);
+            return found.ToArray();
         }
+
+        [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(IntPtr name);
+        [DllImport("libX11.so.6")] private static extern IntPtr XDefaultRootWindow(IntPtr d);
+        [DllImport("libX11.so.6")] private static extern int XQueryTree(IntPtr d, IntPtr w, out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
+        [DllImport("libX11.so.6")] private static extern int XFetchName(IntPtr d, IntPtr w, out IntPtr name);
+        [DllImport("libX11.so.6")] private static extern IntPtr XInternAtom(IntPtr d, string name, bool onlyIfExists);
+        [DllImport("libX11.so.6")] private static extern int XSendEvent(IntPtr d, IntPtr w, bool propagate, IntPtr mask, long[] e);
+        [DllImport("libX11.so.6")] private static extern int XFree(IntPtr p);
+        [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr d);
     }
 }
