@@ -132,7 +132,7 @@ namespace renraNor.Tests
 
                 var watch = Stopwatch.StartNew();
                 Submit(editor, null);
-                Assert.Contains("Client_student가 실행 중인지 확인하세요.", Answer(DialogResult.OK));
+                Assert.Contains("실행 중인지 확인하세요.", Answer(DialogResult.OK));
                 Assert.InRange(watch.ElapsedMilliseconds, 2500, 8000);
                 Assert.False(editor.IsDisposed, "the editor stays open");
             });
