@@ -233,8 +233,8 @@ namespace renraNor
             string exe_name = platformPath + @"\" + conSam;
 
             // CreateSubKey opens the key if it already exists.
-            RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("clfplatform");
-            key.SetValue("samplePath", conSam);
+            using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("clfplatform"))
+                key.SetValue("samplePath", conSam);
 
             Process myProcess = new();
 
@@ -614,7 +614,7 @@ namespace renraNor
                      txt_pid = area_pid;
                  }
 
-                 RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("clfplatform");
+                 using RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("clfplatform");
                  key.SetValue("exe_txt_pid", area_pid);
 
                  // Python은 두 번째 줄(index 1)을 다시 읽음
@@ -634,7 +634,6 @@ namespace renraNor
                          txt_pid = area_pid;
                      }
 
-                     key = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("clfplatform");
                      key.SetValue("exe_txt_pid", area_pid);
                  }
 
@@ -759,7 +758,7 @@ namespace renraNor
                             await Task.Delay(1000);
 
                             int local_txt_pid;
-                            RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("clfplatform");
+                            using RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("clfplatform");
                             // SetValue stored an int. Going through a string also covers the "0"
                             // default when the value is absent.
                             local_txt_pid = int.Parse(Convert.ToString(key.GetValue("exe_txt_pid", "0")));

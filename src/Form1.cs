@@ -1119,10 +1119,9 @@ namespace renraNor
                 }
             }
 
-            RegistryKey createSubKey;
             try
             {
-                createSubKey = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("clfplatform");
+                using RegistryKey createSubKey = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("clfplatform");
                 string inClass = Convert.ToString(createSubKey.GetValue("inClass"));
                 string openclfMess = Convert.ToString(createSubKey.GetValue("clfikey"));
                 // During class with clfikey = "1", the close is cancelled quietly, with no message
@@ -1137,8 +1136,9 @@ namespace renraNor
             }
             catch {}
 
-            createSubKey = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("clfplatform");
-            string clfend = Convert.ToString(createSubKey.GetValue("clfend"));
+            string clfend;
+            using (RegistryKey createSubKey = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("clfplatform"))
+                clfend = Convert.ToString(createSubKey.GetValue("clfend"));
 
             // The close is always cancelled at this point. From here the shutdown runs by hand and
             // ends with Environment.Exit.
