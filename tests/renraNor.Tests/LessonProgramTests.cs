@@ -179,8 +179,10 @@ namespace renraNor.Tests
         }
 
         /// <summary>
-        /// Class end with clfend "1" in a child renraNor with its own HOME, closed as a window manager's close box
-        /// does: program ended, example folder deleted, endReg run, then the 7-minute wait, where it is killed.
+        /// Class end in a child renraNor with its own HOME, closed as a window manager's close box does. While the class
+        /// runs the close folds; once the lesson program has started, inClass "0" is written to the store from outside
+        /// the child, and the next close asks; Yes ends the program, deletes the example folder and runs endReg, then
+        /// the 7-minute wait, where the child is killed.
         /// </summary>
         [Fact]
         public void ClassEndInAChildProcessCleansUpAndWaits()
@@ -193,7 +195,7 @@ namespace renraNor.Tests
             foreach (string dir in new[] { examples, reg, Path.Combine(home, "cloudplatformviewer"), Path.Combine(home, "cloudplatform") })
                 Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(examples, "a.txt"), "x");
-            File.WriteAllText(Path.Combine(reg, "values.xml"), "<values><value name=\"clfend\" type=\"string\">1</value><value name=\"samplePath\" type=\"string\">sample.txt</value></values>");
+            File.WriteAllText(Path.Combine(reg, "values.xml"), "<values><value name=\"inClass\" type=\"string\">1</value><value name=\"samplePath\" type=\"string\">sample.txt</value></values>");
             File.Copy(Path.Combine(TestHome.Cloud, "clf.zip"), Path.Combine(home, "cloudplatform", "clf.zip"));
             File.Copy(Built.Value, Path.Combine(home, "cloudplatformviewer", Name + ".exe"));
 
@@ -208,14 +210,25 @@ namespace renraNor.Tests
                 string pids = Path.Combine(home, ".local", "share", "CloudPlatForm", "txtPid.txt");
                 Assert.True(Ui.WaitUntil(() => File.Exists(pids) && File.ReadAllText(pids).Contains(Name), 30000));
                 int program = Running().Single();
-                Assert.True(Ui.WaitUntil(() => XWindows(before).Length > 0));
+                IntPtr[] main = null;
+                Assert.True(Ui.WaitUntil(() => (main = XWindows(before)).Length > 0));
+                IntPtr[] skip = before.Concat(main).ToArray();
                 Ui.Run(() => XWindows(before, true));
+                Thread.Sleep(2000);
+                Assert.Equal((true, true, 0), (Alive(program), Directory.Exists(examples), Ui.Run(() => XWindows(skip)).Length));
 
+                XElement Element(XDocument doc, string n) => doc.Root.Elements().FirstOrDefault(e => (string)e.Attribute("name") == n);
                 string Value(string n)
                 {
-                    try { return XDocument.Load(Path.Combine(reg, "values.xml")).Root.Elements().FirstOrDefault(e => (string)e.Attribute("name") == n)?.Value; }
+                    try { return Element(XDocument.Load(Path.Combine(reg, "values.xml")), n)?.Value; }
                     catch (Exception) { return null; }
                 }
+                var store = XDocument.Load(Path.Combine(reg, "values.xml"));
+                Element(store, "inClass").Value = "0";
+                File.WriteAllText(Path.Combine(reg, "values.xml"), store.Root.ToString());
+                Ui.Run(() => XWindows(before, true));
+                Assert.True(Ui.WaitUntil(() => XWindows(skip).Length > 0), "the confirm after class end");
+                Ui.Run(() => XWindows(skip, enter: true));
                 Assert.True(Ui.WaitUntil(() => !Alive(program) && !Directory.Exists(examples) && Value("samplePath") == "" && Value("exe_txt_pid") == "0"));
                 Thread.Sleep(1000);
                 Assert.False(child.HasExited);
@@ -322,9 +335,10 @@ namespace renraNor.Tests
 
         /// <summary>
         /// Top-level X windows titled renraNor; with close, each not in skip gets WM_DELETE_WINDOW, what a window
-        /// manager's close box sends. Called on the UI thread, where Mono calls Xlib.
+        /// manager's close box sends; with enter, a Return key press, which answers a message box with its first button.
+        /// Called on the UI thread, where Mono calls Xlib.
         /// </summary>
-        private static IntPtr[] XWindows(IntPtr[] skip = null, bool close = false)
+        private static IntPtr[] XWindows(IntPtr[] skip = null, bool close = false, bool enter = false)
         {
             IntPtr d = XOpenDisplay(IntPtr.Zero);
             var found = new List<IntPtr>();
@@ -337,11 +351,16 @@ namespace renraNor.Tests
                 XFree(name);
             }
             XFree(children);
-            foreach (IntPtr w in close ? found : new List<IntPtr>())
+            foreach (IntPtr w in close || enter ? found : new List<IntPtr>())
             {
                 // XClientMessageEvent as longs: type, serial, send_event, display, window, message_type, format, data.l[0].
+                // XKeyEvent: type, serial, send_event, display, window, root, subwindow, time, x|y, x_root|y_root,
+                // state|keycode, same_screen.
                 var e = new long[24];
-                (e[0], e[4], e[5], e[6], e[7]) = (33, (long)w, (long)XInternAtom(d, "WM_PROTOCOLS", false), 32, (long)XInternAtom(d, "WM_DELETE_WINDOW", false));
+                if (close)
+                    (e[0], e[4], e[5], e[6], e[7]) = (33, (long)w, (long)XInternAtom(d, "WM_PROTOCOLS", false), 32, (long)XInternAtom(d, "WM_DELETE_WINDOW", false));
+                else
+                    (e[0], e[4], e[5], e[10], e[11]) = (2, (long)w, (long)XDefaultRootWindow(d), (long)XKeysymToKeycode(d, (IntPtr)0xff0d) << 32, 1);
                 XSendEvent(d, w, false, IntPtr.Zero, e);
             }
             XCloseDisplay(d);
@@ -354,6 +373,7 @@ namespace renraNor.Tests
         [DllImport("libX11.so.6")] private static extern int XFetchName(IntPtr d, IntPtr w, out IntPtr name);
         [DllImport("libX11.so.6")] private static extern IntPtr XInternAtom(IntPtr d, string name, bool onlyIfExists);
         [DllImport("libX11.so.6")] private static extern int XSendEvent(IntPtr d, IntPtr w, bool propagate, IntPtr mask, long[] e);
+        [DllImport("libX11.so.6")] private static extern byte XKeysymToKeycode(IntPtr d, IntPtr keysym);
         [DllImport("libX11.so.6")] private static extern int XFree(IntPtr p);
         [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr d);
     }
