@@ -195,7 +195,8 @@ namespace renraNor.Tests
             foreach (string dir in new[] { examples, reg, Path.Combine(home, "cloudplatformviewer"), Path.Combine(home, "cloudplatform") })
                 Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(examples, "a.txt"), "x");
-            File.WriteAllText(Path.Combine(reg, "values.xml"), "<values><value name=\"inClass\" type=\"string\">1</value><value name=\"samplePath\" type=\"string\">sample.txt</value></values>");
+            string values = Path.Combine(reg, "values.xml");
+            File.WriteAllText(values, "<values><value name=\"inClass\" type=\"string\">1</value><value name=\"samplePath\" type=\"string\">sample.txt</value></values>");
             File.Copy(Path.Combine(TestHome.Cloud, "clf.zip"), Path.Combine(home, "cloudplatform", "clf.zip"));
             File.Copy(Built.Value, Path.Combine(home, "cloudplatformviewer", Name + ".exe"));
 
@@ -220,12 +221,12 @@ namespace renraNor.Tests
                 XElement Element(XDocument doc, string n) => doc.Root.Elements().FirstOrDefault(e => (string)e.Attribute("name") == n);
                 string Value(string n)
                 {
-                    try { return Element(XDocument.Load(Path.Combine(reg, "values.xml")), n)?.Value; }
+                    try { return Element(XDocument.Load(values), n)?.Value; }
                     catch (Exception) { return null; }
                 }
-                var store = XDocument.Load(Path.Combine(reg, "values.xml"));
+                var store = XDocument.Load(values);
                 Element(store, "inClass").Value = "0";
-                File.WriteAllText(Path.Combine(reg, "values.xml"), store.Root.ToString());
+                File.WriteAllText(values, store.Root.ToString());
                 Ui.Run(() => XWindows(before, true));
                 Assert.True(Ui.WaitUntil(() => XWindows(skip).Length > 0), "the confirm after class end");
                 Ui.Run(() => XWindows(skip, enter: true));
