@@ -104,8 +104,7 @@ namespace renraNor
             this.WindowState = FormWindowState.Maximized;
 
             RegistryKey regKey =
-                Registry.CurrentUser.CreateSubKey("Software")
-                        .CreateSubKey("bratania");
+                Registry.CurrentUser.CreateSubKey(@"Software\bratania");
 
             // Convert.ToString turns a missing value into an empty string, so only an explicit "1"
             // hides button3.
@@ -115,12 +114,13 @@ namespace renraNor
                 button3.Visible = false;
             }
 
+            regKey.Dispose();
             regKey =
-                Registry.CurrentUser.CreateSubKey("Software")
-                        .CreateSubKey("bratania");
+                Registry.CurrentUser.CreateSubKey(@"Software\bratania");
 
             // clfend is reset to "0" on every start that reaches this point.
             regKey.SetValue("clfend", "0");
+            regKey.Dispose();
 
             EXE_YN = true;
 
@@ -389,9 +389,10 @@ namespace renraNor
             if (oldestProcess != null)
             {
                 // The process is looked up again by id to read a current MainWindowHandle. A
-                // process that has already exited or cannot be ended is ignored by the empty
-                // catch.
-                var proc = Process.GetProcessById(oldestProcess.Id);
+                // process that has already exited is ignored, and one that cannot be ended by
+                // the empty catch.
+                Process proc;
+                try { proc = Process.GetProcessById(oldestProcess.Id); } catch (ArgumentException) { return; }
                 IntPtr handle = proc.MainWindowHandle;
 
                 if (handle == IntPtr.Zero)

@@ -608,7 +608,7 @@ namespace renraNor
                 {
                     try
                     {
-                        var process = Process.GetProcessById((int)pid);
+                        using var process = Process.GetProcessById((int)pid);
                         process.Kill();
                     }
                     catch

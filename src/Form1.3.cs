@@ -233,7 +233,7 @@ namespace renraNor
             string exe_name = platformPath + @"\" + conSam;
 
             // CreateSubKey opens the key if it already exists.
-            using (RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("clfplatform"))
+            using (RegistryKey? key = Registry.CurrentUser.CreateSubKey(@"Software\clfplatform"))
                 key.SetValue("samplePath", conSam);
 
             Process myProcess = new();
@@ -346,7 +346,7 @@ namespace renraNor
             if (b == "arduino")
                 search_exe = "javaw";
 
-            var candidates = Process.GetProcessesByName(exe_file);
+            var candidates = Process.GetProcessesByName(search_exe);
             // Only instances in this logon session count as already running.
             int currentSessionId = Process.GetCurrentProcess().SessionId;
             List<Process> running = candidates
@@ -463,6 +463,8 @@ namespace renraNor
             EnableMenuItem(systemMenuHandle, SC_MINIMIZE, MF_BYCOMMAND | (uint)(enabled ? MF_ENABLED : MF_GRAYED));
         }
 
+        private System.Windows.Forms.Timer _checkWindowTimer;
+
         public async void RunCheckWindow()
         {
             // 별도의 스레드에서 CheckWindow 실행
@@ -500,7 +502,8 @@ namespace renraNor
                         if (IK_window == false)
                         {
                             // Created only once per CheckWindow call. Every 10 s it re-enables the
-                            // close and minimize buttons.
+                            // close and minimize buttons. It replaces an earlier call's timer,
+                            // which is disposed, so one timer runs.
                             var timer = new System.Windows.Forms.Timer();
                             timer.Interval = 10000; 
 
@@ -510,6 +513,8 @@ namespace renraNor
                                 SetMINIMIZEButtonEnabled(Handle, true);
                             };
                             timer.Start();
+                            _checkWindowTimer?.Dispose();
+                            _checkWindowTimer = timer;
                             IK_window = true;
                         }
 
@@ -538,7 +543,7 @@ namespace renraNor
                             }
 
 
-                            Location = new Point((bounds.Width - Width) / 2, (bounds.Height - Height) / 2);
+                            Location = new Point(bounds.X + (bounds.Width - Width) / 2, bounds.Y + (bounds.Height - Height) / 2);
                             MaximizeBox = false;
                             MO_window = 1;
                         }
@@ -614,7 +619,7 @@ namespace renraNor
                      txt_pid = area_pid;
                  }
 
-                 using RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("clfplatform");
+                 using RegistryKey? key = Registry.CurrentUser.CreateSubKey(@"Software\clfplatform");
                  key.SetValue("exe_txt_pid", area_pid);
 
                  // Python은 두 번째 줄(index 1)을 다시 읽음
@@ -758,7 +763,7 @@ namespace renraNor
                             await Task.Delay(1000);
 
                             int local_txt_pid;
-                            using RegistryKey? key = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("clfplatform");
+                            using RegistryKey? key = Registry.CurrentUser.CreateSubKey(@"Software\clfplatform");
                             // SetValue stored an int. Going through a string also covers the "0"
                             // default when the value is absent.
                             local_txt_pid = int.Parse(Convert.ToString(key.GetValue("exe_txt_pid", "0")));
@@ -835,8 +840,8 @@ namespace renraNor
         /// </summary>
         public static async Task Kill_webview_cache()
         {
-            // 캐시 폴더 보관 경로를 C:\Users\<사용자명>\cloudplatformviewer 에 사용자 전용으로 생성
-            string path = "C:\\Users\\" + Environment.UserName + "\\cloudplatformviewer";
+            // 캐시 폴더 보관 경로를 사용자 프로필 폴더의 cloudplatformviewer 에 사용자 전용으로 생성
+            string path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "cloudplatformviewer");
             var fpath = System.IO.Path.Combine(path, "cache.delete");
 
             if (!System.IO.Directory.Exists(path))

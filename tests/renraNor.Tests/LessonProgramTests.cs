@@ -80,6 +80,30 @@ namespace renraNor.Tests
         }
 
         [Fact]
+        public void AProgramAlreadyRunningIsNotStartedAgain()
+        {
+            Process old = null, young = null;
+            WithLesson("sample.txt", run =>
+            {
+                // The start ends the oldest window-less copy and finds the other one running.
+                Assert.True(old.WaitForExit(10000));
+                Assert.True(Ui.WaitUntil(() => !run.Form.MaximizeBox));
+                Thread.Sleep(1500);
+                Assert.Equal(new[] { young.Id }, Running());
+            }, before: () =>
+            {
+                // The lesson names the program where it lies, in Windows form (MONO_IOMAP reads it).
+                string exe = Path.Combine(TestHome.Profile, "cloudplatformviewer", Name + ".exe");
+                File.Delete(Path.Combine(TestHome.Cloud, "clf.zip"));
+                TestHome.WriteLessonZip(new Dictionary<string, string> { { "제목", "수업" }, { "실행파일", exe.Replace('/', '\\') }, { "예제파일", "sample.txt" } },
+                    ("sample.txt", "print(1)"));
+                old = Process.Start(exe);
+                Thread.Sleep(100);
+                young = Process.Start(exe);
+            });
+        }
+
+        [Fact]
         public void ProgramListPathWinsAndPidLinesPickTheTrackedProcess()
         {
             string listed = Path.Combine(TestHome.Profile, "lp9bin", Name + ".exe");
@@ -270,12 +294,13 @@ namespace renraNor.Tests
         /// Runs Form1 on a program lesson, then hides it without disposing: CheckWindow leaves a 10 s timer that reads
         /// Handle, and on a disposed form that tick throws out of Mono's message loop and ends the shared UI thread.
         /// </summary>
-        private static void WithLesson(string sample, Action<RunningForm> body, string programList = null)
+        private static void WithLesson(string sample, Action<RunningForm> body, string programList = null, Action before = null)
         {
             // Each program start keeps a pool thread in CheckWindow for 100 s; enough threads keep Task.Run prompt.
             ThreadPool.GetMinThreads(out int workers, out int io);
             ThreadPool.SetMinThreads(Math.Max(workers, 64), io);
             WriteLesson(sample, programList);
+            before?.Invoke();
             var run = new RunningForm();
             try
             {
