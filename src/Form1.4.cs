@@ -385,6 +385,7 @@ namespace renraNor
                 tabControl.TabPages.Add(addButtonTabPage0);
 
                 // 탭 선택 변경 지점
+                tabControl.Selecting -= new TabControlCancelEventHandler(TabControl_Selecting);
                 tabControl.Selecting += new TabControlCancelEventHandler(TabControl_Selecting);
             }
 
@@ -624,7 +625,7 @@ namespace renraNor
                                 }
                                 catch
                                 {
-                                    url = searcher + orgurl;
+                                    url = searcher + Uri.EscapeDataString(orgurl);
                                     UpdateCurrentTab(url);
                                 }
                             }
@@ -636,7 +637,7 @@ namespace renraNor
                         }
                     }
 
-                    url = searcher + orgurl;
+                    url = searcher + Uri.EscapeDataString(orgurl);
                     UpdateCurrentTab(url);
                 }
                 await RecordVisitAsync(url); // 방문 기록 업데이트
@@ -726,14 +727,14 @@ namespace renraNor
                             }
                             catch
                             {
-                                url = searcher + orgurl;
+                                url = searcher + Uri.EscapeDataString(orgurl);
                                 return url;
                             }
                         }
                     }
                 }
 
-                url = searcher + orgurl;
+                url = searcher + Uri.EscapeDataString(orgurl);
                 return url;
             }
         }
@@ -819,8 +820,8 @@ namespace renraNor
                         // '+' 탭 다시 추가
                         TabPage addp = new TabPage("+");
                         tabControl.TabPages.Add(addp);
-                        // A further Selecting handler is attached each time this runs, so the
-                        // handler fires once per attachment.
+                        // The Selecting handler is detached first, so it stays attached once.
+                        tabControl.Selecting -= new TabControlCancelEventHandler(TabControl_Selecting);
                         tabControl.Selecting += new TabControlCancelEventHandler(TabControl_Selecting);
                         break;
                     }

@@ -672,6 +672,8 @@ public partial class Form1 : Form
             }
         }
         catch (System.Threading.Tasks.TaskCanceledException) { }
+        // A newer run has already disposed this run's token source.
+        catch (ObjectDisposedException) { }
         finally
         {
             lock (_aiepLock)
@@ -742,7 +744,7 @@ public partial class Form1 : Form
                 if (!iconHref.StartsWith("http"))
                 {
                     var baseUri = new Uri(url);
-                    iconHref = iconHref.StartsWith("//") ? baseUri.Scheme + ":" + iconHref : baseUri.Scheme + "://" + baseUri.Authority + iconHref;
+                    iconHref = new Uri(baseUri, iconHref).AbsoluteUri;
                 }
 
                 return iconHref;

@@ -181,11 +181,10 @@ public partial class Form1 : Form
 
         if (suspendSelecting) return;
 
-        // First throws InvalidOperationException when the click is outside every tab header, which
-        // the handler does not catch; the "+" tab is filtered out right after so it never reaches
-        // the close logic.
-        TabPage? clickedTab = tabControl.TabPages.Cast<TabPage>().Where((p, i) => tabControl.GetTabRect(i).Contains(e.Location)).First();
-        if (clickedTab.Text == "+")
+        // A click outside every tab header finds no tab (null); the "+" tab is filtered out right
+        // after so it never reaches the close logic.
+        TabPage? clickedTab = tabControl.TabPages.Cast<TabPage>().Where((p, i) => tabControl.GetTabRect(i).Contains(e.Location)).FirstOrDefault();
+        if (clickedTab?.Text == "+")
         {
             // 새 탭을 열고 "+" 탭은 다시 맨 뒤로 보낸다.
             await CreateNewTab(newhomepage, lastSelectedTabTag, true);
@@ -610,9 +609,10 @@ public partial class Form1 : Form
                 return;
             }
 
-            // Home always goes to conInternet here, whatever temphomepage holds; a malformed
-            // address throws UriFormatException and is only logged.
-            currentWebView.Source = new Uri(conInternet);
+            // A teacher's tab goes to temphomepage, which the tab selection keeps per tab; a
+            // student's goes to conInternet. A malformed address throws UriFormatException and
+            // is only logged.
+            currentWebView.Source = new Uri(isTeacher ? temphomepage : conInternet);
         }
         catch (Exception ex)
         {

@@ -105,6 +105,17 @@ namespace renraNor.Tests
                 Thread.Sleep(500);
                 Assert.Equal(4, Titles(form).Count);
 
+                // Held on a tab, a selection is refused with one notice, after the pop-up as at start.
+                Func<int> held = () => Ui.Run(() => Application.OpenForms.OfType<WinFormsApp17.NotificationForm>().Count(f => f.Controls[0].Text == "현재 탭에 주목중입니다."));
+                Assert.True(Ui.WaitUntil(() => held() == 0));
+                Ui.Run(() => { Priv.Set(form, "suspendSelecting", true); tabs.SelectedIndex = 0; Priv.Set(form, "suspendSelecting", false); });
+                Thread.Sleep(500);
+                Assert.Equal(1, held());
+
+                // A click on the strip beside the headers hits no tab and throws nothing.
+                var beside = new MouseEventArgs(MouseButtons.Left, 1, Ui.Run(() => tabs.Width) - 5, 5, 0);
+                Assert.Empty(Ui.Run(() => Thrown(() => Priv.Call(form, "TabControl_MouseClick", tabs, beside))));
+
                 // Selecting a tab shows its address and makes it the last page.
                 Ui.Run(() => tabs.SelectedIndex = 0);
                 Assert.Equal((Site + "a", Site + "a"), Ui.Run(() => (Priv.Get<ToolStripTextBox>(form, "urlTextBox").Text, Priv.Get<string>(form, "lastpage"))));
@@ -225,6 +236,28 @@ namespace renraNor.Tests
                 Priv.Call(form, "TabControl_MouseClick", tabs, new MouseEventArgs(MouseButtons.Left, 1, rect.Right - 10, rect.Top + 10, 0));
             });
             Thread.Sleep(300);
+        }
+
+        /// <summary>What an async void handler run by the action throws; it reaches the context only after the call returns.</summary>
+        private static List<Exception> Thrown(Action action)
+        {
+            var context = new Posts();
+            SynchronizationContext previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(context);
+            try { action(); }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+            return context.Thrown;
+        }
+
+        private sealed class Posts : SynchronizationContext
+        {
+            public readonly List<Exception> Thrown = new List<Exception>();
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                try { d(state); }
+                catch (Exception e) { Thrown.Add(e); }
+            }
         }
 
         private static IEnumerable<Control> All(Control parent) =>
