@@ -638,7 +638,7 @@ namespace renraNor
 
                     var btnInKeeper = keeper.Controls.Find("btnPdfAnnotationBook", true).OfType<Button>().FirstOrDefault();
                     // The kept toolbar is pointed at the current PDF through its button tag and
-                    // label. The click handler bound when it was built is not changed.
+                    // label; the click handler opens the PDF in the tag.
                     if (btnInKeeper != null) btnInKeeper.Tag = pdfPath;
                     var lb = keeper.Controls.OfType<Label>().FirstOrDefault();
                     if (lb != null) lb.Text = "  " + Path.GetFileName(pdfPath);
@@ -679,7 +679,7 @@ namespace renraNor
                     Tag = pdfPath
                 };
                 btnAnnotate.FlatAppearance.BorderSize = 0;
-                btnAnnotate.Click += (object _, EventArgs _) => OpenPdfAnnotationEditor(pdfPath);
+                btnAnnotate.Click += (object _, EventArgs _) => OpenPdfAnnotationEditor((string)btnAnnotate.Tag);
 
                 var lblPath = new Label
                 {

@@ -195,6 +195,8 @@ namespace renraNor
 
                 for (int i = 0; i < pageCount; i++)
                 {
+                    // A close let through by DoEvents has disposed the canvases; no more pages.
+                    if (IsDisposed) return;
                     var size = doc.PageSizes[i];
                     // Page image width is the page's point width scaled by 1.6, clamped to
                     // 720..1300 px; e.g. a 595 pt wide page gives 952 px, and a 1000 pt page is

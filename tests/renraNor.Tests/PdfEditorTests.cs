@@ -20,6 +20,14 @@ namespace renraNor.Tests
         {
             WithLesson(run =>
             {
+                // The toolbar pointed at another book opens that one.
+                Action<string> book = name => Ui.Run(() => { Priv.Set(run.Form, "conPdf", name); Priv.Call(run.Form, "EnsureBookPdfEditButton"); });
+                File.Copy(Path.Combine(TestHome.Cloud, "book.pdf"), Path.Combine(TestHome.Cloud, "other.pdf"));
+                book("other.pdf");
+                Post(run.Form, BookButton(run).PerformClick);
+                Assert.Equal("PDF 편집창을 열까요?other.pdf", Answer(DialogResult.No));
+                book("book.pdf");
+
                 Form editor = OpenFromBookPanel(run);
                 if (editor == null) return;
                 List<Control> pages = Canvases(editor, 2);
