@@ -311,8 +311,14 @@ namespace renraNor
             CoreWebView2EnvironmentOptions options = new CoreWebView2EnvironmentOptions("--autoplay-policy=no-user-gesture-required");
             // All lesson views share one profile folder under local application data. Autoplay
             // without a user gesture lets shared videos start when the teacher plays them.
+            // After each wait below, an open that arrived meanwhile may have closed or replaced
+            // this view (its initialization then fails); the newer open owns the tab and the
+            // viewer cache, so this one stops.
             CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder, options);
-            await webView.EnsureCoreWebView2Async(environment);
+            if (!ReferenceEquals(webView, _pdfClassWebView)) return;
+            try { await webView.EnsureCoreWebView2Async(environment); }
+            catch (InvalidOperationException) when (!ReferenceEquals(webView, _pdfClassWebView)) { }
+            if (!ReferenceEquals(webView, _pdfClassWebView)) return;
             // The browser's own context menu is enabled only for web resources. The PDF and slide
             // views keep it disabled.
             webView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = incomingIsWeb;
@@ -334,6 +340,7 @@ namespace renraNor
             // The media-logging script is registered before the first navigation, so it runs in
             // every document this view loads.
             await webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(PdfClassMediaLogScript);
+            if (!ReferenceEquals(webView, _pdfClassWebView)) return;
             webView.CoreWebView2.ProcessFailed += (sender, args) =>
             {
                 PdfClassDebugLog.Write("WebView2 ProcessFailed. kind=" + args.ProcessFailedKind.ToString() + ", session=" + _pdfClassSessionId + ", ready=" + _pdfClassReady.ToString(), null);

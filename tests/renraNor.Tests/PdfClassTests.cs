@@ -95,6 +95,28 @@ namespace renraNor.Tests
         }
 
         [Fact]
+        public void AnOpenWhileTheLastOneStartsTakesItsPlace()
+        {
+            string pdf = NewLesson();
+            using (var pipe = new StudentPipe())
+            using (var run = new RunningForm())
+            {
+                Assert.True(pipe.WaitFor(l => l == "READY|1"));
+                // Queued together: the second replaces the first while that one waits for its view.
+                Ui.Run(() =>
+                {
+                    Priv.Call(run.Form, "PostPdfClassCommandToUi", (byte)131, OpenJson("s1", pdf, "r1", ",\"fusionPlanId\":\"p1\""));
+                    Priv.Call(run.Form, "PostPdfClassCommandToUi", (byte)131, OpenJson("s2", pdf, "r1", ",\"fusionPlanId\":\"p2\""));
+                });
+                Assert.True(Ui.WaitUntil(() => run.Get<string>("_pdfClassSessionId") == "s2" && run.Get<bool>("_pdfClassReady")));
+                Thread.Sleep(500);
+                Assert.Equal(1, Ui.Run(() => Tabs(run).TabCount));
+                Assert.Same(Ui.Run(() => Viewer(run)), Ui.Run(() => Priv.Get<WebView2>(Viewers(run).Values.Cast<object>().Single(), "WebView")));
+                Assert.DoesNotContain("PDF Class operation failed.", File.ReadAllText(Path.Combine(TestHome.LocalData, "AIClass", "pdfclass-debug.log")));
+            }
+        }
+
+        [Fact]
         public void NewResourceAddsAViewerTheStudentMaySwitchAndFollowBringsBackTheTeachersOne()
         {
             string pdf = NewLesson();
