@@ -214,9 +214,8 @@ namespace renraNor
                     //File has been changed.
                     if (fileModifiedTime > lastModifiedTime)
                     {
-                        lastModifiedTime = fileModifiedTime;
-
                         string[] lines = File.ReadAllLines(folderPath1);
+                        lastModifiedTime = fileModifiedTime;
 
                         // Check the tab to open
                         HashSet<string> fileUrls = new HashSet<string>(lines.Select(line => line.Trim()).Where(line => !string.IsNullOrEmpty(line)));
@@ -318,10 +317,7 @@ namespace renraNor
                             }
 
                             // Those who opened recently
-                            if (youtubeId != null)
-                                openedUrls.Add(youtubeId);
-                            else
-                                openedUrls.Add(fileOnly);
+                            openedUrls.Add(url);
                         }
 
                         // 중복 라인을 목록 파일에서 제거한다.
@@ -987,14 +983,12 @@ namespace renraNor
         {
             try
             {
-                // The flag is set before marshalling to the UI thread, so later calls return
-                // early, even a call made before the marshalled one has run.
+                // The flag is set on the UI thread, after marshalling, so the marshalled call
+                // runs; later calls return early.
                 if (_teacherClassEndShutdownStarted)
                 {
                     return;
                 }
-
-                _teacherClassEndShutdownStarted = true;
 
                 if (InvokeRequired)
                 {
@@ -1005,6 +999,8 @@ namespace renraNor
                     catch { }
                     return;
                 }
+
+                _teacherClassEndShutdownStarted = true;
 
                 if (_activePdfAnnotationEditor != null && !_activePdfAnnotationEditor.IsDisposed)
                 {
@@ -1121,7 +1117,7 @@ namespace renraNor
 
             try
             {
-                using RegistryKey createSubKey = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("clfplatform");
+                using RegistryKey createSubKey = Registry.CurrentUser.CreateSubKey(@"Software\clfplatform");
                 string inClass = Convert.ToString(createSubKey.GetValue("inClass"));
                 string openclfMess = Convert.ToString(createSubKey.GetValue("clfikey"));
                 // During class with clfikey = "1", the close is cancelled quietly, with no message
@@ -1137,7 +1133,7 @@ namespace renraNor
             catch {}
 
             string clfend;
-            using (RegistryKey createSubKey = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("clfplatform"))
+            using (RegistryKey createSubKey = Registry.CurrentUser.CreateSubKey(@"Software\clfplatform"))
                 clfend = Convert.ToString(createSubKey.GetValue("clfend"));
 
             // The close is always cancelled at this point. From here the shutdown runs by hand and
