@@ -143,7 +143,10 @@ namespace renraNor
                 button.Checked = active;
                 button.BackColor = active ? Color.FromArgb(220, 53, 69) : Color.White;
                 button.ForeColor = active ? Color.White : Color.Black;
+                // Each tool button has its own font from MakeToolButton; the replaced one is disposed.
+                Font replaced = button.Font;
                 button.Font = new Font("맑은 고딕", active ? 11.0f : 10.0f, active ? FontStyle.Bold : FontStyle.Regular);
+                replaced.Dispose();
                 button.Text = active ? "● " + GetToolName(pair.Key) : GetToolName(pair.Key);
                 button.ToolTipText = active ? GetToolName(pair.Key) + " 사용 중" : GetToolName(pair.Key) + " 선택";
             }
