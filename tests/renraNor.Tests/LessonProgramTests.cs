@@ -18,6 +18,9 @@ namespace renraNor.Tests
 
         private static string Name => Path.GetFileNameWithoutExtension(Built.Value);
 
+        // The program's copy in cloudplatformviewer; in Windows form (MONO_IOMAP reads it) a lesson names it where it lies.
+        private static string Viewer => Path.Combine(TestHome.Profile, "cloudplatformviewer", Name + ".exe");
+
         private static string PidFile => Path.Combine(TestHome.LocalData, "CloudPlatForm", "txtPid.txt");
 
         [Fact]
@@ -90,16 +93,11 @@ namespace renraNor.Tests
                 Assert.True(Ui.WaitUntil(() => !run.Form.MaximizeBox));
                 Thread.Sleep(1500);
                 Assert.Equal(new[] { young.Id }, Running());
-            }, before: () =>
+            }, program: Viewer.Replace('/', '\\'), before: () =>
             {
-                // The lesson names the program where it lies, in Windows form (MONO_IOMAP reads it).
-                string exe = Path.Combine(TestHome.Profile, "cloudplatformviewer", Name + ".exe");
-                File.Delete(Path.Combine(TestHome.Cloud, "clf.zip"));
-                TestHome.WriteLessonZip(new Dictionary<string, string> { { "제목", "수업" }, { "실행파일", exe.Replace('/', '\\') }, { "예제파일", "sample.txt" } },
-                    ("sample.txt", "print(1)"));
-                old = Process.Start(exe);
+                old = Process.Start(Viewer);
                 Thread.Sleep(100);
-                young = Process.Start(exe);
+                young = Process.Start(Viewer);
             });
         }
 
@@ -278,15 +276,14 @@ namespace renraNor.Tests
             return exe;
         }
 
-        // The lesson names the program by a Windows path that does not exist; the program lies in cloudplatformviewer.
-        private static void WriteLesson(string sample, string programList)
+        // Unless given, the lesson names the program by a Windows path that does not exist; the program lies in cloudplatformviewer.
+        private static void WriteLesson(string sample, string programList, string program = null)
         {
             TestHome.Reset();
-            string viewer = Path.Combine(TestHome.Profile, "cloudplatformviewer");
-            Directory.CreateDirectory(viewer);
-            File.Copy(Built.Value, Path.Combine(viewer, Name + ".exe"));
-            if (programList != null) File.WriteAllText(Path.Combine(viewer, "ProgramList.xml"), programList);
-            TestHome.WriteLessonZip(new Dictionary<string, string> { { "제목", "수업" }, { "실행파일", @"C:\Program Files\Lesson\" + Name + ".exe" }, { "예제파일", sample } },
+            Directory.CreateDirectory(Path.GetDirectoryName(Viewer));
+            File.Copy(Built.Value, Viewer);
+            if (programList != null) File.WriteAllText(Path.Combine(Path.GetDirectoryName(Viewer), "ProgramList.xml"), programList);
+            TestHome.WriteLessonZip(new Dictionary<string, string> { { "제목", "수업" }, { "실행파일", program ?? @"C:\Program Files\Lesson\" + Name + ".exe" }, { "예제파일", sample } },
                 ("sample.txt", "print(1)"));
         }
 
@@ -294,12 +291,12 @@ namespace renraNor.Tests
         /// Runs Form1 on a program lesson, then hides it without disposing: CheckWindow leaves a 10 s timer that reads
         /// Handle, and on a disposed form that tick throws out of Mono's message loop and ends the shared UI thread.
         /// </summary>
-        private static void WithLesson(string sample, Action<RunningForm> body, string programList = null, Action before = null)
+        private static void WithLesson(string sample, Action<RunningForm> body, string programList = null, string program = null, Action before = null)
         {
             // Each program start keeps a pool thread in CheckWindow for 100 s; enough threads keep Task.Run prompt.
             ThreadPool.GetMinThreads(out int workers, out int io);
             ThreadPool.SetMinThreads(Math.Max(workers, 64), io);
-            WriteLesson(sample, programList);
+            WriteLesson(sample, programList, program);
             before?.Invoke();
             var run = new RunningForm();
             try
