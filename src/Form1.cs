@@ -769,7 +769,7 @@ namespace renraNor
             {
                 // It includes Qurey
                 // ?a=b & files.HTML vs files.HTML says they are the same
-                string fileOnly = Path.GetFileNameWithoutExtension(fileName); // ✅ 확장자 제거
+                string fileOnly = Path.GetFileNameWithoutExtension(fileName); // 확장자 제거
                 return fileOnly.ToLower();
             }
 
