@@ -64,21 +64,17 @@ namespace renraNor
                 string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                 string cloudplatformPath = Path.Combine(desktopPath, "cloudplatform");
 
-                string folderName2 = "t.bin";
-                string folderPath1 = Path.Combine(cloudplatformPath, folderName2); // t.bin file path for open-tab list sync
+                string folderPath1 = Path.Combine(cloudplatformPath, "t.bin"); // t.bin file path for open-tab list sync
                 // A backup may be restored first, so that the list read further down is never left
                 // half-written.
                 TabStateFileStore.RestoreBackupIfNeeded(folderPath1);
 
                 // get delete tab path
-                string folderName_delete = "tc.bin";
-                string folderPath_delete = Path.Combine(cloudplatformPath, folderName_delete); // tc.bin
+                string folderPath_delete = Path.Combine(cloudplatformPath, "tc.bin"); // tc.bin
                 // get selected tab path
-                string folderName_select = "ts.bin";
-                string folderPath_select = Path.Combine(cloudplatformPath, folderName_select); // ts.bin
+                string folderPath_select = Path.Combine(cloudplatformPath, "ts.bin"); // ts.bin
                 // get selecte tab path
-                string folderName_selected = "tf.bin";
-                string folderPath_selected = Path.Combine(cloudplatformPath, folderName_selected); // tf.bin
+                string folderPath_selected = Path.Combine(cloudplatformPath, "tf.bin"); // tf.bin
 
                 // delete tab
                 string fileContent = null;
@@ -733,8 +729,7 @@ namespace renraNor
             {
                 var uri = new Uri(url);
 
-                string rawPath = uri.AbsolutePath;
-                string fileOnly = System.IO.Path.GetFileName(rawPath);
+                string fileOnly = System.IO.Path.GetFileName(uri.AbsolutePath);
 
                 // 경로가 잘못 들어와서 확장자가 없는 경우는 파일이 아닌 URL로 처리
                 if (string.IsNullOrWhiteSpace(fileOnly) || !fileOnly.Contains('.'))
@@ -769,8 +764,7 @@ namespace renraNor
             {
                 // It includes Qurey
                 // ?a=b & files.HTML vs files.HTML says they are the same
-                string fileOnly = Path.GetFileNameWithoutExtension(fileName); // 확장자 제거
-                return fileOnly.ToLower();
+                return Path.GetFileNameWithoutExtension(fileName).ToLower(); // 확장자 제거
             }
 
             // 2. 파일이 아닌 경우 URL 정규화 처리
@@ -1094,9 +1088,7 @@ namespace renraNor
             // without any handling.
             if (e.CloseReason == CloseReason.WindowsShutDown || shutdown) return;
 
-            bool teacherClassEndRequested = IsTeacherClassEndRequested();
-
-            if (teacherClassEndRequested)
+            if (IsTeacherClassEndRequested())
             {
                 CloseAuxiliaryWindowsForTeacherClassEnd();
             }
@@ -1167,14 +1159,12 @@ namespace renraNor
                             {
                                 if (Form1.checkhomeworkOk)
                                 {
-                                    var xmlWrite = new xmlWrite();
-                                    xmlWrite.xmlb1_1Edit();
+                                    new xmlWrite().xmlb1_1Edit();
                                 }
 
                                 if (Form1.lanrotoClickOk)
                                 {
-                                    var xmlWrite = new xmlWrite();
-                                    xmlWrite.xmlHomework("", "");
+                                    new xmlWrite().xmlHomework("", "");
                                 }
 
                                 await KillProcess(cloud_txt_pid);
@@ -1183,14 +1173,12 @@ namespace renraNor
                             {
                                 if (Form1.checkhomeworkOk)
                                 {
-                                    var xmlWrite = new xmlWrite();
-                                    xmlWrite.xmlb1_1Edit();
+                                    new xmlWrite().xmlb1_1Edit();
                                 }
 
                                 if (Form1.lanrotoClickOk)
                                 {
-                                    var xmlWrite = new xmlWrite();
-                                    xmlWrite.xmlHomework("", "");
+                                    new xmlWrite().xmlHomework("", "");
                                 }
 
                                 await KillProcess(txt_pid);
