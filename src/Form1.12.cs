@@ -126,8 +126,7 @@ namespace renraNor
 
             if (checkhomeworkOk == true)
             {
-                xmlWrite xmlWriteObj = new xmlWrite();
-                xmlWriteObj.a1_count();
+                new xmlWrite().a1_count();
 
                 btnSendBook.Text = "제출한과제(" + frm_a1_count + ")";
 
@@ -147,8 +146,7 @@ namespace renraNor
 
                             if (dr == DialogResult.Yes)
                             {
-                                xmlWrite xmlWriteObj2 = new xmlWrite();
-                                xmlWriteObj2.xmlb1_nullEdit();
+                                new xmlWrite().xmlb1_nullEdit();
 
                                 // The order matters: extract first, then write folders, set
                                 // initial state, open forms and start the executable.
@@ -160,14 +158,11 @@ namespace renraNor
                             }
                             else
                             {
-                                xmlWrite xmlWriteObj2 = new xmlWrite();
-                                xmlWriteObj2.xmlBookEdit();
+                                new xmlWrite().xmlBookEdit();
 
-                                xmlWrite xmlWriteObj3 = new xmlWrite();
-                                xmlWriteObj3.xmlb1_nullEdit();
+                                new xmlWrite().xmlb1_nullEdit();
 
-                                fileUtil fileUtilObj = new fileUtil();
-                                fileUtilObj.fileDelMove();
+                                new fileUtil().fileDelMove();
 
                                 DialogResult dr2 =
                                     MessageBox.Show(
@@ -178,8 +173,7 @@ namespace renraNor
                                 if (dr2 == DialogResult.Yes)
                                 {
                                     Hide();
-                                    frmDown frmDownForm = new frmDown(TeacherID);
-                                    frmDownForm.Show();
+                                    new frmDown(TeacherID).Show();
                                 }
                                 else
                                 {
@@ -187,8 +181,7 @@ namespace renraNor
                                     // Clearing TeacherID opens the download form without a preset
                                     // teacher. The return skips the branelix zip check below.
                                     TeacherID = null;
-                                    frmDown frmDownForm2 = new frmDown(TeacherID);
-                                    frmDownForm2.Show();
+                                    new frmDown(TeacherID).Show();
                                     return;
                                 }
                             }
@@ -205,15 +198,13 @@ namespace renraNor
                     else
                     {
                         Hide();
-                        frmDown frmDownForm = new frmDown(TeacherID);
-                        frmDownForm.Show();
+                        new frmDown(TeacherID).Show();
                     }
                 }
                 else
                 {
                     Hide();
-                    frmDown frmDownForm = new frmDown(TeacherID);
-                    frmDownForm.Show();
+                    new frmDown(TeacherID).Show();
                 }
             }
             else
@@ -273,8 +264,7 @@ namespace renraNor
                         // Load runs inside the first Show, which makes the form visible after it
                         // returns, so the hide is queued to run after that.
                         BeginInvoke(new Action(Hide));
-                        frmDown frmDownForm = new frmDown(TeacherID);
-                        frmDownForm.Show();
+                        new frmDown(TeacherID).Show();
                     }
                 }
                 catch (Exception ax)
@@ -393,9 +383,7 @@ namespace renraNor
                 // the empty catch.
                 Process proc;
                 try { proc = Process.GetProcessById(oldestProcess.Id); } catch (ArgumentException) { return; }
-                IntPtr handle = proc.MainWindowHandle;
-
-                if (handle == IntPtr.Zero)
+                if (proc.MainWindowHandle == IntPtr.Zero)
                 {
                     try
                     {
