@@ -267,7 +267,7 @@ namespace renraNor
                         new frmDown(TeacherID).Show();
                     }
                 }
-                catch (Exception ax)
+                catch (Exception ex)
                 {
                     NotificationForm.ShowNotification(
                         "수업 파일을 정상적으로 받지 못했습니다.",
@@ -282,11 +282,11 @@ namespace renraNor
             // The path is built from the user profile folder, not the Downloads folder. For
             // example it becomes <profile>\branelix\files.zip. This check runs after every branch
             // that did not return or exit.
-            string downloadsDir =
+            string userProfileDir =
                 Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
             string filePath =
-                Path.Combine(downloadsDir, "branelix", "files.zip");
+                Path.Combine(userProfileDir, "branelix", "files.zip");
 
             if (File.Exists(filePath))
             {

@@ -61,39 +61,39 @@ namespace renraNor
             checkFileAndOpenNewTabsRunning = true;
             try
             {
-                string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-                string cloudplatformPath = Path.Combine(desktopPath, "cloudplatform");
+                string userProfilePath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                string cloudplatformPath = Path.Combine(userProfilePath, "cloudplatform");
 
-                string folderPath1 = Path.Combine(cloudplatformPath, "t.bin"); // t.bin file path for open-tab list sync
+                string tabsFile = Path.Combine(cloudplatformPath, "t.bin"); // t.bin file path for open-tab list sync
                 // A backup may be restored first, so that the list read further down is never left
                 // half-written.
-                TabStateFileStore.RestoreBackupIfNeeded(folderPath1);
+                TabStateFileStore.RestoreBackupIfNeeded(tabsFile);
 
                 // get delete tab path
-                string folderPath_delete = Path.Combine(cloudplatformPath, "tc.bin"); // tc.bin
+                string closeTabsFile = Path.Combine(cloudplatformPath, "tc.bin"); // tc.bin
                 // get selected tab path
-                string folderPath_select = Path.Combine(cloudplatformPath, "ts.bin"); // ts.bin
+                string selectedTabFile = Path.Combine(cloudplatformPath, "ts.bin"); // ts.bin
                 // get selecte tab path
-                string folderPath_selected = Path.Combine(cloudplatformPath, "tf.bin"); // tf.bin
+                string focusTabFile = Path.Combine(cloudplatformPath, "tf.bin"); // tf.bin
 
                 // delete tab
                 string fileContent = null;
 
                 // The close file is read once and then deleted before any tab is closed. A line is
                 // acted on only once, even if closing that tab throws.
-                if (File.Exists(folderPath_delete))
+                if (File.Exists(closeTabsFile))
                 {
                     var closedTabs = Array.Empty<string>();
                     try
                     {
                         // The open-tab line during deletion, delete the tab
-                        closedTabs = File.ReadAllLines(folderPath_delete)
+                        closedTabs = File.ReadAllLines(closeTabsFile)
                             .Select(x => x.Trim())
                             .Where(x => !string.IsNullOrWhiteSpace(x))
                             .ToArray();
                         
                         // Delete the file after reading it
-                        File.Delete(folderPath_delete);
+                        File.Delete(closeTabsFile);
                         
                         // Delete tab in line
                         foreach (var url in closedTabs)
@@ -117,30 +117,30 @@ namespace renraNor
                     catch
                     {
                         // 닫기 파일은 소비하되, 삭제가 막혀도 계속 남아 반복되지 않도록 한 번 시도 후 정리한다.
-                        try { File.Delete(folderPath_delete); } catch { }
+                        try { File.Delete(closeTabsFile); } catch { }
                     }
                 }
 
                 // Move the tab
-                if (File.Exists(folderPath_selected))
+                if (File.Exists(focusTabFile))
                 {
-                    fileContent = File.ReadAllText(folderPath_selected);
+                    fileContent = File.ReadAllText(focusTabFile);
 
                     bool succeed = true;
 
                     // Delete the ts folder
-                    if (File.Exists(folderPath_select))
+                    if (File.Exists(selectedTabFile))
                     {
                         try
                         {
-                            File.Delete(folderPath_select);
+                            File.Delete(selectedTabFile);
                         }
                         catch(Exception)
                         {
                             try
                             {
                                 await Task.Delay(500);
-                                File.Delete(folderPath_select);
+                                File.Delete(selectedTabFile);
                             }
                             catch (Exception )
                             {
@@ -155,7 +155,7 @@ namespace renraNor
                     {
                         try
                         {
-                            File.Delete(folderPath_selected);
+                            File.Delete(focusTabFile);
                             // Move the tab
                         }
                         catch (Exception )
@@ -163,7 +163,7 @@ namespace renraNor
                             try
                             {
                                 await Task.Delay(500);
-                                File.Delete(folderPath_selected);
+                                File.Delete(focusTabFile);
                             }
                             catch (Exception )
                             {
@@ -202,15 +202,15 @@ namespace renraNor
 
                 // Check the open-tab list file and sync the tabs
 
-                if (File.Exists(folderPath1))
+                if (File.Exists(tabsFile))
                 {
                     // Open tab file file time
-                    DateTime fileModifiedTime = File.GetLastWriteTime(folderPath1);
+                    DateTime fileModifiedTime = File.GetLastWriteTime(tabsFile);
 
                     //File has been changed.
                     if (fileModifiedTime > lastModifiedTime)
                     {
-                        string[] lines = File.ReadAllLines(folderPath1);
+                        string[] lines = File.ReadAllLines(tabsFile);
                         lastModifiedTime = fileModifiedTime;
 
                         // Check the tab to open
@@ -325,8 +325,8 @@ namespace renraNor
                             string[] cleanedLines = lines
                                 .Where(line => !duplicateFileUrls.Contains(line.Trim()))
                                 .ToArray();
-                            TabStateFileStore.WriteNonEmptyAtomic(folderPath1, cleanedLines, "dedupe");
-                            lastModifiedTime = File.GetLastWriteTime(folderPath1);
+                            TabStateFileStore.WriteNonEmptyAtomic(tabsFile, cleanedLines, "dedupe");
+                            lastModifiedTime = File.GetLastWriteTime(tabsFile);
                         }
 
                         // 이전에 열었으나 최신 목록에 없는 탭만 닫는다.
@@ -355,9 +355,9 @@ namespace renraNor
                 }
 
                 // Move the Tap 컨트롤
-                if (File.Exists(folderPath_select))
+                if (File.Exists(selectedTabFile))
                 {
-                    string line = System.IO.File.ReadAllText(folderPath_select);
+                    string line = System.IO.File.ReadAllText(selectedTabFile);
                     // ts.bin is not deleted in this step. The preSelectedTab comparison stops the
                     // same target from being reselected on every poll.
                     if (!line.Equals(preSelectedTab))
@@ -869,7 +869,7 @@ namespace renraNor
                 {
                     if (key != null)
                     {
-                        var value = key.GetValue("searchLock");
+                        var searchLock = key.GetValue("searchLock");
                         var searchUrl = key.GetValue("searchUrl");
 
                         if (searchUrl != null && searchUrl.ToString() != "")
@@ -882,7 +882,7 @@ namespace renraNor
                             searchBoxUrl = "http://www.naver.com";
                         }
 
-                        return value != null && value.ToString() == "1";
+                        return searchLock != null && searchLock.ToString() == "1";
                     }
                 }
             }
@@ -1109,12 +1109,12 @@ namespace renraNor
 
             try
             {
-                using RegistryKey createSubKey = Registry.CurrentUser.CreateSubKey(@"Software\clfplatform");
-                string inClass = Convert.ToString(createSubKey.GetValue("inClass"));
-                string openclfMess = Convert.ToString(createSubKey.GetValue("clfikey"));
+                using RegistryKey clfKey = Registry.CurrentUser.CreateSubKey(@"Software\clfplatform");
+                string inClass = Convert.ToString(clfKey.GetValue("inClass"));
+                string clfikey = Convert.ToString(clfKey.GetValue("clfikey"));
                 // During class with clfikey = "1", the close is cancelled quietly, with no message
                 // and no minimizing.
-                if (inClass == "1" && openclfMess == "1" && !IsTeacherClassEndRequested())
+                if (inClass == "1" && clfikey == "1" && !IsTeacherClassEndRequested())
                 {
                     e.Cancel = true;
                     shutdownCancel = false;
@@ -1125,8 +1125,8 @@ namespace renraNor
             catch {}
 
             string clfend;
-            using (RegistryKey createSubKey = Registry.CurrentUser.CreateSubKey(@"Software\clfplatform"))
-                clfend = Convert.ToString(createSubKey.GetValue("clfend"));
+            using (RegistryKey clfKey = Registry.CurrentUser.CreateSubKey(@"Software\clfplatform"))
+                clfend = Convert.ToString(clfKey.GetValue("clfend"));
 
             // The close is always cancelled at this point. From here the shutdown runs by hand and
             // ends with Environment.Exit.
@@ -1194,13 +1194,13 @@ namespace renraNor
             await StopAllWebViewVideosAsync();
             await KillProcess(txt_pid);
 
-            string desktopPath2 = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-            string fileName = Path.Combine(desktopPath2, Program.programName + " 예제파일");
+            string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+            string sampleFolderPath = Path.Combine(desktopPath, Program.programName + " 예제파일");
 
             // The sample folder on the desktop is removed recursively.
-            if (Directory.Exists(fileName))
+            if (Directory.Exists(sampleFolderPath))
             {
-                Directory.Delete(fileName, true);  // recursive = true
+                Directory.Delete(sampleFolderPath, true);  // recursive = true
             }
 
             await endReg();
