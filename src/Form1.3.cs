@@ -454,13 +454,13 @@ namespace renraNor
         {
             IntPtr systemMenuHandle = GetSystemMenu(windowHandle, false);
             // MF_BYCOMMAND and MF_ENABLED are both 0, so the flag is MF_GRAYED or nothing.
-            EnableMenuItem(systemMenuHandle, SC_CLOSE, MF_BYCOMMAND | (uint)(enabled ? MF_ENABLED : MF_GRAYED));
+            EnableMenuItem(systemMenuHandle, SC_CLOSE, MF_BYCOMMAND | (enabled ? MF_ENABLED : MF_GRAYED));
         }
 
         private static void SetMINIMIZEButtonEnabled(IntPtr windowHandle, bool enabled)
         {
             IntPtr systemMenuHandle = GetSystemMenu(windowHandle, false);
-            EnableMenuItem(systemMenuHandle, SC_MINIMIZE, MF_BYCOMMAND | (uint)(enabled ? MF_ENABLED : MF_GRAYED));
+            EnableMenuItem(systemMenuHandle, SC_MINIMIZE, MF_BYCOMMAND | (enabled ? MF_ENABLED : MF_GRAYED));
         }
 
         private System.Windows.Forms.Timer _checkWindowTimer;
@@ -712,7 +712,7 @@ namespace renraNor
             try
             {
                 // Looks up the form by its Name among open forms.
-                Form? f = Application.OpenForms["frmExam"] as Form;
+                Form? f = Application.OpenForms["frmExam"];
                 if (f != null)
                 {
                     // Ensure the form is invoked on its owning thread if needed
