@@ -79,14 +79,6 @@ namespace renraNor
                     conTitle = node.SelectSingleNode("제목 ")!.InnerText;
                 }
  
-                if (node.SelectSingleNode("참고 ") != null)
-                {
-                    string conCMemo = node.SelectSingleNode("참고 ")!.InnerText;
-                }
-                if (node.SelectSingleNode("세부내용 ") != null)
-                {
-                    string conCMemoD = "세부내용 : " + node.SelectSingleNode("세부내용 ")!.InnerText;
-                }
                 if (node.SelectSingleNode("교재파일 ") != null)
                 {
                     conPdf = node.SelectSingleNode("교재파일 ")!.InnerText;
@@ -194,8 +186,7 @@ namespace renraNor
                     sam1 = node.SelectSingleNode("예제파일")!.InnerText;
                     if (sam1 != "")
                     {
-                        string conSam_xml = node.SelectSingleNode("예제파일")!.InnerText;
-                        conSam = conSam_xml.Replace(Environment.NewLine, string.Empty);
+                        conSam = node.SelectSingleNode("예제파일")!.InnerText.Replace(Environment.NewLine, string.Empty);
                     }
                 }
 
@@ -537,7 +528,7 @@ namespace renraNor
                 string embedUrl = $"https://www.youtube.com/embed/{videoId}";
 
                 // HTML 생성
-                string html_Sample = $@"
+                return $@"
 <!DOCTYPE html>
 <html lang='kr'>
 <head>
@@ -566,8 +557,6 @@ namespace renraNor
         allowfullscreen></iframe>
 </body>
 </html>";
-
-                return html_Sample;
             }
             catch
             {
