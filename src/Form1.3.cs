@@ -323,9 +323,6 @@ namespace renraNor
             }
 
             string b = exe_file.Substring(0, exe_file.LastIndexOf('.'));
-            string search_exe = b;
-            if (b == "arduino")
-                search_exe = "javaw";
 
             await KillProcess(txt_pid);
             await OpenProgram(conExe);
@@ -660,13 +657,11 @@ namespace renraNor
             string lastWord = line.Split(' ').Last();
 
             // 마지막 단어가 PID라고 가정하고 숫자로 변환함
-            int pid = int.Parse(lastWord);
-            return pid;
+            return int.Parse(lastWord);
         }
 
         async Task Cmd_msg(string bookPath)
         {
-            string book_name = "";
             if (bookPath == "pythonw.exe")
             {
                 if (sppython.Visible != true)
