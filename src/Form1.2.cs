@@ -441,8 +441,8 @@ namespace renraNor
                     // ending in "/embed/" and a file named ".html".
                     strEmbd = "https://www.youtube.com/embed/" + coll["v"];
                     string sampleHtml = GenerateEmbedHtml(strEmbd);
-                    string sourceFolder1 = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile); // 사용자 기본 폴더
-                    string targetPath = System.IO.Path.Combine(sourceFolder1, "cloudplatform", coll["v"] + ".html"); //임의의 경로를 만들고 파일명을 붙임
+                    string userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile); // 사용자 기본 폴더
+                    string targetPath = System.IO.Path.Combine(userProfile, "cloudplatform", coll["v"] + ".html"); //임의의 경로를 만들고 파일명을 붙임
                     File.WriteAllText(targetPath, sampleHtml); // html파일을 해당 경로에 저장함
                     return targetPath;//html생성후 webview창으로 전환
                 }
@@ -457,8 +457,8 @@ namespace renraNor
                 {
                     strEmbd = "https://www.youtube.com/embed/" + YouTubeURL.Split('/').Last(); //YouTubeURL
                     string sampleHtml = GenerateEmbedHtml(strEmbd);
-                    string sourceFolder1 = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile); // 사용자 기본 폴더
-                    string targetPath = System.IO.Path.Combine(sourceFolder1, "cloudplatform", YouTubeURL.Split('/').Last() + ".html"); //임의의 경로를 만들고 파일명을 붙임
+                    string userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile); // 사용자 기본 폴더
+                    string targetPath = System.IO.Path.Combine(userProfile, "cloudplatform", YouTubeURL.Split('/').Last() + ".html"); //임의의 경로를 만들고 파일명을 붙임
                     File.WriteAllText(targetPath, sampleHtml); // html파일을 해당 경로에 저장함
                     return YouTubeURL.Split('/').Last(); //html생성후 webview창으로 전환
                 }
@@ -711,8 +711,8 @@ namespace renraNor
 
         private static void FolderWrite()
         {
-            string sourceFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string destFolder = Path.Combine(sourceFolder, "CloudPlatForm");
+            string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            string destFolder = Path.Combine(localAppData, "CloudPlatForm");
             DirectoryInfo DInfo = new DirectoryInfo(destFolder);
             if (!DInfo.Exists)
             {
