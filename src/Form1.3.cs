@@ -230,7 +230,7 @@ namespace renraNor
             string exe_file = conExe.Substring(conExe.LastIndexOf('\\') + 1);
             string? sPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             string platformPath = Path.Combine(sPath, "cloudplatform");
-            string exe_name = platformPath + @"\" + conSam;
+            string sampleFile = platformPath + @"\" + conSam;
 
             // CreateSubKey opens the key if it already exists.
             using (RegistryKey? key = Registry.CurrentUser.CreateSubKey(@"Software\clfplatform"))
@@ -250,7 +250,7 @@ namespace renraNor
                 // quote pairs give "pythonw.exe" "idle.pyw" "-i" "new.py" followed by the quoted
                 // sample from Arguments.
                 myProcess.StartInfo.FileName = conExe + @""" """ + idle_path + @""" ""-i"" """ + execute_name;
-                myProcess.StartInfo.Arguments = $@"""{exe_name}""";
+                myProcess.StartInfo.Arguments = $@"""{sampleFile}""";
                 myProcess.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
                 myProcess.Start();
             }
@@ -258,7 +258,7 @@ namespace renraNor
             {
                 txt_pid = 0;
                 myProcess.StartInfo.FileName = conExe;
-                myProcess.StartInfo.Arguments = $@"""{exe_name}""";
+                myProcess.StartInfo.Arguments = $@"""{sampleFile}""";
                 myProcess.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
                 myProcess.Start();
             }
@@ -297,20 +297,20 @@ namespace renraNor
             }
 
             // exe_file must contain a '.', or Substring gets a negative length.
-            string b = exe_file.Substring(0, exe_file.LastIndexOf('.'));
-            string search_exe = b;
-            if (b == "arduino")
+            string imageName = exe_file.Substring(0, exe_file.LastIndexOf('.'));
+            string search_exe = imageName;
+            if (imageName == "arduino")
                 search_exe = "javaw";
 
             SampleProcessSearch(exe_file, search_exe);
         }
 
-        private async void SampleProcessSearch(string a, string b)
+        private async void SampleProcessSearch(string exeFile, string searchExe)
         {
             // Order matters: Cmd_msg writes txtPid.txt, SplitTxt reads it, and only then does the
             // window check start.
-            await Cmd_msg(a);
-            SplitTxt(a);
+            await Cmd_msg(exeFile);
+            SplitTxt(exeFile);
             RunCheckWindow();
         }
 
@@ -322,7 +322,7 @@ namespace renraNor
                 exe_file = "javaw.exe";
             }
 
-            string b = exe_file.Substring(0, exe_file.LastIndexOf('.'));
+            string imageName = exe_file.Substring(0, exe_file.LastIndexOf('.'));
 
             await KillProcess(txt_pid);
             await OpenProgram(conExe);
@@ -338,9 +338,9 @@ namespace renraNor
                 exe_file = "javaw.exe";
             }
 
-            string b = exe_file.Substring(0, exe_file.LastIndexOf('.'));
-            string search_exe = b;
-            if (b == "arduino")
+            string imageName = exe_file.Substring(0, exe_file.LastIndexOf('.'));
+            string search_exe = imageName;
+            if (imageName == "arduino")
                 search_exe = "javaw";
 
             var candidates = Process.GetProcessesByName(search_exe);
@@ -371,8 +371,8 @@ namespace renraNor
                     {
                         sPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                         platformPath = Path.Combine(sPath, "cloudplatform");
-                        string platFormPath = Path.Combine(platformPath, conSam);
-                        myProcess.StartInfo.Arguments = $@"""{platFormPath}""";
+                        string sampleFile = Path.Combine(platformPath, conSam);
+                        myProcess.StartInfo.Arguments = $@"""{sampleFile}""";
                     }
                     else
                     {
@@ -389,8 +389,8 @@ namespace renraNor
                     {
                         string? sPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                         string platformPath = Path.Combine(sPath, "cloudplatform");
-                        string platFormPath = Path.Combine(platformPath, conSam);
-                        myProcess.StartInfo.Arguments = $@"""{platFormPath}""";
+                        string sampleFile = Path.Combine(platformPath, conSam);
+                        myProcess.StartInfo.Arguments = $@"""{sampleFile}""";
                     }
                     else
                     {
@@ -474,8 +474,8 @@ namespace renraNor
         /// </summary>
         public void CheckWindow()
         {
-            bool IK_window = false;
-            int MO_window = 0;
+            bool timerStarted = false;
+            int sizeApplied = 0;
             bool pythonLeft = false;
 
             for (int i = 0; i < 200; i++)
@@ -496,7 +496,7 @@ namespace renraNor
                 {
                     Invoke(new Action(() =>
                     {
-                        if (IK_window == false)
+                        if (timerStarted == false)
                         {
                             // Created only once per CheckWindow call. Every 10 s it re-enables the
                             // close and minimize buttons. It replaces an earlier call's timer,
@@ -512,12 +512,12 @@ namespace renraNor
                             timer.Start();
                             _checkWindowTimer?.Dispose();
                             _checkWindowTimer = timer;
-                            IK_window = true;
+                            timerStarted = true;
                         }
 
                         // Done once: the form is capped at 1280x800 and centred in the working
                         // area. A 1920x1040 area gives 1280x800 at (320, 120).
-                        if (MO_window == 0)
+                        if (sizeApplied == 0)
                         {
                             Rectangle bounds = Screen.PrimaryScreen.WorkingArea;
 
@@ -542,7 +542,7 @@ namespace renraNor
 
                             Location = new Point(bounds.X + (bounds.Width - Width) / 2, bounds.Y + (bounds.Height - Height) / 2);
                             MaximizeBox = false;
-                            MO_window = 1;
+                            sizeApplied = 1;
                         }
                     }));
                 }
@@ -602,25 +602,25 @@ namespace renraNor
         /// first. A missing second line throws, is swallowed, and also skips the cloud_txt_pid
         /// reset at the end.
         /// </summary>
-        private void SplitTxt(string bookPath)
+        private void SplitTxt(string exeFile)
         {
             try
             {
-                string a = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                string b = Path.Combine(a, "CloudPlatForm", "txtPid.txt");
-                var lines = File.ReadAllLines(b);
-                int area_pid = GetPidFromLine(lines[0]);
+                string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                string pidFile = Path.Combine(localAppData, "CloudPlatForm", "txtPid.txt");
+                var lines = File.ReadAllLines(pidFile);
+                int trackedPid = GetPidFromLine(lines[0]);
                  // A pid of 0 leaves txt_pid unchanged but is still written to the registry.
-                 if (area_pid != 0)
+                 if (trackedPid != 0)
                  {
-                     txt_pid = area_pid;
+                     txt_pid = trackedPid;
                  }
 
                  using RegistryKey? key = Registry.CurrentUser.CreateSubKey(@"Software\clfplatform");
-                 key.SetValue("exe_txt_pid", area_pid);
+                 key.SetValue("exe_txt_pid", trackedPid);
 
                  // Python은 두 번째 줄(index 1)을 다시 읽음
-                 if (bookPath == "pythonw.exe")
+                 if (exeFile == "pythonw.exe")
                  {
                      var pythonPid = GetPidFromLine(lines[1]);
                      key.SetValue("exe_txt_pid_python", pythonPid);
@@ -628,15 +628,15 @@ namespace renraNor
 
                  // For these viewers the second-oldest process replaces the first as the tracked
                  // pid.
-                 if (bookPath == "Hpdf.exe"||bookPath=="Acrobat.exe")
+                 if (exeFile == "Hpdf.exe"||exeFile=="Acrobat.exe")
                  {
-                     area_pid = GetPidFromLine(lines[1]);
-                     if (area_pid != 0)
+                     trackedPid = GetPidFromLine(lines[1]);
+                     if (trackedPid != 0)
                      {
-                         txt_pid = area_pid;
+                         txt_pid = trackedPid;
                      }
 
-                     key.SetValue("exe_txt_pid", area_pid);
+                     key.SetValue("exe_txt_pid", trackedPid);
                  }
 
                 key.SetValue("cloud_txt_pid", 0);
@@ -660,9 +660,9 @@ namespace renraNor
             return int.Parse(lastWord);
         }
 
-        async Task Cmd_msg(string bookPath)
+        async Task Cmd_msg(string exeFile)
         {
-            if (bookPath == "pythonw.exe")
+            if (exeFile == "pythonw.exe")
             {
                 if (sppython.Visible != true)
                 {
@@ -670,23 +670,23 @@ namespace renraNor
                 }
             }
 
-            await WriteProcessInfoToFile(bookPath);
+            await WriteProcessInfoToFile(exeFile);
         }
 
         /// <summary>
         /// StreamWriter truncates the file, so each call replaces the previous list. The
         /// CloudPlatForm folder must already exist or the constructor throws.
         /// </summary>
-        static async Task WriteProcessInfoToFile(string bookPath)
+        static async Task WriteProcessInfoToFile(string exeFile)
         {
             var localappPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string snPath = Path.Combine(localappPath, "CloudPlatForm", "txtPid.txt");
-            string book_name = Path.GetFileNameWithoutExtension(bookPath);
+            string pidFile = Path.Combine(localappPath, "CloudPlatForm", "txtPid.txt");
+            string processName = Path.GetFileNameWithoutExtension(exeFile);
             int currentSessionId = Process.GetCurrentProcess().SessionId;
 
-            using (StreamWriter writer = new(snPath))
+            using (StreamWriter writer = new(pidFile))
             {
-                var candidates = Process.GetProcessesByName(book_name);
+                var candidates = Process.GetProcessesByName(processName);
                 var running = candidates
                                 .Where(p => p.SessionId == currentSessionId)
                                 .OrderBy(p => p.StartTime)
@@ -765,10 +765,10 @@ namespace renraNor
 
                             // 다른 세션(사용자)의 PID는 건드리지 않도록 방어
                             int currentSessionId = Process.GetCurrentProcess().SessionId;
-                            var bearProccess = System.Diagnostics.Process.GetProcessById(local_txt_pid);
-                            if (bearProccess.SessionId == currentSessionId)
+                            var targetProcess = System.Diagnostics.Process.GetProcessById(local_txt_pid);
+                            if (targetProcess.SessionId == currentSessionId)
                             {
-                                bearProccess.Kill();
+                                targetProcess.Kill();
                             }
                         }
                         catch
@@ -787,10 +787,10 @@ namespace renraNor
 
                             // 다른 세션(사용자)의 PID는 건드리지 않도록 방어
                             int currentSessionId = Process.GetCurrentProcess().SessionId;
-                            var bearProccess = System.Diagnostics.Process.GetProcessById(txt_pid);
-                            if (bearProccess.SessionId == currentSessionId)
+                            var targetProcess = System.Diagnostics.Process.GetProcessById(txt_pid);
+                            if (targetProcess.SessionId == currentSessionId)
                             {
-                                bearProccess.Kill();
+                                targetProcess.Kill();
                             }
                         }
                         catch
