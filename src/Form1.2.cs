@@ -79,14 +79,6 @@ namespace renraNor
                     conTitle = node.SelectSingleNode("제목 ")!.InnerText;
                 }
  
-                if (node.SelectSingleNode("참고 ") != null)
-                {
-                    string conCMemo = node.SelectSingleNode("참고 ")!.InnerText;
-                }
-                if (node.SelectSingleNode("세부내용 ") != null)
-                {
-                    string conCMemoD = "세부내용 : " + node.SelectSingleNode("세부내용 ")!.InnerText;
-                }
                 if (node.SelectSingleNode("교재파일 ") != null)
                 {
                     conPdf = node.SelectSingleNode("교재파일 ")!.InnerText;
@@ -194,8 +186,7 @@ namespace renraNor
                     sam1 = node.SelectSingleNode("예제파일")!.InnerText;
                     if (sam1 != "")
                     {
-                        string conSam_xml = node.SelectSingleNode("예제파일")!.InnerText;
-                        conSam = conSam_xml.Replace(Environment.NewLine, string.Empty);
+                        conSam = node.SelectSingleNode("예제파일")!.InnerText.Replace(Environment.NewLine, string.Empty);
                     }
                 }
 
@@ -450,8 +441,8 @@ namespace renraNor
                     // ending in "/embed/" and a file named ".html".
                     strEmbd = "https://www.youtube.com/embed/" + coll["v"];
                     string sampleHtml = GenerateEmbedHtml(strEmbd);
-                    string sourceFolder1 = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile); // 사용자 기본 폴더
-                    string targetPath = System.IO.Path.Combine(sourceFolder1, "cloudplatform", coll["v"] + ".html"); //임의의 경로를 만들고 파일명을 붙임
+                    string userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile); // 사용자 기본 폴더
+                    string targetPath = System.IO.Path.Combine(userProfile, "cloudplatform", coll["v"] + ".html"); //임의의 경로를 만들고 파일명을 붙임
                     File.WriteAllText(targetPath, sampleHtml); // html파일을 해당 경로에 저장함
                     return targetPath;//html생성후 webview창으로 전환
                 }
@@ -466,8 +457,8 @@ namespace renraNor
                 {
                     strEmbd = "https://www.youtube.com/embed/" + YouTubeURL.Split('/').Last(); //YouTubeURL
                     string sampleHtml = GenerateEmbedHtml(strEmbd);
-                    string sourceFolder1 = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile); // 사용자 기본 폴더
-                    string targetPath = System.IO.Path.Combine(sourceFolder1, "cloudplatform", YouTubeURL.Split('/').Last() + ".html"); //임의의 경로를 만들고 파일명을 붙임
+                    string userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile); // 사용자 기본 폴더
+                    string targetPath = System.IO.Path.Combine(userProfile, "cloudplatform", YouTubeURL.Split('/').Last() + ".html"); //임의의 경로를 만들고 파일명을 붙임
                     File.WriteAllText(targetPath, sampleHtml); // html파일을 해당 경로에 저장함
                     return YouTubeURL.Split('/').Last(); //html생성후 webview창으로 전환
                 }
@@ -537,7 +528,7 @@ namespace renraNor
                 string embedUrl = $"https://www.youtube.com/embed/{videoId}";
 
                 // HTML 생성
-                string html_Sample = $@"
+                return $@"
 <!DOCTYPE html>
 <html lang='kr'>
 <head>
@@ -566,8 +557,6 @@ namespace renraNor
         allowfullscreen></iframe>
 </body>
 </html>";
-
-                return html_Sample;
             }
             catch
             {
@@ -722,8 +711,8 @@ namespace renraNor
 
         private static void FolderWrite()
         {
-            string sourceFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string destFolder = Path.Combine(sourceFolder, "CloudPlatForm");
+            string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            string destFolder = Path.Combine(localAppData, "CloudPlatForm");
             DirectoryInfo DInfo = new DirectoryInfo(destFolder);
             if (!DInfo.Exists)
             {
