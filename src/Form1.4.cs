@@ -451,7 +451,7 @@ namespace renraNor
             // the index is stored so the close handler knows which tab to close.
             if (isCloseButtonHovered && control.SelectedIndex != oldIndex)
             {
-                // ❗ 선택 변경 무시
+                // 선택 변경 무시
                 e.Cancel = true;
                 closeButtonIndex = control.SelectedIndex;
                 isCloseButtonHovered = false;

@@ -174,7 +174,7 @@ namespace renraNor
 
                 if (File.Exists(path))
                 {
-                    // ✅ 반복문
+                    // 반복문
                     while (attempts <= maxAttempts)
                     {
                         try
@@ -234,7 +234,7 @@ namespace renraNor
                 {
                     attempts = 1;
 
-                    // ✅ 반복문
+                    // 반복문
                     while (attempts <= maxAttempts)
                     {
                         try
@@ -297,7 +297,7 @@ namespace renraNor
 
 
 
-                // ✅ PDF 로컬 파일이면 작성 버튼 포함 전용 뷰어 호스트로 만들기 (다른 사이트/일반 파일은 영향 없음)
+                // PDF 로컬 파일이면 작성 버튼 포함 전용 뷰어 호스트로 만들기 (다른 사이트/일반 파일은 영향 없음)
                 string pdfForDetect = ResolveLocalPdfPath(url);
                 // Only addresses that resolve to an existing local PDF get the viewer host with
                 // the annotate and zoom toolbar. All other pages get the bare WebView2.
