@@ -139,14 +139,13 @@ namespace renraNor
 
             // One diagnostic line holding the outer tab, page count, toolbar visibility and panel
             // bounds at the moment of entry.
-            string[] lines = new[]
+            PdfClassDebugLog.Write(string.Concat(new[]
             {
                 "PDF Class entered exact internet-only lesson condition. outerTab=" + (tabControl1.SelectedTab?.Text ?? "<null>"),
                 ", outerCount=" + tabControl1.TabPages.Count,
                 ", toolbarVisible=" + (paneltoolstrip?.Visible ?? false),
                 ", panelTabBounds=" + (paneltabcontrol?.Bounds.ToString() ?? "<null>")
-            };
-            PdfClassDebugLog.Write(string.Concat(lines));
+            }));
         }
 
         /// <summary>
@@ -212,33 +211,25 @@ namespace renraNor
 
                 // 버튼 생성 및 추가
                 backButton = new ToolStripButton();
-                Image img1 = Properties.Resources.back;
-                Image img2 = img1.GetThumbnailImage(iconSize, iconSize, null, IntPtr.Zero);
-                backButton.Image = img2;
+                backButton.Image = Properties.Resources.back.GetThumbnailImage(iconSize, iconSize, null, IntPtr.Zero);
                 backButton.DisplayStyle = ToolStripItemDisplayStyle.Image;
                 backButton.Click += BackButton_Click;
                 toolStrip.Items.Add(backButton);
 
                 forwardButton = new ToolStripButton();
-                Image img3 = Properties.Resources.forward;
-                Image img4 = img3.GetThumbnailImage(iconSize, iconSize, null, IntPtr.Zero);
-                forwardButton.Image = img4;
+                forwardButton.Image = Properties.Resources.forward.GetThumbnailImage(iconSize, iconSize, null, IntPtr.Zero);
                 forwardButton.DisplayStyle = ToolStripItemDisplayStyle.Image;
                 forwardButton.Click += ForwardButton_Click;
                 toolStrip.Items.Add(forwardButton);
 
                 refreshButton = new ToolStripButton();
-                Image img5 = Properties.Resources.refresh;
-                Image img6 = img5.GetThumbnailImage(iconSize, iconSize, null, IntPtr.Zero);
-                refreshButton.Image = img6;
+                refreshButton.Image = Properties.Resources.refresh.GetThumbnailImage(iconSize, iconSize, null, IntPtr.Zero);
                 refreshButton.DisplayStyle = ToolStripItemDisplayStyle.Image;
                 refreshButton.Click += RefreshButton_Click;
                 toolStrip.Items.Add(refreshButton);
 
                 homeButton = new ToolStripButton();
-                Image img7 = Properties.Resources.home;
-                Image img8 = img7.GetThumbnailImage(iconSize, iconSize, null, IntPtr.Zero);
-                homeButton.Image = img8;
+                homeButton.Image = Properties.Resources.home.GetThumbnailImage(iconSize, iconSize, null, IntPtr.Zero);
                 homeButton.DisplayStyle = ToolStripItemDisplayStyle.Image;
                 homeButton.Click += HomeButton_Click;
                 toolStrip.Items.Add(homeButton);
@@ -253,9 +244,7 @@ namespace renraNor
                     urlTextBox.Visible = false;
 
                 goButton = new ToolStripButton();
-                Image img9 = Properties.Resources.go;
-                Image img10 = img9.GetThumbnailImage(iconSize, iconSize, null, IntPtr.Zero);
-                goButton.Image = img10;
+                goButton.Image = Properties.Resources.go.GetThumbnailImage(iconSize, iconSize, null, IntPtr.Zero);
                 goButton.DisplayStyle = ToolStripItemDisplayStyle.Image;
                 goButton.Click += GoButton_Click;
                 toolStrip.Items.Add(goButton);
@@ -381,8 +370,7 @@ namespace renraNor
             if (isTeacher == true)
             {
                 // "+" 탭 버튼 추가
-                TabPage addButtonTabPage0 = new TabPage("+");
-                tabControl.TabPages.Add(addButtonTabPage0);
+                tabControl.TabPages.Add(new TabPage("+"));
 
                 // 탭 선택 변경 지점
                 tabControl.Selecting -= new TabControlCancelEventHandler(TabControl_Selecting);
@@ -620,7 +608,7 @@ namespace renraNor
                                 {
                                     // Only the lookup's success matters; the addresses are not
                                     // used. A failed lookup turns the input into a search.
-                                    IPAddress[] addresses1 = await Dns.GetHostAddressesAsync(uri.DnsSafeHost);
+                                    await Dns.GetHostAddressesAsync(uri.DnsSafeHost);
                                     UpdateCurrentTab(url);
                                 }
                                 catch
@@ -722,7 +710,7 @@ namespace renraNor
                         {
                             try
                             {
-                                IPAddress[] addresses1 = System.Net.Dns.GetHostAddresses(uri.DnsSafeHost);
+                                System.Net.Dns.GetHostAddresses(uri.DnsSafeHost);
                                 return url;
                             }
                             catch
@@ -818,8 +806,7 @@ namespace renraNor
                         tab.Dispose();
 
                         // '+' 탭 다시 추가
-                        TabPage addp = new TabPage("+");
-                        tabControl.TabPages.Add(addp);
+                        tabControl.TabPages.Add(new TabPage("+"));
                         // The Selecting handler is detached first, so it stays attached once.
                         tabControl.Selecting -= new TabControlCancelEventHandler(TabControl_Selecting);
                         tabControl.Selecting += new TabControlCancelEventHandler(TabControl_Selecting);
