@@ -72,10 +72,6 @@ namespace renraNor
             // tagInfo에 "부모"와 cloudplatform 경로의 html이 포함된 경우 탭 생성을 건너뜀
             if (tagInfo != null)
             {
-                string cloudPlatformPath = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-                    "cloudplatform");
-
                 // A tag holding "부모", "cloudplatform" and "html" marks a local class page. For
                 // such a tag this method returns before any recording or tab creation.
                 bool isLocalClassHtml = tagInfo.Contains("부모") &&
@@ -468,10 +464,6 @@ namespace renraNor
         /// </summary>
         private Control CreatePdfViewerHost(Microsoft.Web.WebView2.WinForms.WebView2 webView, string pdfPath)
         {
-            // 익명 메서드에서 접근할 수 있도록 지역 변수 복사
-            string fixedPath = pdfPath;
-            Microsoft.Web.WebView2.WinForms.WebView2 fixedWebView = webView;
-
             // The returned panel replaces the bare WebView2 as the tab's content. The toolbar and
             // viewer live inside it.
             var host = new Panel
@@ -498,17 +490,17 @@ namespace renraNor
                 ForeColor = Color.White,
                 FlatStyle = FlatStyle.Flat,
                 Font = new Font(defaultFont, 9f, FontStyle.Bold),
-                Tag = fixedPath
+                Tag = pdfPath
             };
             btnAnnotate.FlatAppearance.BorderSize = 0;
             btnAnnotate.Click += (object _, EventArgs _) =>
             {
-                OpenPdfAnnotationEditor(fixedPath);
+                OpenPdfAnnotationEditor(pdfPath);
             };
 
             var lblPath = new Label
             {
-                Text = "  " + Path.GetFileName(fixedPath),
+                Text = "  " + Path.GetFileName(pdfPath),
                 Dock = DockStyle.Fill,
                 TextAlign = ContentAlignment.MiddleLeft,
                 AutoEllipsis = true,
@@ -569,9 +561,9 @@ namespace renraNor
             zoomIn.FlatAppearance.BorderColor = Color.FromArgb(210, 214, 220);
             reset.FlatAppearance.BorderColor = Color.FromArgb(210, 214, 220);
 
-            zoomOut.Click += (object _, EventArgs _) => ZoomOutPdf(fixedWebView, zoomLabel);
-            zoomIn.Click += (object _, EventArgs _) => ZoomInPdf(fixedWebView, zoomLabel);
-            reset.Click += (object _, EventArgs _) => ZoomResetPdf(fixedWebView, zoomLabel);
+            zoomOut.Click += (object _, EventArgs _) => ZoomOutPdf(webView, zoomLabel);
+            zoomIn.Click += (object _, EventArgs _) => ZoomInPdf(webView, zoomLabel);
+            reset.Click += (object _, EventArgs _) => ZoomResetPdf(webView, zoomLabel);
 
             zoomPanel.Controls.Add(reset);
             zoomPanel.Controls.Add(zoomIn);
@@ -584,8 +576,8 @@ namespace renraNor
             panelTop.Controls.Add(zoomPanel);
             panelTop.Controls.Add(btnAnnotate);
 
-            fixedWebView.Dock = DockStyle.Fill;
-            host.Controls.Add(fixedWebView);
+            webView.Dock = DockStyle.Fill;
+            host.Controls.Add(webView);
             // 상단 패널이 먼저 도킹되도록 마지막에 추가
             host.Controls.Add(panelTop);
 
