@@ -394,14 +394,14 @@ namespace renraNor
                         .Select(e => e.Value.Trim())
                         .ToList();
 
-                    int iindex = 1;
+                    int linkNumber = 1;
                     foreach (string html in links)
                     {
                         // The first link is skipped and each one after it opens in its own tab
                         // without being selected.
-                        if (iindex > 1)
+                        if (linkNumber > 1)
                             await CreateNewTab(html, html, false);
-                        iindex++;
+                        linkNumber++;
                     }
                 }
             }
@@ -532,8 +532,8 @@ namespace renraNor
                 e.SuppressKeyPress = true;
 
                 string? url = urlTextBox.Text;
-                string? temp = null;
-                string? orgurl = url;
+                string? withoutDots = null;
+                string? enteredUrl = url;
 
                 // IPv4 주소: ^ 와 $ 로 전체 일치 검사
                 Regex regexiplink = new Regex(@"^(\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3})$");
@@ -542,7 +542,7 @@ namespace renraNor
                 {
                     // A dotted number such as "3.14" becomes "314" and parses as an int, so it
                     // goes to the search engine instead of being treated as a host.
-                    temp = url.Replace(".", "");
+                    withoutDots = url.Replace(".", "");
                 }
                 catch
                 {
@@ -558,7 +558,7 @@ namespace renraNor
                         UpdateCurrentTab(url);
                     }
                 }
-                else if (int.TryParse(temp, out _))
+                else if (int.TryParse(withoutDots, out _))
                 {
                     // The whole input is escaped before it is appended to the search prefix.
                     url = searcher + Uri.EscapeDataString(url);
@@ -579,13 +579,13 @@ namespace renraNor
                         if (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
                         {
                             int position = url.IndexOf("//");
-                            string result = "";
+                            string withoutScheme = "";
                             if (position >= 0)
                             {
-                                result = url.Substring(position + 2);
+                                withoutScheme = url.Substring(position + 2);
                                 try
                                 {
-                                    temp = result.Replace(".", "");
+                                    withoutDots = withoutScheme.Replace(".", "");
                                 }
                                 catch
                                 {
@@ -593,13 +593,13 @@ namespace renraNor
                                 }
                             }
 
-                            if (regexiplink.IsMatch(result))
+                            if (regexiplink.IsMatch(withoutScheme))
                             {
                                 UpdateCurrentTab(url);
                             }
-                            else if (int.TryParse(temp, out _))
+                            else if (int.TryParse(withoutDots, out _))
                             {
-                                url = searcher + result;
+                                url = searcher + withoutScheme;
                                 UpdateCurrentTab(url);
                             }
                             else
@@ -613,7 +613,7 @@ namespace renraNor
                                 }
                                 catch
                                 {
-                                    url = searcher + Uri.EscapeDataString(orgurl);
+                                    url = searcher + Uri.EscapeDataString(enteredUrl);
                                     UpdateCurrentTab(url);
                                 }
                             }
@@ -625,7 +625,7 @@ namespace renraNor
                         }
                     }
 
-                    url = searcher + Uri.EscapeDataString(orgurl);
+                    url = searcher + Uri.EscapeDataString(enteredUrl);
                     UpdateCurrentTab(url);
                 }
                 await RecordVisitAsync(url); // 방문 기록 업데이트
@@ -638,15 +638,15 @@ namespace renraNor
         /// </summary>
         private static string VerifyingWebAddresses(string url)
         {
-            string? temp = null;
-            string? orgurl = url;
+            string? withoutDots = null;
+            string? enteredUrl = url;
 
             // IPv4 주소: ^ 와 $ 로 전체 일치 검사
             Regex regexiplink = new Regex(@"^(\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3})$");
 
             try
             {
-                temp = url.Replace(".", "");
+                withoutDots = url.Replace(".", "");
             }
             catch
             {
@@ -663,7 +663,7 @@ namespace renraNor
 
                 return url;
             }
-            else if (int.TryParse(temp, out _))
+            else if (int.TryParse(withoutDots, out _))
             {
                 url = searcher + Uri.EscapeDataString(url);
 
@@ -683,13 +683,13 @@ namespace renraNor
                     if (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
                     {
                         int position = url.IndexOf("//");
-                        string? result = "";
+                        string? withoutScheme = "";
                         if (position >= 0)
                         {
-                            result = url.Substring(position + 2);
+                            withoutScheme = url.Substring(position + 2);
                             try
                             {
-                                temp = result.Replace(".", "");
+                                withoutDots = withoutScheme.Replace(".", "");
                             }
                             catch
                             {
@@ -697,13 +697,13 @@ namespace renraNor
                             }
                         }
 
-                        if (regexiplink.IsMatch(result))
+                        if (regexiplink.IsMatch(withoutScheme))
                         {
                             return url;
                         }
-                        else if (int.TryParse(temp, out _))
+                        else if (int.TryParse(withoutDots, out _))
                         {
-                            url = searcher + result;
+                            url = searcher + withoutScheme;
                             return url;
                         }
                         else
@@ -715,14 +715,14 @@ namespace renraNor
                             }
                             catch
                             {
-                                url = searcher + Uri.EscapeDataString(orgurl);
+                                url = searcher + Uri.EscapeDataString(enteredUrl);
                                 return url;
                             }
                         }
                     }
                 }
 
-                url = searcher + Uri.EscapeDataString(orgurl);
+                url = searcher + Uri.EscapeDataString(enteredUrl);
                 return url;
             }
         }
@@ -751,7 +751,7 @@ namespace renraNor
                     {
                         return;
                     }
-                    else if (Uri.TryCreate(lastpage, UriKind.Absolute, out Uri? a1) && ((a1.Host == "create.kahoot.it" && e.Uri.Contains("about:blank")) || e.Uri.Contains("nid.naver") || e.Uri.Contains("javascript") || e.Uri.Contains("auth.whalespace")))
+                    else if (Uri.TryCreate(lastpage, UriKind.Absolute, out Uri? lastPageUri) && ((lastPageUri.Host == "create.kahoot.it" && e.Uri.Contains("about:blank")) || e.Uri.Contains("nid.naver") || e.Uri.Contains("javascript") || e.Uri.Contains("auth.whalespace")))
                     {
                         return;
                     }

@@ -91,7 +91,7 @@ namespace renraNor
             {
                 // 중복탭 방지(openedUrls)용 키 구성
 
-                bool isLocalHtmlOrPdfAtRoot = false;
+                bool isHtmlOrPdf = false;
                 string openedKey = url;
 
                 string userProfilePath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
@@ -110,7 +110,7 @@ namespace renraNor
                     // full local path never matches a t.bin line, so the sync dropped it and
                     // opened the file again on every change of t.bin.
                     openedUrls.Add(openedKey);
-                    isLocalHtmlOrPdfAtRoot = true;
+                    isHtmlOrPdf = true;
                 }
                 else if (Path.GetExtension(url).Equals(".html") ||
                          Path.GetExtension(url).Equals(".pdf"))
@@ -120,7 +120,7 @@ namespace renraNor
                     openedKey = Path.GetFileName(url);
                     url = HttpUtility.UrlDecode(url);
                     openedUrls.Add(openedKey);
-                    isLocalHtmlOrPdfAtRoot = true;
+                    isHtmlOrPdf = true;
                 }
                 else
                 {
@@ -180,7 +180,7 @@ namespace renraNor
 
                             // Local files are stored in t.bin by key only, with one entry per key.
                             // Any other address is stored as the full url.
-                            if (isLocalHtmlOrPdfAtRoot)
+                            if (isHtmlOrPdf)
                             {
                                 // html/pdf 파일인경우 파일명만 저장
                                 if (!lines.Contains(openedKey))
@@ -236,7 +236,7 @@ namespace renraNor
                         try
                         {
                             // 파일에 한 줄에 하나의 URL만 저장
-                            if (isLocalHtmlOrPdfAtRoot)
+                            if (isHtmlOrPdf)
                             {
                                 // The first record creates t.bin holding a single line. Later
                                 // calls add lines through the read-modify-write branch above.
@@ -264,11 +264,11 @@ namespace renraNor
 
                 if (url.Contains("raporapo") && url.Contains("pinNumber"))
                 {
-                    int findlistNumber = url.IndexOf("pinNumber=");
+                    int pinNumberIndex = url.IndexOf("pinNumber=");
                     // Takes everything after "pinNumber=" up to the end of the url. For
                     // "...?pinNumber=1234" the result is "1234"; for "...?pinNumber=1234&a=1" it
                     // is "1234&a=1".
-                    pinNumber = url.Substring(findlistNumber + "pinNumber=".Length);
+                    pinNumber = url.Substring(pinNumberIndex + "pinNumber=".Length);
                 }
 
 
@@ -294,12 +294,12 @@ namespace renraNor
 
 
                 // PDF 로컬 파일이면 작성 버튼 포함 전용 뷰어 호스트로 만들기 (다른 사이트/일반 파일은 영향 없음)
-                string pdfForDetect = ResolveLocalPdfPath(url);
+                string localPdfPath = ResolveLocalPdfPath(url);
                 // Only addresses that resolve to an existing local PDF get the viewer host with
                 // the annotate and zoom toolbar. All other pages get the bare WebView2.
-                if (!string.IsNullOrWhiteSpace(pdfForDetect))
+                if (!string.IsNullOrWhiteSpace(localPdfPath))
                 {
-                    newTab.Controls.Add(CreatePdfViewerHost(webView, pdfForDetect));
+                    newTab.Controls.Add(CreatePdfViewerHost(webView, localPdfPath));
                 }
                 else
                 {
@@ -641,10 +641,10 @@ namespace renraNor
                 // Also covers a toolbar whose button exists with a differently named panel. Its
                 // parent is reused instead of adding another.
                 var existingInner = currentPanel.Controls.Find("btnPdfAnnotationBook", searchAllChildren: true);
-                if (existingInner.Length > 0 && existingInner[0].Parent is Control panelEx)
+                if (existingInner.Length > 0 && existingInner[0].Parent is Control existingToolbar)
                 {
                     existingInner[0].Tag = pdfPath;
-                    panelEx.BringToFront();
+                    existingToolbar.BringToFront();
                     return;
                 }
 
@@ -721,13 +721,13 @@ namespace renraNor
 
                 string fileName = Path.GetFileName(pdfPath);
                 // Asks for confirmation first. Anything other than Yes leaves no editor open.
-                DialogResult ret = MessageBox.Show(this,
+                DialogResult answer = MessageBox.Show(this,
                     "PDF 편집창을 열까요?" + fileName,
                     "PDF 편집",
                     MessageBoxButtons.YesNo,
                     MessageBoxIcon.Question);
 
-                if (ret != DialogResult.Yes)
+                if (answer != DialogResult.Yes)
                 {
                     return;
                 }
