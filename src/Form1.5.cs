@@ -164,7 +164,7 @@ namespace renraNor
                 int attempts = 1;
                 // The number of read/write attempts on t.bin is bounded by this constant. Each
                 // failed attempt waits 100 ms.
-                const int maxAttempts = defaultFontSize;
+                const int maxAttempts = 10;
 
 
 
