@@ -139,14 +139,13 @@ namespace renraNor
 
             // One diagnostic line holding the outer tab, page count, toolbar visibility and panel
             // bounds at the moment of entry.
-            string[] lines = new[]
+            PdfClassDebugLog.Write(string.Concat(new[]
             {
                 "PDF Class entered exact internet-only lesson condition. outerTab=" + (tabControl1.SelectedTab?.Text ?? "<null>"),
                 ", outerCount=" + tabControl1.TabPages.Count,
                 ", toolbarVisible=" + (paneltoolstrip?.Visible ?? false),
                 ", panelTabBounds=" + (paneltabcontrol?.Bounds.ToString() ?? "<null>")
-            };
-            PdfClassDebugLog.Write(string.Concat(lines));
+            }));
         }
 
         /// <summary>
@@ -212,33 +211,25 @@ namespace renraNor
 
                 // 버튼 생성 및 추가
                 backButton = new ToolStripButton();
-                Image img1 = Properties.Resources.back;
-                Image img2 = img1.GetThumbnailImage(iconSize, iconSize, null, IntPtr.Zero);
-                backButton.Image = img2;
+                backButton.Image = Properties.Resources.back.GetThumbnailImage(iconSize, iconSize, null, IntPtr.Zero);
                 backButton.DisplayStyle = ToolStripItemDisplayStyle.Image;
                 backButton.Click += BackButton_Click;
                 toolStrip.Items.Add(backButton);
 
                 forwardButton = new ToolStripButton();
-                Image img3 = Properties.Resources.forward;
-                Image img4 = img3.GetThumbnailImage(iconSize, iconSize, null, IntPtr.Zero);
-                forwardButton.Image = img4;
+                forwardButton.Image = Properties.Resources.forward.GetThumbnailImage(iconSize, iconSize, null, IntPtr.Zero);
                 forwardButton.DisplayStyle = ToolStripItemDisplayStyle.Image;
                 forwardButton.Click += ForwardButton_Click;
                 toolStrip.Items.Add(forwardButton);
 
                 refreshButton = new ToolStripButton();
-                Image img5 = Properties.Resources.refresh;
-                Image img6 = img5.GetThumbnailImage(iconSize, iconSize, null, IntPtr.Zero);
-                refreshButton.Image = img6;
+                refreshButton.Image = Properties.Resources.refresh.GetThumbnailImage(iconSize, iconSize, null, IntPtr.Zero);
                 refreshButton.DisplayStyle = ToolStripItemDisplayStyle.Image;
                 refreshButton.Click += RefreshButton_Click;
                 toolStrip.Items.Add(refreshButton);
 
                 homeButton = new ToolStripButton();
-                Image img7 = Properties.Resources.home;
-                Image img8 = img7.GetThumbnailImage(iconSize, iconSize, null, IntPtr.Zero);
-                homeButton.Image = img8;
+                homeButton.Image = Properties.Resources.home.GetThumbnailImage(iconSize, iconSize, null, IntPtr.Zero);
                 homeButton.DisplayStyle = ToolStripItemDisplayStyle.Image;
                 homeButton.Click += HomeButton_Click;
                 toolStrip.Items.Add(homeButton);
@@ -253,9 +244,7 @@ namespace renraNor
                     urlTextBox.Visible = false;
 
                 goButton = new ToolStripButton();
-                Image img9 = Properties.Resources.go;
-                Image img10 = img9.GetThumbnailImage(iconSize, iconSize, null, IntPtr.Zero);
-                goButton.Image = img10;
+                goButton.Image = Properties.Resources.go.GetThumbnailImage(iconSize, iconSize, null, IntPtr.Zero);
                 goButton.DisplayStyle = ToolStripItemDisplayStyle.Image;
                 goButton.Click += GoButton_Click;
                 toolStrip.Items.Add(goButton);
@@ -381,8 +370,7 @@ namespace renraNor
             if (isTeacher == true)
             {
                 // "+" 탭 버튼 추가
-                TabPage addButtonTabPage0 = new TabPage("+");
-                tabControl.TabPages.Add(addButtonTabPage0);
+                tabControl.TabPages.Add(new TabPage("+"));
 
                 // 탭 선택 변경 지점
                 tabControl.Selecting -= new TabControlCancelEventHandler(TabControl_Selecting);
@@ -406,14 +394,14 @@ namespace renraNor
                         .Select(e => e.Value.Trim())
                         .ToList();
 
-                    int iindex = 1;
+                    int linkNumber = 1;
                     foreach (string html in links)
                     {
                         // The first link is skipped and each one after it opens in its own tab
                         // without being selected.
-                        if (iindex > 1)
+                        if (linkNumber > 1)
                             await CreateNewTab(html, html, false);
-                        iindex++;
+                        linkNumber++;
                     }
                 }
             }
@@ -451,7 +439,7 @@ namespace renraNor
             // the index is stored so the close handler knows which tab to close.
             if (isCloseButtonHovered && control.SelectedIndex != oldIndex)
             {
-                // ❗ 선택 변경 무시
+                // 선택 변경 무시
                 e.Cancel = true;
                 closeButtonIndex = control.SelectedIndex;
                 isCloseButtonHovered = false;
@@ -544,8 +532,8 @@ namespace renraNor
                 e.SuppressKeyPress = true;
 
                 string? url = urlTextBox.Text;
-                string? temp = null;
-                string? orgurl = url;
+                string? withoutDots = null;
+                string? enteredUrl = url;
 
                 // IPv4 주소: ^ 와 $ 로 전체 일치 검사
                 Regex regexiplink = new Regex(@"^(\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3})$");
@@ -554,7 +542,7 @@ namespace renraNor
                 {
                     // A dotted number such as "3.14" becomes "314" and parses as an int, so it
                     // goes to the search engine instead of being treated as a host.
-                    temp = url.Replace(".", "");
+                    withoutDots = url.Replace(".", "");
                 }
                 catch
                 {
@@ -570,7 +558,7 @@ namespace renraNor
                         UpdateCurrentTab(url);
                     }
                 }
-                else if (int.TryParse(temp, out _))
+                else if (int.TryParse(withoutDots, out _))
                 {
                     // The whole input is escaped before it is appended to the search prefix.
                     url = searcher + Uri.EscapeDataString(url);
@@ -591,13 +579,13 @@ namespace renraNor
                         if (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
                         {
                             int position = url.IndexOf("//");
-                            string result = "";
+                            string withoutScheme = "";
                             if (position >= 0)
                             {
-                                result = url.Substring(position + 2);
+                                withoutScheme = url.Substring(position + 2);
                                 try
                                 {
-                                    temp = result.Replace(".", "");
+                                    withoutDots = withoutScheme.Replace(".", "");
                                 }
                                 catch
                                 {
@@ -605,13 +593,13 @@ namespace renraNor
                                 }
                             }
 
-                            if (regexiplink.IsMatch(result))
+                            if (regexiplink.IsMatch(withoutScheme))
                             {
                                 UpdateCurrentTab(url);
                             }
-                            else if (int.TryParse(temp, out _))
+                            else if (int.TryParse(withoutDots, out _))
                             {
-                                url = searcher + result;
+                                url = searcher + withoutScheme;
                                 UpdateCurrentTab(url);
                             }
                             else
@@ -620,12 +608,12 @@ namespace renraNor
                                 {
                                     // Only the lookup's success matters; the addresses are not
                                     // used. A failed lookup turns the input into a search.
-                                    IPAddress[] addresses1 = await Dns.GetHostAddressesAsync(uri.DnsSafeHost);
+                                    await Dns.GetHostAddressesAsync(uri.DnsSafeHost);
                                     UpdateCurrentTab(url);
                                 }
                                 catch
                                 {
-                                    url = searcher + Uri.EscapeDataString(orgurl);
+                                    url = searcher + Uri.EscapeDataString(enteredUrl);
                                     UpdateCurrentTab(url);
                                 }
                             }
@@ -637,7 +625,7 @@ namespace renraNor
                         }
                     }
 
-                    url = searcher + Uri.EscapeDataString(orgurl);
+                    url = searcher + Uri.EscapeDataString(enteredUrl);
                     UpdateCurrentTab(url);
                 }
                 await RecordVisitAsync(url); // 방문 기록 업데이트
@@ -650,15 +638,15 @@ namespace renraNor
         /// </summary>
         private static string VerifyingWebAddresses(string url)
         {
-            string? temp = null;
-            string? orgurl = url;
+            string? withoutDots = null;
+            string? enteredUrl = url;
 
             // IPv4 주소: ^ 와 $ 로 전체 일치 검사
             Regex regexiplink = new Regex(@"^(\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3})$");
 
             try
             {
-                temp = url.Replace(".", "");
+                withoutDots = url.Replace(".", "");
             }
             catch
             {
@@ -675,7 +663,7 @@ namespace renraNor
 
                 return url;
             }
-            else if (int.TryParse(temp, out _))
+            else if (int.TryParse(withoutDots, out _))
             {
                 url = searcher + Uri.EscapeDataString(url);
 
@@ -695,13 +683,13 @@ namespace renraNor
                     if (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
                     {
                         int position = url.IndexOf("//");
-                        string? result = "";
+                        string? withoutScheme = "";
                         if (position >= 0)
                         {
-                            result = url.Substring(position + 2);
+                            withoutScheme = url.Substring(position + 2);
                             try
                             {
-                                temp = result.Replace(".", "");
+                                withoutDots = withoutScheme.Replace(".", "");
                             }
                             catch
                             {
@@ -709,32 +697,32 @@ namespace renraNor
                             }
                         }
 
-                        if (regexiplink.IsMatch(result))
+                        if (regexiplink.IsMatch(withoutScheme))
                         {
                             return url;
                         }
-                        else if (int.TryParse(temp, out _))
+                        else if (int.TryParse(withoutDots, out _))
                         {
-                            url = searcher + result;
+                            url = searcher + withoutScheme;
                             return url;
                         }
                         else
                         {
                             try
                             {
-                                IPAddress[] addresses1 = System.Net.Dns.GetHostAddresses(uri.DnsSafeHost);
+                                System.Net.Dns.GetHostAddresses(uri.DnsSafeHost);
                                 return url;
                             }
                             catch
                             {
-                                url = searcher + Uri.EscapeDataString(orgurl);
+                                url = searcher + Uri.EscapeDataString(enteredUrl);
                                 return url;
                             }
                         }
                     }
                 }
 
-                url = searcher + Uri.EscapeDataString(orgurl);
+                url = searcher + Uri.EscapeDataString(enteredUrl);
                 return url;
             }
         }
@@ -763,7 +751,7 @@ namespace renraNor
                     {
                         return;
                     }
-                    else if (Uri.TryCreate(lastpage, UriKind.Absolute, out Uri? a1) && ((a1.Host == "create.kahoot.it" && e.Uri.Contains("about:blank")) || e.Uri.Contains("nid.naver") || e.Uri.Contains("javascript") || e.Uri.Contains("auth.whalespace")))
+                    else if (Uri.TryCreate(lastpage, UriKind.Absolute, out Uri? lastPageUri) && ((lastPageUri.Host == "create.kahoot.it" && e.Uri.Contains("about:blank")) || e.Uri.Contains("nid.naver") || e.Uri.Contains("javascript") || e.Uri.Contains("auth.whalespace")))
                     {
                         return;
                     }
@@ -818,8 +806,7 @@ namespace renraNor
                         tab.Dispose();
 
                         // '+' 탭 다시 추가
-                        TabPage addp = new TabPage("+");
-                        tabControl.TabPages.Add(addp);
+                        tabControl.TabPages.Add(new TabPage("+"));
                         // The Selecting handler is detached first, so it stays attached once.
                         tabControl.Selecting -= new TabControlCancelEventHandler(TabControl_Selecting);
                         tabControl.Selecting += new TabControlCancelEventHandler(TabControl_Selecting);

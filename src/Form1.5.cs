@@ -72,10 +72,6 @@ namespace renraNor
             // tagInfo에 "부모"와 cloudplatform 경로의 html이 포함된 경우 탭 생성을 건너뜀
             if (tagInfo != null)
             {
-                string cloudPlatformPath = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-                    "cloudplatform");
-
                 // A tag holding "부모", "cloudplatform" and "html" marks a local class page. For
                 // such a tag this method returns before any recording or tab creation.
                 bool isLocalClassHtml = tagInfo.Contains("부모") &&
@@ -95,7 +91,7 @@ namespace renraNor
             {
                 // 중복탭 방지(openedUrls)용 키 구성
 
-                bool isLocalHtmlOrPdfAtRoot = false;
+                bool isHtmlOrPdf = false;
                 string openedKey = url;
 
                 string userProfilePath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
@@ -114,7 +110,7 @@ namespace renraNor
                     // full local path never matches a t.bin line, so the sync dropped it and
                     // opened the file again on every change of t.bin.
                     openedUrls.Add(openedKey);
-                    isLocalHtmlOrPdfAtRoot = true;
+                    isHtmlOrPdf = true;
                 }
                 else if (Path.GetExtension(url).Equals(".html") ||
                          Path.GetExtension(url).Equals(".pdf"))
@@ -124,7 +120,7 @@ namespace renraNor
                     openedKey = Path.GetFileName(url);
                     url = HttpUtility.UrlDecode(url);
                     openedUrls.Add(openedKey);
-                    isLocalHtmlOrPdfAtRoot = true;
+                    isHtmlOrPdf = true;
                 }
                 else
                 {
@@ -168,13 +164,13 @@ namespace renraNor
                 int attempts = 1;
                 // The number of read/write attempts on t.bin is bounded by this constant. Each
                 // failed attempt waits 100 ms.
-                const int maxAttempts = defaultFontSize;
+                const int maxAttempts = 10;
 
 
 
                 if (File.Exists(path))
                 {
-                    // ✅ 반복문
+                    // 반복문
                     while (attempts <= maxAttempts)
                     {
                         try
@@ -184,7 +180,7 @@ namespace renraNor
 
                             // Local files are stored in t.bin by key only, with one entry per key.
                             // Any other address is stored as the full url.
-                            if (isLocalHtmlOrPdfAtRoot)
+                            if (isHtmlOrPdf)
                             {
                                 // html/pdf 파일인경우 파일명만 저장
                                 if (!lines.Contains(openedKey))
@@ -234,13 +230,13 @@ namespace renraNor
                 {
                     attempts = 1;
 
-                    // ✅ 반복문
+                    // 반복문
                     while (attempts <= maxAttempts)
                     {
                         try
                         {
                             // 파일에 한 줄에 하나의 URL만 저장
-                            if (isLocalHtmlOrPdfAtRoot)
+                            if (isHtmlOrPdf)
                             {
                                 // The first record creates t.bin holding a single line. Later
                                 // calls add lines through the read-modify-write branch above.
@@ -268,11 +264,11 @@ namespace renraNor
 
                 if (url.Contains("raporapo") && url.Contains("pinNumber"))
                 {
-                    int findlistNumber = url.IndexOf("pinNumber=");
+                    int pinNumberIndex = url.IndexOf("pinNumber=");
                     // Takes everything after "pinNumber=" up to the end of the url. For
                     // "...?pinNumber=1234" the result is "1234"; for "...?pinNumber=1234&a=1" it
                     // is "1234&a=1".
-                    pinNumber = url.Substring(findlistNumber + "pinNumber=".Length);
+                    pinNumber = url.Substring(pinNumberIndex + "pinNumber=".Length);
                 }
 
 
@@ -297,13 +293,13 @@ namespace renraNor
 
 
 
-                // ✅ PDF 로컬 파일이면 작성 버튼 포함 전용 뷰어 호스트로 만들기 (다른 사이트/일반 파일은 영향 없음)
-                string pdfForDetect = ResolveLocalPdfPath(url);
+                // PDF 로컬 파일이면 작성 버튼 포함 전용 뷰어 호스트로 만들기 (다른 사이트/일반 파일은 영향 없음)
+                string localPdfPath = ResolveLocalPdfPath(url);
                 // Only addresses that resolve to an existing local PDF get the viewer host with
                 // the annotate and zoom toolbar. All other pages get the bare WebView2.
-                if (!string.IsNullOrWhiteSpace(pdfForDetect))
+                if (!string.IsNullOrWhiteSpace(localPdfPath))
                 {
-                    newTab.Controls.Add(CreatePdfViewerHost(webView, pdfForDetect));
+                    newTab.Controls.Add(CreatePdfViewerHost(webView, localPdfPath));
                 }
                 else
                 {
@@ -468,10 +464,6 @@ namespace renraNor
         /// </summary>
         private Control CreatePdfViewerHost(Microsoft.Web.WebView2.WinForms.WebView2 webView, string pdfPath)
         {
-            // 익명 메서드에서 접근할 수 있도록 지역 변수 복사
-            string fixedPath = pdfPath;
-            Microsoft.Web.WebView2.WinForms.WebView2 fixedWebView = webView;
-
             // The returned panel replaces the bare WebView2 as the tab's content. The toolbar and
             // viewer live inside it.
             var host = new Panel
@@ -498,17 +490,17 @@ namespace renraNor
                 ForeColor = Color.White,
                 FlatStyle = FlatStyle.Flat,
                 Font = new Font(defaultFont, 9f, FontStyle.Bold),
-                Tag = fixedPath
+                Tag = pdfPath
             };
             btnAnnotate.FlatAppearance.BorderSize = 0;
             btnAnnotate.Click += (object _, EventArgs _) =>
             {
-                OpenPdfAnnotationEditor(fixedPath);
+                OpenPdfAnnotationEditor(pdfPath);
             };
 
             var lblPath = new Label
             {
-                Text = "  " + Path.GetFileName(fixedPath),
+                Text = "  " + Path.GetFileName(pdfPath),
                 Dock = DockStyle.Fill,
                 TextAlign = ContentAlignment.MiddleLeft,
                 AutoEllipsis = true,
@@ -569,9 +561,9 @@ namespace renraNor
             zoomIn.FlatAppearance.BorderColor = Color.FromArgb(210, 214, 220);
             reset.FlatAppearance.BorderColor = Color.FromArgb(210, 214, 220);
 
-            zoomOut.Click += (object _, EventArgs _) => ZoomOutPdf(fixedWebView, zoomLabel);
-            zoomIn.Click += (object _, EventArgs _) => ZoomInPdf(fixedWebView, zoomLabel);
-            reset.Click += (object _, EventArgs _) => ZoomResetPdf(fixedWebView, zoomLabel);
+            zoomOut.Click += (object _, EventArgs _) => ZoomOutPdf(webView, zoomLabel);
+            zoomIn.Click += (object _, EventArgs _) => ZoomInPdf(webView, zoomLabel);
+            reset.Click += (object _, EventArgs _) => ZoomResetPdf(webView, zoomLabel);
 
             zoomPanel.Controls.Add(reset);
             zoomPanel.Controls.Add(zoomIn);
@@ -584,8 +576,8 @@ namespace renraNor
             panelTop.Controls.Add(zoomPanel);
             panelTop.Controls.Add(btnAnnotate);
 
-            fixedWebView.Dock = DockStyle.Fill;
-            host.Controls.Add(fixedWebView);
+            webView.Dock = DockStyle.Fill;
+            host.Controls.Add(webView);
             // 상단 패널이 먼저 도킹되도록 마지막에 추가
             host.Controls.Add(panelTop);
 
@@ -649,10 +641,10 @@ namespace renraNor
                 // Also covers a toolbar whose button exists with a differently named panel. Its
                 // parent is reused instead of adding another.
                 var existingInner = currentPanel.Controls.Find("btnPdfAnnotationBook", searchAllChildren: true);
-                if (existingInner.Length > 0 && existingInner[0].Parent is Control panelEx)
+                if (existingInner.Length > 0 && existingInner[0].Parent is Control existingToolbar)
                 {
                     existingInner[0].Tag = pdfPath;
-                    panelEx.BringToFront();
+                    existingToolbar.BringToFront();
                     return;
                 }
 
@@ -729,13 +721,13 @@ namespace renraNor
 
                 string fileName = Path.GetFileName(pdfPath);
                 // Asks for confirmation first. Anything other than Yes leaves no editor open.
-                DialogResult ret = MessageBox.Show(this,
+                DialogResult answer = MessageBox.Show(this,
                     "PDF 편집창을 열까요?" + fileName,
                     "PDF 편집",
                     MessageBoxButtons.YesNo,
                     MessageBoxIcon.Question);
 
-                if (ret != DialogResult.Yes)
+                if (answer != DialogResult.Yes)
                 {
                     return;
                 }
