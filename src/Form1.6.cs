@@ -21,7 +21,7 @@ public partial class Form1 : Form
     private bool isUrlTextBoxClicked;
     private bool isDragged;
 
-    // 교과수업(우측 PDF + 좌측 사이트) 탭: 원래 로직(reserved[] 인덱스)은 그대로 두고, 화면에는 클래스 탭(문서 버튼)만 추가합니다.
+    // 교과수업(우측 PDF + 좌측 사이트) 탭: 화면에 표시되는 클래스 탭(문서 버튼)입니다.
     private const string PdfClassTabLayoutTitle = "  교과수업          ";
     private TabPage _pdfClassTab;
 
@@ -31,14 +31,14 @@ public partial class Form1 : Form
 
 
 
-    // ✅ AIEP 자동로그인 재시도 스레드 캔슬토큰 맵 (WebView2별 1개)
+    // AIEP 자동로그인 재시도 스레드 캔슬토큰 맵 (WebView2별 1개)
     private readonly Dictionary<CoreWebView2, System.Threading.CancellationTokenSource> _aiepAutoLoginCts = new();
     private readonly object _aiepLock = new();
 
     // Hi-Learning 자동로그인 캔슬토큰 맵
     private readonly Dictionary<CoreWebView2, System.Threading.CancellationTokenSource> _hiAutoLoginCts = new();
 
-    // ✅ AIEP 로그인 시작 시 입력한 ID 1회 캡처(성공 후 레지스트리에 저장)
+    // AIEP 로그인 시작 시 입력한 ID 1회 캡처(성공 후 레지스트리에 저장)
     private string _aiepTempCapturedId = "";
     private readonly HashSet<CoreWebView2> _aiepMsgHooked = new();
     private readonly object _aiepMsgLock = new();
@@ -54,7 +54,7 @@ public partial class Form1 : Form
             {
                 if (key != null)
                 {
-                    // ✅ 개별 비밀번호 사용 여부 체크
+                    // 개별 비밀번호 사용 여부 체크
                     string usePersonal = (key.GetValue("use_personal_pw")?.ToString() ?? "0").Trim();
 
                     if (usePersonal == "1")
@@ -464,7 +464,7 @@ public partial class Form1 : Form
         catch { }
     }
 
-    // ✅ 로그인 버튼을 누르는 순간 입력한 ID만 "임시"로 캡처 → 로그인 성공(최종 URL 도착) 이후에만 레지스트리에 저장
+    // 로그인 버튼을 누르는 순간 입력한 ID만 "임시"로 캡처 → 로그인 성공(최종 URL 도착) 이후에만 레지스트리에 저장
     private void EnsureAiepWebMessageHooked(WebView2 webView)
     {
         if (webView?.CoreWebView2 == null) return;
@@ -524,10 +524,10 @@ public partial class Form1 : Form
     {
         if (webView?.CoreWebView2 == null) return;
 
-        // ✅ WebMessage 훅(1회)
+        // WebMessage 훅(1회)
         EnsureAiepWebMessageHooked(webView);
 
-        // ✅ 저장된 비밀번호 로드 (개별비밀번호 우선 -> 기본 비밀번호 fallback)
+        // 저장된 비밀번호 로드 (개별비밀번호 우선 -> 기본 비밀번호 fallback)
         string savedId = "";
         string savedPw = "";
         try
@@ -557,14 +557,14 @@ public partial class Form1 : Form
         }
         catch { savedPw = ""; }
 
-        // ✅ 학생용 ID는 CheckUserInfo("id") 로직을 사용
+        // 학생용 ID는 CheckUserInfo("id") 로직을 사용
         try
         {
             savedId = CheckUserInfo("id") ?? "";
         }
         catch { savedId = ""; }
 
-        // ✅ CheckUserInfo가 비면(학생모드 파일 없음 등) 레지스트리 백업 값으로 보완
+        // CheckUserInfo가 비면(학생모드 파일 없음 등) 레지스트리 백업 값으로 보완
         if (string.IsNullOrWhiteSpace(savedId))
         {
             savedId = ReadAiepIdFromRegistry();
