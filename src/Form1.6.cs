@@ -781,10 +781,10 @@ public partial class Form1 : Form
 
             string[] textArr = File.ReadAllLines(serverAddrFilePath);
 
-            if (value == "number") return textArr[4].Trim().ToString();
-            if (value == "name") return textArr[5].Trim().ToString();
-            if (value == "class") return textArr[3].Trim().ToString();
-            if (value == "grade") return textArr[2].Trim().ToString();
+            if (value == "number") return textArr[4].Trim();
+            if (value == "name") return textArr[5].Trim();
+            if (value == "class") return textArr[3].Trim();
+            if (value == "grade") return textArr[2].Trim();
             return null;
         }
         catch

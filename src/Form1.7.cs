@@ -93,7 +93,7 @@ public partial class Form1 : Form
 
             if (!suspendSelecting && preInSchool == "1")
             {
-                if (!isSingleTab && tabPage.Text != "+" && e.Index != 0 && !tabPage.Tag.ToString().Contains("부모|") && !tabPage.Text.ToString().Contains("통합학습창")
+                if (!isSingleTab && tabPage.Text != "+" && e.Index != 0 && !tabPage.Tag.ToString().Contains("부모|") && !tabPage.Text.Contains("통합학습창")
                     && !IsPdfClassTab(tabPage))
                 {
                     e.Graphics.DrawString("x", tabFont, brushes["Black"], closeRect, GetStringFormat());
@@ -145,7 +145,7 @@ public partial class Form1 : Form
 
             if (!suspendSelecting && preInSchool == "1")
             {
-                if (!isSingleTab && tabPage.Text != "+" && e.Index != 0 && !tabPage.Tag.ToString().Contains("부모|") && !tabPage.Text.ToString().Contains("통합학습창")
+                if (!isSingleTab && tabPage.Text != "+" && e.Index != 0 && !tabPage.Tag.ToString().Contains("부모|") && !tabPage.Text.Contains("통합학습창")
                     && !IsPdfClassTab(tabPage))
                 {
                     e.Graphics.DrawString("x", tabFont, brushes["Black"], closeRect, GetStringFormat());
@@ -219,7 +219,7 @@ public partial class Form1 : Form
                     // With preInSchool "1", tabs tagged "부모|" or titled "통합학습창" are never closed;
                     // the try swallows a null Tag or an out-of-range index, in which case the
                     // close proceeds.
-                    if (tabControl.TabPages[currentIndex].Tag.ToString().Contains("부모|") || tabControl.TabPages[currentIndex].Text.ToString().Contains("통합학습창")) { return; }
+                    if (tabControl.TabPages[currentIndex].Tag.ToString().Contains("부모|") || tabControl.TabPages[currentIndex].Text.Contains("통합학습창")) { return; }
                 }
             }
             catch { }
