@@ -167,13 +167,12 @@ public partial class Form1 : Form
 
     static StringFormat GetStringFormat()
     {
-        StringFormat stringFormat = new StringFormat
+        return new StringFormat
         {
             Alignment = StringAlignment.Center,
             LineAlignment = StringAlignment.Center,
             Trimming = StringTrimming.EllipsisCharacter
         };
-        return stringFormat;
     }
 
     private async void TabControl_MouseClick(object sender, MouseEventArgs e)
@@ -622,7 +621,6 @@ public partial class Form1 : Form
 
     private void GoButton_Click(object sender, EventArgs e)
     {
-        var enterKeyEventArgs = new KeyPressEventArgs((char)Keys.Enter);
         UrlTextBox_KeyDown(urlTextBox, new KeyEventArgs(Keys.Enter));
     }
 
@@ -632,13 +630,11 @@ public partial class Form1 : Form
         List<string> historyEntries = new List<string>();
         if (File.Exists(historyFilePath))
         {
-            string[] lines = File.ReadAllLines(historyFilePath);
-            historyEntries = lines.ToList();
+            historyEntries = File.ReadAllLines(historyFilePath).ToList();
         }
 
         // Check if the URL is already in the history
-        DateTime today = DateTime.Now;
-        string todayDate = today.ToString("yyyyMMdd");
+        string todayDate = DateTime.Now.ToString("yyyyMMdd");
 
         // Entries are "url|yyyyMMdd"; a revisit only refreshes the date and returns without
         // touching the autocomplete list, which already holds the address.
@@ -668,8 +664,7 @@ public partial class Form1 : Form
         if (File.Exists(historyFilePath))
         {
             // 기록을 읽어옵니다.
-            string[] lines = File.ReadAllLines(historyFilePath);
-            var historyEntries = lines.ToList();
+            var historyEntries = File.ReadAllLines(historyFilePath).ToList();
 
             // 기록을 처리합니다.
             var updatedEntries = new List<string>();
