@@ -48,7 +48,7 @@ public partial class Form1 : Form
         int iconLeft = rect.X + 5;
         int iconWidth = iconLeft + 20;
 
-        Font tabFont = e.Font ?? new Font(defaultFont, 10f);
+        Font tabFont = e.Font ?? new Font(defaultFont, defaultFontSize);
         SizeF closeButtonSize = e.Graphics.MeasureString(" x ", tabFont);
         Rectangle closeRect = new Rectangle(rect.Right - (int)closeButtonSize.Width - 2, rect.Y + (rect.Height - (int)closeButtonSize.Height) / 2, (int)closeButtonSize.Width, (int)closeButtonSize.Height);
 
