@@ -154,24 +154,24 @@ public partial class Form1 : Form
                     return;
                 }
 
-                string g = (CheckUserInfo("grade") ?? "").Trim();
-                string k = (CheckUserInfo("class") ?? "").Trim();
-                string m = (CheckUserInfo("number") ?? "").Trim();
+                string grade = (CheckUserInfo("grade") ?? "").Trim();
+                string cls = (CheckUserInfo("class") ?? "").Trim();
+                string number = (CheckUserInfo("number") ?? "").Trim();
                 // Parsing the number drops leading zeros, e.g. "07" becomes "7", so it matches a
                 // dropdown item text like "7번".
-                if (int.TryParse(m, out int miN)) m = miN.ToString();
+                if (int.TryParse(number, out int parsedNumber)) number = parsedNumber.ToString();
                 // Grade, class and number must all be present; the script selects each dropdown by
                 // exact text, so a blank value could never match.
-                if (string.IsNullOrWhiteSpace(g) || string.IsNullOrWhiteSpace(k) || string.IsNullOrWhiteSpace(m)) return;
+                if (string.IsNullOrWhiteSpace(grade) || string.IsNullOrWhiteSpace(cls) || string.IsNullOrWhiteSpace(number)) return;
 
                 // Every value goes inside a single-quoted JS string literal, so backslashes are
                 // doubled first and quotes escaped after; reversing the order would double the
                 // backslash added for each quote.
                 string sSid = (savedSchoolID ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
                 string sSName = (savedSchoolName ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
-                string sGrade = (g ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
-                string sClass = (k ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
-                string sNum = (m ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
+                string sGrade = (grade ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
+                string sClass = (cls ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
+                string sNum = (number ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
                 string sPW = (savedPw ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
 
                 // The script is injected up to ten times, so the __tgHiAutoLoginRunning flag keeps
@@ -596,8 +596,8 @@ public partial class Form1 : Form
 
                 // Same escaping order as the Hi-Learning path: backslashes first, then single
                 // quotes.
-                string aid1 = (savedId ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
-                string apw1 = (savedPw ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
+                string escapedId = (savedId ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
+                string escapedPw = (savedPw ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
 
                 // Each injection fills only empty fields, so text the user types is kept.
                 // __TAB_DONE makes the first pass after a page load only click the student tab and
@@ -648,15 +648,15 @@ public partial class Form1 : Form
       }});
   }}
 
-  if (idEl && !idEl.value && '{aid1}' !== '') {{
-      inputAndTrigger(idEl, '{aid1}');
+  if (idEl && !idEl.value && '{escapedId}' !== '') {{
+      inputAndTrigger(idEl, '{escapedId}');
   }}
-  if (pwEl && !pwEl.value && '{apw1}' !== '') {{
-      inputAndTrigger(pwEl, '{apw1}');
+  if (pwEl && !pwEl.value && '{escapedPw}' !== '') {{
+      inputAndTrigger(pwEl, '{escapedPw}');
   }}
 
   if (idEl && pwEl && idEl.value && pwEl.value) {{
-      if ('{aid1}' !== '' && '{apw1}' !== '') {{
+      if ('{escapedId}' !== '' && '{escapedPw}' !== '') {{
           if (btn && !window.__LOGIN_CLICKED) {{
               window.__LOGIN_CLICKED = true;
               setTimeout(function(){{ try{{ btn.click(); }}catch(e){{}} }}, 1000);
@@ -769,7 +769,7 @@ public partial class Form1 : Form
     /// "id", returns null. A file that is too short also returns null, because the index exception
     /// is caught.
     /// </summary>
-    private static string CheckUserInfo(string value)
+    private static string CheckUserInfo(string key)
     {
         try
         {
@@ -781,10 +781,10 @@ public partial class Form1 : Form
 
             string[] textArr = File.ReadAllLines(serverAddrFilePath);
 
-            if (value == "number") return textArr[4].Trim();
-            if (value == "name") return textArr[5].Trim();
-            if (value == "class") return textArr[3].Trim();
-            if (value == "grade") return textArr[2].Trim();
+            if (key == "number") return textArr[4].Trim();
+            if (key == "name") return textArr[5].Trim();
+            if (key == "class") return textArr[3].Trim();
+            if (key == "grade") return textArr[2].Trim();
             return null;
         }
         catch

@@ -46,7 +46,7 @@ public partial class Form1 : Form
 
         // 닫기 버튼 위치 및 크기 조정
         int iconLeft = rect.X + 5;
-        int iconWidth = iconLeft + 20;
+        int textLeft = iconLeft + 20;
 
         Font tabFont = e.Font ?? new Font(defaultFont, defaultFontSize);
         SizeF closeButtonSize = e.Graphics.MeasureString(" x ", tabFont);
@@ -54,7 +54,7 @@ public partial class Form1 : Form
 
         string tabText = isPdfClassTab ? PdfClassTabDisplayTitle : tabPage.Text;
         SizeF textSize = e.Graphics.MeasureString(tabText, tabFont);
-        float textHeight = rect.Y + (rect.Height - textSize.Height) / 2;
+        float textTop = rect.Y + (rect.Height - textSize.Height) / 2;
 
         if (isSelected)
         {
@@ -88,7 +88,7 @@ public partial class Form1 : Form
             }
             else
             {
-                e.Graphics.DrawString(tabText, tabFont, brushes["Black"], iconWidth, textHeight);
+                e.Graphics.DrawString(tabText, tabFont, brushes["Black"], textLeft, textTop);
             }
 
             if (!suspendSelecting && preInSchool == "1")
@@ -140,7 +140,7 @@ public partial class Form1 : Form
             }
             else
             {
-                e.Graphics.DrawString(tabPage.Text, tabFont, brushes["Gray"], iconWidth, textHeight);
+                e.Graphics.DrawString(tabPage.Text, tabFont, brushes["Gray"], textLeft, textTop);
             }
 
             if (!suspendSelecting && preInSchool == "1")
@@ -198,7 +198,7 @@ public partial class Form1 : Form
 
         if (tabControl.TabCount > 1)
         {
-            bool isTabCloseing = false;
+            bool isClosingOtherTab = false;
             int currentIndex = tabControl.SelectedIndex;
             // 9999 is the "no pending close" sentinel; a real index here means a close was
             // requested elsewhere, and if it differs from the last selected index the close
@@ -206,7 +206,7 @@ public partial class Form1 : Form
             if (closeButtonIndex != 9999)
             {
                 currentIndex = closeButtonIndex;
-                if (oldIndex != currentIndex) { isTabCloseing = true; }
+                if (oldIndex != currentIndex) { isClosingOtherTab = true; }
                 closeButtonIndex = 9999;
             }
 
@@ -252,14 +252,14 @@ public partial class Form1 : Form
 
                     try
                     {
-                        int portCount = tabControl.TabCount;
+                        int tabCount = tabControl.TabCount;
 
-                        if (isTabCloseing == false)
+                        if (isClosingOtherTab == false)
                         {
                             // Selection moves before removal: to the next tab when one exists,
                             // otherwise to the previous one, so the removed tab is never the
                             // selected one when it leaves the collection.
-                            if (currentIndex < portCount - 1)
+                            if (currentIndex < tabCount - 1)
                             {
                                 // 탭은 가나다순으로 정렬하는 게 아니라서 이런 형식으로 작성됨. 활성화된 탭을 중심으로 닫힐 경우 다음 탭을 보여주거나, 마지막 탭일 경우 이전 탭을 보여줌
                                 tabControl.SelectedIndex = currentIndex;
@@ -277,9 +277,9 @@ public partial class Form1 : Form
                     catch { }
                     // Each WebView2 is stopped and disposed before the page is removed; failures
                     // are ignored so one broken view cannot block the close.
-                    foreach (Control webVControl in closedTab.Controls)
+                    foreach (Control control in closedTab.Controls)
                     {
-                        if (webVControl is Microsoft.Web.WebView2.WinForms.WebView2 webView)
+                        if (control is Microsoft.Web.WebView2.WinForms.WebView2 webView)
                         {
                             try
                             {
@@ -306,8 +306,8 @@ public partial class Form1 : Form
                         urlToRemove = tabTag.Trim();
                     }
 
-                    string documentsPath     = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
-                    string cloudPlatformPath = Path.Combine(documentsPath, "cloudplatform");
+                    string userProfilePath   = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
+                    string cloudPlatformPath = Path.Combine(userProfilePath, "cloudplatform");
                     string tBinPath = Path.Combine(cloudPlatformPath, "t.bin");
 
                     // t.bin holds one address per line; every line equal to the closed address,
