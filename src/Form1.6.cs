@@ -21,7 +21,7 @@ public partial class Form1 : Form
     private bool isUrlTextBoxClicked;
     private bool isDragged;
 
-    // 교과수업(우측 PDF + 좌측 사이트) 탭: 원래 로직(reserved[] 인덱스)은 그대로 두고, 화면에는 클래스 탭(문서 버튼)만 추가합니다.
+    // 교과수업(우측 PDF + 좌측 사이트) 탭: 화면에 표시되는 클래스 탭(문서 버튼)입니다.
     private const string PdfClassTabLayoutTitle = "  교과수업          ";
     private TabPage _pdfClassTab;
 
@@ -31,14 +31,14 @@ public partial class Form1 : Form
 
 
 
-    // ✅ AIEP 자동로그인 재시도 스레드 캔슬토큰 맵 (WebView2별 1개)
+    // AIEP 자동로그인 재시도 스레드 캔슬토큰 맵 (WebView2별 1개)
     private readonly Dictionary<CoreWebView2, System.Threading.CancellationTokenSource> _aiepAutoLoginCts = new();
     private readonly object _aiepLock = new();
 
     // Hi-Learning 자동로그인 캔슬토큰 맵
     private readonly Dictionary<CoreWebView2, System.Threading.CancellationTokenSource> _hiAutoLoginCts = new();
 
-    // ✅ AIEP 로그인 시작 시 입력한 ID 1회 캡처(성공 후 레지스트리에 저장)
+    // AIEP 로그인 시작 시 입력한 ID 1회 캡처(성공 후 레지스트리에 저장)
     private string _aiepTempCapturedId = "";
     private readonly HashSet<CoreWebView2> _aiepMsgHooked = new();
     private readonly object _aiepMsgLock = new();
@@ -54,7 +54,7 @@ public partial class Form1 : Form
             {
                 if (key != null)
                 {
-                    // ✅ 개별 비밀번호 사용 여부 체크
+                    // 개별 비밀번호 사용 여부 체크
                     string usePersonal = (key.GetValue("use_personal_pw")?.ToString() ?? "0").Trim();
 
                     if (usePersonal == "1")
@@ -154,24 +154,24 @@ public partial class Form1 : Form
                     return;
                 }
 
-                string g = (CheckUserInfo("grade") ?? "").Trim();
-                string k = (CheckUserInfo("class") ?? "").Trim();
-                string m = (CheckUserInfo("number") ?? "").Trim();
+                string grade = (CheckUserInfo("grade") ?? "").Trim();
+                string cls = (CheckUserInfo("class") ?? "").Trim();
+                string number = (CheckUserInfo("number") ?? "").Trim();
                 // Parsing the number drops leading zeros, e.g. "07" becomes "7", so it matches a
                 // dropdown item text like "7번".
-                if (int.TryParse(m, out int miN)) m = miN.ToString();
+                if (int.TryParse(number, out int parsedNumber)) number = parsedNumber.ToString();
                 // Grade, class and number must all be present; the script selects each dropdown by
                 // exact text, so a blank value could never match.
-                if (string.IsNullOrWhiteSpace(g) || string.IsNullOrWhiteSpace(k) || string.IsNullOrWhiteSpace(m)) return;
+                if (string.IsNullOrWhiteSpace(grade) || string.IsNullOrWhiteSpace(cls) || string.IsNullOrWhiteSpace(number)) return;
 
                 // Every value goes inside a single-quoted JS string literal, so backslashes are
                 // doubled first and quotes escaped after; reversing the order would double the
                 // backslash added for each quote.
                 string sSid = (savedSchoolID ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
                 string sSName = (savedSchoolName ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
-                string sGrade = (g ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
-                string sClass = (k ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
-                string sNum = (m ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
+                string sGrade = (grade ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
+                string sClass = (cls ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
+                string sNum = (number ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
                 string sPW = (savedPw ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
 
                 // The script is injected up to ten times, so the __tgHiAutoLoginRunning flag keeps
@@ -464,7 +464,7 @@ public partial class Form1 : Form
         catch { }
     }
 
-    // ✅ 로그인 버튼을 누르는 순간 입력한 ID만 "임시"로 캡처 → 로그인 성공(최종 URL 도착) 이후에만 레지스트리에 저장
+    // 로그인 버튼을 누르는 순간 입력한 ID만 "임시"로 캡처 → 로그인 성공(최종 URL 도착) 이후에만 레지스트리에 저장
     private void EnsureAiepWebMessageHooked(WebView2 webView)
     {
         if (webView?.CoreWebView2 == null) return;
@@ -524,10 +524,10 @@ public partial class Form1 : Form
     {
         if (webView?.CoreWebView2 == null) return;
 
-        // ✅ WebMessage 훅(1회)
+        // WebMessage 훅(1회)
         EnsureAiepWebMessageHooked(webView);
 
-        // ✅ 저장된 비밀번호 로드 (개별비밀번호 우선 -> 기본 비밀번호 fallback)
+        // 저장된 비밀번호 로드 (개별비밀번호 우선 -> 기본 비밀번호 fallback)
         string savedId = "";
         string savedPw = "";
         try
@@ -557,14 +557,14 @@ public partial class Form1 : Form
         }
         catch { savedPw = ""; }
 
-        // ✅ 학생용 ID는 CheckUserInfo("id") 로직을 사용
+        // 학생용 ID는 CheckUserInfo("id") 로직을 사용
         try
         {
             savedId = CheckUserInfo("id") ?? "";
         }
         catch { savedId = ""; }
 
-        // ✅ CheckUserInfo가 비면(학생모드 파일 없음 등) 레지스트리 백업 값으로 보완
+        // CheckUserInfo가 비면(학생모드 파일 없음 등) 레지스트리 백업 값으로 보완
         if (string.IsNullOrWhiteSpace(savedId))
         {
             savedId = ReadAiepIdFromRegistry();
@@ -596,8 +596,8 @@ public partial class Form1 : Form
 
                 // Same escaping order as the Hi-Learning path: backslashes first, then single
                 // quotes.
-                string aid1 = (savedId ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
-                string apw1 = (savedPw ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
+                string escapedId = (savedId ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
+                string escapedPw = (savedPw ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
 
                 // Each injection fills only empty fields, so text the user types is kept.
                 // __TAB_DONE makes the first pass after a page load only click the student tab and
@@ -648,15 +648,15 @@ public partial class Form1 : Form
       }});
   }}
 
-  if (idEl && !idEl.value && '{aid1}' !== '') {{
-      inputAndTrigger(idEl, '{aid1}');
+  if (idEl && !idEl.value && '{escapedId}' !== '') {{
+      inputAndTrigger(idEl, '{escapedId}');
   }}
-  if (pwEl && !pwEl.value && '{apw1}' !== '') {{
-      inputAndTrigger(pwEl, '{apw1}');
+  if (pwEl && !pwEl.value && '{escapedPw}' !== '') {{
+      inputAndTrigger(pwEl, '{escapedPw}');
   }}
 
   if (idEl && pwEl && idEl.value && pwEl.value) {{
-      if ('{aid1}' !== '' && '{apw1}' !== '') {{
+      if ('{escapedId}' !== '' && '{escapedPw}' !== '') {{
           if (btn && !window.__LOGIN_CLICKED) {{
               window.__LOGIN_CLICKED = true;
               setTimeout(function(){{ try{{ btn.click(); }}catch(e){{}} }}, 1000);
@@ -769,7 +769,7 @@ public partial class Form1 : Form
     /// "id", returns null. A file that is too short also returns null, because the index exception
     /// is caught.
     /// </summary>
-    private static string CheckUserInfo(string value)
+    private static string CheckUserInfo(string key)
     {
         try
         {
@@ -781,10 +781,10 @@ public partial class Form1 : Form
 
             string[] textArr = File.ReadAllLines(serverAddrFilePath);
 
-            if (value == "number") return textArr[4].Trim().ToString();
-            if (value == "name") return textArr[5].Trim().ToString();
-            if (value == "class") return textArr[3].Trim().ToString();
-            if (value == "grade") return textArr[2].Trim().ToString();
+            if (key == "number") return textArr[4].Trim();
+            if (key == "name") return textArr[5].Trim();
+            if (key == "class") return textArr[3].Trim();
+            if (key == "grade") return textArr[2].Trim();
             return null;
         }
         catch

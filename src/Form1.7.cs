@@ -46,15 +46,15 @@ public partial class Form1 : Form
 
         // 닫기 버튼 위치 및 크기 조정
         int iconLeft = rect.X + 5;
-        int iconWidth = iconLeft + 20;
+        int textLeft = iconLeft + 20;
 
-        Font tabFont = e.Font ?? new Font(defaultFont, 10f);
+        Font tabFont = e.Font ?? new Font(defaultFont, defaultFontSize);
         SizeF closeButtonSize = e.Graphics.MeasureString(" x ", tabFont);
         Rectangle closeRect = new Rectangle(rect.Right - (int)closeButtonSize.Width - 2, rect.Y + (rect.Height - (int)closeButtonSize.Height) / 2, (int)closeButtonSize.Width, (int)closeButtonSize.Height);
 
         string tabText = isPdfClassTab ? PdfClassTabDisplayTitle : tabPage.Text;
         SizeF textSize = e.Graphics.MeasureString(tabText, tabFont);
-        float textHeight = rect.Y + (rect.Height - textSize.Height) / 2;
+        float textTop = rect.Y + (rect.Height - textSize.Height) / 2;
 
         if (isSelected)
         {
@@ -88,12 +88,12 @@ public partial class Form1 : Form
             }
             else
             {
-                e.Graphics.DrawString(tabText, tabFont, brushes["Black"], iconWidth, textHeight);
+                e.Graphics.DrawString(tabText, tabFont, brushes["Black"], textLeft, textTop);
             }
 
             if (!suspendSelecting && preInSchool == "1")
             {
-                if (!isSingleTab && tabPage.Text != "+" && e.Index != 0 && !tabPage.Tag.ToString().Contains("부모|") && !tabPage.Text.ToString().Contains("통합학습창")
+                if (!isSingleTab && tabPage.Text != "+" && e.Index != 0 && !tabPage.Tag.ToString().Contains("부모|") && !tabPage.Text.Contains("통합학습창")
                     && !IsPdfClassTab(tabPage))
                 {
                     e.Graphics.DrawString("x", tabFont, brushes["Black"], closeRect, GetStringFormat());
@@ -140,12 +140,12 @@ public partial class Form1 : Form
             }
             else
             {
-                e.Graphics.DrawString(tabPage.Text, tabFont, brushes["Gray"], iconWidth, textHeight);
+                e.Graphics.DrawString(tabPage.Text, tabFont, brushes["Gray"], textLeft, textTop);
             }
 
             if (!suspendSelecting && preInSchool == "1")
             {
-                if (!isSingleTab && tabPage.Text != "+" && e.Index != 0 && !tabPage.Tag.ToString().Contains("부모|") && !tabPage.Text.ToString().Contains("통합학습창")
+                if (!isSingleTab && tabPage.Text != "+" && e.Index != 0 && !tabPage.Tag.ToString().Contains("부모|") && !tabPage.Text.Contains("통합학습창")
                     && !IsPdfClassTab(tabPage))
                 {
                     e.Graphics.DrawString("x", tabFont, brushes["Black"], closeRect, GetStringFormat());
@@ -167,13 +167,12 @@ public partial class Form1 : Form
 
     static StringFormat GetStringFormat()
     {
-        StringFormat stringFormat = new StringFormat
+        return new StringFormat
         {
             Alignment = StringAlignment.Center,
             LineAlignment = StringAlignment.Center,
             Trimming = StringTrimming.EllipsisCharacter
         };
-        return stringFormat;
     }
 
     private async void TabControl_MouseClick(object sender, MouseEventArgs e)
@@ -199,7 +198,7 @@ public partial class Form1 : Form
 
         if (tabControl.TabCount > 1)
         {
-            bool isTabCloseing = false;
+            bool isClosingOtherTab = false;
             int currentIndex = tabControl.SelectedIndex;
             // 9999 is the "no pending close" sentinel; a real index here means a close was
             // requested elsewhere, and if it differs from the last selected index the close
@@ -207,7 +206,7 @@ public partial class Form1 : Form
             if (closeButtonIndex != 9999)
             {
                 currentIndex = closeButtonIndex;
-                if (oldIndex != currentIndex) { isTabCloseing = true; }
+                if (oldIndex != currentIndex) { isClosingOtherTab = true; }
                 closeButtonIndex = 9999;
             }
 
@@ -219,7 +218,7 @@ public partial class Form1 : Form
                     // With preInSchool "1", tabs tagged "부모|" or titled "통합학습창" are never closed;
                     // the try swallows a null Tag or an out-of-range index, in which case the
                     // close proceeds.
-                    if (tabControl.TabPages[currentIndex].Tag.ToString().Contains("부모|") || tabControl.TabPages[currentIndex].Text.ToString().Contains("통합학습창")) { return; }
+                    if (tabControl.TabPages[currentIndex].Tag.ToString().Contains("부모|") || tabControl.TabPages[currentIndex].Text.Contains("통합학습창")) { return; }
                 }
             }
             catch { }
@@ -253,14 +252,14 @@ public partial class Form1 : Form
 
                     try
                     {
-                        int portCount = tabControl.TabCount;
+                        int tabCount = tabControl.TabCount;
 
-                        if (isTabCloseing == false)
+                        if (isClosingOtherTab == false)
                         {
                             // Selection moves before removal: to the next tab when one exists,
                             // otherwise to the previous one, so the removed tab is never the
                             // selected one when it leaves the collection.
-                            if (currentIndex < portCount - 1)
+                            if (currentIndex < tabCount - 1)
                             {
                                 // 탭은 가나다순으로 정렬하는 게 아니라서 이런 형식으로 작성됨. 활성화된 탭을 중심으로 닫힐 경우 다음 탭을 보여주거나, 마지막 탭일 경우 이전 탭을 보여줌
                                 tabControl.SelectedIndex = currentIndex;
@@ -278,9 +277,9 @@ public partial class Form1 : Form
                     catch { }
                     // Each WebView2 is stopped and disposed before the page is removed; failures
                     // are ignored so one broken view cannot block the close.
-                    foreach (Control webVControl in closedTab.Controls)
+                    foreach (Control control in closedTab.Controls)
                     {
-                        if (webVControl is Microsoft.Web.WebView2.WinForms.WebView2 webView)
+                        if (control is Microsoft.Web.WebView2.WinForms.WebView2 webView)
                         {
                             try
                             {
@@ -307,8 +306,8 @@ public partial class Form1 : Form
                         urlToRemove = tabTag.Trim();
                     }
 
-                    string documentsPath     = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
-                    string cloudPlatformPath = Path.Combine(documentsPath, "cloudplatform");
+                    string userProfilePath   = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
+                    string cloudPlatformPath = Path.Combine(userProfilePath, "cloudplatform");
                     string tBinPath = Path.Combine(cloudPlatformPath, "t.bin");
 
                     // t.bin holds one address per line; every line equal to the closed address,
@@ -622,7 +621,6 @@ public partial class Form1 : Form
 
     private void GoButton_Click(object sender, EventArgs e)
     {
-        var enterKeyEventArgs = new KeyPressEventArgs((char)Keys.Enter);
         UrlTextBox_KeyDown(urlTextBox, new KeyEventArgs(Keys.Enter));
     }
 
@@ -632,13 +630,11 @@ public partial class Form1 : Form
         List<string> historyEntries = new List<string>();
         if (File.Exists(historyFilePath))
         {
-            string[] lines = File.ReadAllLines(historyFilePath);
-            historyEntries = lines.ToList();
+            historyEntries = File.ReadAllLines(historyFilePath).ToList();
         }
 
         // Check if the URL is already in the history
-        DateTime today = DateTime.Now;
-        string todayDate = today.ToString("yyyyMMdd");
+        string todayDate = DateTime.Now.ToString("yyyyMMdd");
 
         // Entries are "url|yyyyMMdd"; a revisit only refreshes the date and returns without
         // touching the autocomplete list, which already holds the address.
@@ -668,8 +664,7 @@ public partial class Form1 : Form
         if (File.Exists(historyFilePath))
         {
             // 기록을 읽어옵니다.
-            string[] lines = File.ReadAllLines(historyFilePath);
-            var historyEntries = lines.ToList();
+            var historyEntries = File.ReadAllLines(historyFilePath).ToList();
 
             // 기록을 처리합니다.
             var updatedEntries = new List<string>();
