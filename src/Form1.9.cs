@@ -718,8 +718,7 @@ namespace renraNor
         {
             try
             {
-                string json = e.WebMessageAsJson;
-                using (JsonDocument document = JsonDocument.Parse(json))
+                using (JsonDocument document = JsonDocument.Parse(e.WebMessageAsJson))
                 {
                     JsonElement root = document.RootElement;
                     // Messages that are not objects or that have no type are ignored. Any parse
