@@ -277,8 +277,7 @@ namespace renraNor
                 return;
             try
             {
-                string script = "JSON.stringify(window.pdfClassDrainTeacherEvents ? window.pdfClassDrainTeacherEvents() : [])";
-                string json = await _pdfClassWebView.ExecuteScriptAsync(script);
+                string json = await _pdfClassWebView.ExecuteScriptAsync("JSON.stringify(window.pdfClassDrainTeacherEvents ? window.pdfClassDrainTeacherEvents() : [])");
                 // ExecuteScriptAsync returns its result JSON-encoded. Because the script already
                 // calls JSON.stringify, the result is a quoted string holding the array, so it is
                 // decoded to a string first and then parsed as an array. When the page has no
@@ -317,8 +316,7 @@ namespace renraNor
                     return;
                 // The JSON is Base64-encoded so newlines inside it cannot split the line-based
                 // "EVENT|" framing.
-                string base64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
-                string line = "EVENT|" + base64;
+                string line = "EVENT|" + Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
                 // The writer is locked because health messages and drained events can be sent from
                 // different call paths. The lock keeps whole lines from interleaving on the pipe.
                 lock (writer)
@@ -331,8 +329,7 @@ namespace renraNor
         }
         private string GetPdfClassTabStorePath()
         {
-            string folder = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            return Path.Combine(folder, "cloudplatform", "t.bin");
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "cloudplatform", "t.bin");
         }
         private static string BuildPdfClassTabRecord(string sessionId, string pdfUrl)
         {
@@ -647,8 +644,7 @@ namespace renraNor
         {
             try
             {
-                string folder = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-                string tabPath = Path.Combine(folder, "cloudplatform", "t.bin");
+                string tabPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "cloudplatform", "t.bin");
                 if (!File.Exists(tabPath))
                     return false;
 
