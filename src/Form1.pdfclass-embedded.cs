@@ -85,7 +85,6 @@ namespace renraNor
         private void PdfClassForm_Shown(object sender, EventArgs e)
 
         {
-            // AI_CLASS_PDF_CHILD_STARTUP_DIAGNOSTIC_V1
             LogPdfClassUiState("Shown:event-entry");
             // The ready flag is set on a later message-loop pass rather than inside Shown. Queued
             // work then runs after the form has finished showing. Nothing is flushed until the
@@ -106,7 +105,6 @@ namespace renraNor
         private void MarkPdfClassShellReady()
 
         {
-            // AI_CLASS_PDF_CHILD_STARTUP_DIAGNOSTIC_V1
             LogPdfClassUiState("MarkShellReady:entry");
             // The checks below run only once. After the shell is accepted, later calls do nothing,
             // so the flush and the READY message are not repeated from this method.
@@ -429,7 +427,7 @@ namespace renraNor
                 // The chrome is changed only while the lesson tab is hosted in the tab control.
                 if (!pdfTabActive) return;
 
-                // AI_CLASS_EMBEDDED_TAB_V3_RESTORE_CHROME: Embedded/Fusion PDF must not
+                // Embedded/Fusion PDF must not
                 // compress the existing browser tab strip, address bar, favorites bar,
                 // point bar, or menu bar.  Those visual elements are part of the normal
                 // browser frame and only the engine child process should hide them.
