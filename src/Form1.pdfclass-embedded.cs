@@ -469,7 +469,7 @@ namespace renraNor
         private FlowLayoutPanel CreatePdfClassResourceTabBar()
 
         {
-            var bar = new FlowLayoutPanel
+            return new FlowLayoutPanel
             {
                 Dock = DockStyle.Top,
                 Height = PdfClassScaleLogical(38),
@@ -480,7 +480,6 @@ namespace renraNor
                 Margin = Padding.Empty,
                 BackColor = Color.FromArgb(245, 246, 250)
             };
-            return bar;
         }
         /// <summary>
         /// Row 0 has a fixed height equal to the scaled tab bar height, and row 1 takes the rest
