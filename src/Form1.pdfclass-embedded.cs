@@ -575,7 +575,7 @@ namespace renraNor
             }
 
             combined = (combined ?? string.Empty).Trim();
-            if (combined.Length > defaultFontSize)
+            if (combined.Length > 10)
                 combined = combined.Substring(0, 9) + "…";
             return combined;
         }
