@@ -85,7 +85,6 @@ namespace renraNor
         private void PdfClassForm_Shown(object sender, EventArgs e)
 
         {
-            // AI_CLASS_PDF_CHILD_STARTUP_DIAGNOSTIC_V1
             LogPdfClassUiState("Shown:event-entry");
             // The ready flag is set on a later message-loop pass rather than inside Shown. Queued
             // work then runs after the form has finished showing. Nothing is flushed until the
@@ -106,7 +105,6 @@ namespace renraNor
         private void MarkPdfClassShellReady()
 
         {
-            // AI_CLASS_PDF_CHILD_STARTUP_DIAGNOSTIC_V1
             LogPdfClassUiState("MarkShellReady:entry");
             // The checks below run only once. After the shell is accepted, later calls do nothing,
             // so the flush and the READY message are not repeated from this method.
@@ -429,7 +427,7 @@ namespace renraNor
                 // The chrome is changed only while the lesson tab is hosted in the tab control.
                 if (!pdfTabActive) return;
 
-                // AI_CLASS_EMBEDDED_TAB_V3_RESTORE_CHROME: Embedded/Fusion PDF must not
+                // Embedded/Fusion PDF must not
                 // compress the existing browser tab strip, address bar, favorites bar,
                 // point bar, or menu bar.  Those visual elements are part of the normal
                 // browser frame and only the engine child process should hide them.
@@ -471,7 +469,7 @@ namespace renraNor
         private FlowLayoutPanel CreatePdfClassResourceTabBar()
 
         {
-            var bar = new FlowLayoutPanel
+            return new FlowLayoutPanel
             {
                 Dock = DockStyle.Top,
                 Height = PdfClassScaleLogical(38),
@@ -482,7 +480,6 @@ namespace renraNor
                 Margin = Padding.Empty,
                 BackColor = Color.FromArgb(245, 246, 250)
             };
-            return bar;
         }
         /// <summary>
         /// Row 0 has a fixed height equal to the scaled tab bar height, and row 1 takes the rest
@@ -578,7 +575,7 @@ namespace renraNor
             }
 
             combined = (combined ?? string.Empty).Trim();
-            if (combined.Length > defaultFontSize)
+            if (combined.Length > 10)
                 combined = combined.Substring(0, 9) + "…";
             return combined;
         }
