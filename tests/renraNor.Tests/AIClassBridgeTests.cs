@@ -7,7 +7,8 @@ using Xunit;
 namespace renraNor.Tests
 {
     /// <summary>
-    /// Jobs 6 and 7. Sites are loopback addresses on a closed port whose path names them: the load
+    /// The AIClass bridge of the lesson and tool pages, and the site helpers of browser tabs (hi.goe sign-in,
+    /// aiep ID, playentry permissions). Sites are loopback addresses on a closed port whose path names them: the load
     /// fails, the navigation still completes with its address.
     /// </summary>
     public class AIClassBridgeTests

@@ -8,7 +8,7 @@ using Xunit;
 namespace renraNor.Tests
 {
     /// <summary>
-    /// Jobs 8 and 9: the lesson program with its sample, the window buttons, the close guard and class end.
+    /// The lesson program with its sample, the window buttons, the close guard and class end.
     /// The lesson program is a tiny native program built here under a name of its own: the code finds the
     /// program by its process name, and Mono names every managed process "mono-sgen".
     /// </summary>
