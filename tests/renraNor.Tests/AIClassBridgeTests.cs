@@ -29,8 +29,8 @@ namespace renraNor.Tests
             var form = Ui.Run(() =>
             {
                 var f = new Form1();
-                var h = Priv.Get<WebView2>(f, "webView21");
-                h.NavigationCompleted += (s, e) => { if (scriptsAtFirstLoad < 0) scriptsAtFirstLoad = h.CoreWebView2.DocumentCreatedScripts.Count; };
+                var htmlView = Priv.Get<WebView2>(f, "webView21");
+                htmlView.NavigationCompleted += (s, e) => { if (scriptsAtFirstLoad < 0) scriptsAtFirstLoad = htmlView.CoreWebView2.DocumentCreatedScripts.Count; };
                 f.Show();
                 return f;
             });

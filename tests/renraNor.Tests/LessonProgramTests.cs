@@ -269,9 +269,9 @@ namespace renraNor.Tests
         {
             string dir = Path.Combine(TestHome.Profile, "lp9bin");
             Directory.CreateDirectory(dir);
-            string name = "lp9" + Guid.NewGuid().ToString("N").Substring(0, 8), c = Path.Combine(dir, name + ".c"), exe = Path.Combine(dir, name + ".exe");
-            File.WriteAllText(c, "#include <unistd.h>\nint main(void) { sleep(120); return 0; }\n");
-            using (Process gcc = Process.Start(new ProcessStartInfo("gcc", "-o \"" + exe + "\" \"" + c + "\"") { UseShellExecute = false }))
+            string name = "lp9" + Guid.NewGuid().ToString("N").Substring(0, 8), source = Path.Combine(dir, name + ".c"), exe = Path.Combine(dir, name + ".exe");
+            File.WriteAllText(source, "#include <unistd.h>\nint main(void) { sleep(120); return 0; }\n");
+            using (Process gcc = Process.Start(new ProcessStartInfo("gcc", "-o \"" + exe + "\" \"" + source + "\"") { UseShellExecute = false }))
                 gcc.WaitForExit();
             return exe;
         }
