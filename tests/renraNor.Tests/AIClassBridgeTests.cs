@@ -7,7 +7,8 @@ using Xunit;
 namespace renraNor.Tests
 {
     /// <summary>
-    /// Jobs 6 and 7. Sites are loopback addresses on a closed port whose path names them: the load
+    /// The AIClass bridge of the lesson and tool pages, and the site helpers of browser tabs (hi.goe sign-in,
+    /// aiep ID, playentry permissions). Sites are loopback addresses on a closed port whose path names them: the load
     /// fails, the navigation still completes with its address.
     /// </summary>
     public class AIClassBridgeTests
@@ -28,8 +29,8 @@ namespace renraNor.Tests
             var form = Ui.Run(() =>
             {
                 var f = new Form1();
-                var h = Priv.Get<WebView2>(f, "webView21");
-                h.NavigationCompleted += (s, e) => { if (scriptsAtFirstLoad < 0) scriptsAtFirstLoad = h.CoreWebView2.DocumentCreatedScripts.Count; };
+                var htmlView = Priv.Get<WebView2>(f, "webView21");
+                htmlView.NavigationCompleted += (s, e) => { if (scriptsAtFirstLoad < 0) scriptsAtFirstLoad = htmlView.CoreWebView2.DocumentCreatedScripts.Count; };
                 f.Show();
                 return f;
             });
