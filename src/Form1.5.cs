@@ -24,7 +24,6 @@ using PdfSharpCore.Drawing;
 using PdfSharpCore.Pdf.IO;
 using PdfSharpCore.Utils;
 using PdfSharpCore.Pdf;
-using CompatorPdfiumiumViewer = PdfiumViewer;
 namespace renraNor
 {
     public partial class Form1 : Form
@@ -283,7 +282,7 @@ namespace renraNor
                 WebView2 webView = new WebView2() { Dock = DockStyle.Fill };
                 // The WebView2 is initialized before the tab exists. The tab only appears once
                 // initialization has finished.
-                await InitializeAsyncnew(webView, url, 0);
+                await InitializeTabWebViewAsync(webView, url, 0);
 
 
 
@@ -896,7 +895,7 @@ namespace renraNor
             SearchBoxOpened = true;
             WebView2 webView = new WebView2() { Dock = DockStyle.Fill };
 
-            await InitializeAsyncnew(webView, url, 0);
+            await InitializeTabWebViewAsync(webView, url, 0);
 
             TabPage newTab = new TabPage("여는 중...         ");
             newTab.Controls.Add(webView);
