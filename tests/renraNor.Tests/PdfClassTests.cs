@@ -129,8 +129,8 @@ namespace renraNor.Tests
                 pipe.Send(131, OpenJson("s1", pdf, "r1", ",\"fusionTabs\":[" + Tab("r1", "교재") + "]"));
                 Assert.True(Ui.WaitUntil(() => run.Get<bool>("_pdfClassReady")));
                 string open = OpenJson("s1", pdf2, "r2", "");
-                Assert.Equal(("switch", "add", "open", ""), Ui.Run(() => (Action(run, OpenJson("s1", pdf, "r1", "")), Action(run, open),
-                    Action(run, OpenJson("s9", pdf2, "r2", "")), Action(run, OpenJson("s1", pdf2, null, "")))));
+                Assert.Equal(("switch", "add", "open", ""), Ui.Run(() => (ResourceAction(run, OpenJson("s1", pdf, "r1", "")), ResourceAction(run, open),
+                    ResourceAction(run, OpenJson("s9", pdf2, "r2", "")), ResourceAction(run, OpenJson("s1", pdf2, null, "")))));
 
                 // The teacher adds r2 while the student may move freely: r2 loads hidden, the student stays on r1.
                 pipe.Send(131, open.Replace(",\"page\"", tabs + ",\"page\""));
@@ -281,7 +281,7 @@ namespace renraNor.Tests
 
         private static IDictionary Viewers(RunningForm run) => Priv.Get<IDictionary>(run.Form, "_pdfClassResourceViewers");
 
-        private static string Action(RunningForm run, string payload) =>
+        private static string ResourceAction(RunningForm run, string payload) =>
             (string)Priv.Call(run.Form, "ResolvePdfClassResourceAction", payload, payload.Split('"')[3]);
 
         /// <summary>The resource whose viewer is the active one and the only one shown.</summary>

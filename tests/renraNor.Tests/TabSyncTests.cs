@@ -21,7 +21,7 @@ namespace renraNor.Tests
             using (var run = StartLesson(("local.html", "<html><head><title>로컬 사본</title></head></html>"), ("book.pdf", "%PDF-1.4")))
             {
                 Form1 form = run.Form;
-                string tbin = C("t.bin");
+                string tbin = CloudFile("t.bin");
                 string yt = "https://www.youtube.com/watch?v=abcdefghijk";
 
                 // New lines open once per lesson; the same lesson again is removed from t.bin.
@@ -32,7 +32,7 @@ namespace renraNor.Tests
                 Assert.Empty(File.ReadAllLines(tbin).Intersect(new[] { Site + "b?utm_source=mail", "https://youtu.be/abcdefghijk",
                     Site + "other/local.html", "https://nct.ontactedu.co.kr/invite_link/AB12?from=hi.goe.go.kr" }));
                 Assert.Contains(Ui.Run(() => Tabs(form).TabPages.Cast<TabPage>().Select(t => Source(form, t)).ToList()),
-                    s => s == new Uri(C("local.html")).AbsoluteUri);
+                    s => s == new Uri(CloudFile("local.html")).AbsoluteUri);
                 // Its own rewrite of t.bin is taken as seen, so it sets off no further sync.
                 Assert.Equal(File.GetLastWriteTime(tbin), Priv.Get<DateTime>(typeof(Form1), "lastModifiedTime"));
 
@@ -44,30 +44,30 @@ namespace renraNor.Tests
                 Assert.Equal(5, Titles(form).Count);
 
                 // tc.bin closes the matching tab and is consumed.
-                WriteLines(C("tc.bin"), yt);
-                Assert.True(Ui.WaitUntil(() => !File.Exists(C("tc.bin")) && Titles(form).Count == 4));
+                WriteLines(CloudFile("tc.bin"), yt);
+                Assert.True(Ui.WaitUntil(() => !File.Exists(CloudFile("tc.bin")) && Titles(form).Count == 4));
                 Assert.DoesNotContain(yt, File.ReadAllLines(tbin));
 
                 // ts.bin: a .html target opens only once its file is in cloudplatform; a PDF class
                 // target with no viewer opens nothing; any other target with no tab opens.
-                File.WriteAllText(C("ts.bin"), "later.html");
+                File.WriteAllText(CloudFile("ts.bin"), "later.html");
                 Thread.Sleep(1500);
                 Assert.Equal(4, Titles(form).Count);
-                File.WriteAllText(C("later.html"), "<html><head><title>later</title></head></html>");
+                File.WriteAllText(CloudFile("later.html"), "<html><head><title>later</title></head></html>");
                 Assert.True(Ui.WaitUntil(() => Titles(form).Count == 5 && Selected(form) == "later"));
-                File.WriteAllText(C("ts.bin"), "pdfclass");
+                File.WriteAllText(CloudFile("ts.bin"), "pdfclass");
                 Thread.Sleep(1500);
                 Assert.Equal(5, Titles(form).Count);
-                File.WriteAllText(C("ts.bin"), Site + "c");
+                File.WriteAllText(CloudFile("ts.bin"), Site + "c");
                 Assert.True(Ui.WaitUntil(() => Selected(form) == "c"));
                 Assert.True(Ui.WaitUntil(() => Priv.Get<bool>(form, "suspendSelecting")));
                 Ui.Run(() => Tabs(form).SelectedIndex = 0);
                 Assert.Equal("c", Selected(form));
 
                 // tf.bin: selected once, both files gone, the hold released.
-                File.WriteAllText(C("tf.bin"), Site + "a");
+                File.WriteAllText(CloudFile("tf.bin"), Site + "a");
                 Assert.True(Ui.WaitUntil(() => Selected(form) == "a"
-                    && !File.Exists(C("ts.bin")) && !File.Exists(C("tf.bin"))));
+                    && !File.Exists(CloudFile("ts.bin")) && !File.Exists(CloudFile("tf.bin"))));
                 Assert.False(Ui.Run(() => Priv.Get<bool>(form, "suspendSelecting")));
                 Ui.Run(() => Tabs(form).SelectedIndex = 1);
                 Assert.Equal(1, Ui.Run(() => Tabs(form).SelectedIndex));
@@ -94,12 +94,12 @@ namespace renraNor.Tests
             using (var run = StartLesson(("book.pdf", "%PDF-1.4")))
             {
                 Form1 form = run.Form;
-                string pdf = new Uri(C("book.pdf")).AbsoluteUri;
+                string pdf = new Uri(CloudFile("book.pdf")).AbsoluteUri;
                 Ui.Run(() => Priv.Call(form, "PostPdfClassCommandToUi", (byte)131, "{\"sessionId\":\"s1\",\"pdfUrl\":\"" + pdf + "\",\"page\":1}"));
                 Assert.True(Ui.WaitUntil(() => PdfClassTabs(form) == 1));
                 // The record line t.bin holds for it.
-                WriteLines(C("tc.bin"), File.ReadAllLines(C("t.bin")).Single(l => l.StartsWith("PDF_CLASS|s1|")));
-                Assert.True(Ui.WaitUntil(() => PdfClassTabs(form) == 0 && !File.Exists(C("tc.bin"))));
+                WriteLines(CloudFile("tc.bin"), File.ReadAllLines(CloudFile("t.bin")).Single(l => l.StartsWith("PDF_CLASS|s1|")));
+                Assert.True(Ui.WaitUntil(() => PdfClassTabs(form) == 0 && !File.Exists(CloudFile("tc.bin"))));
             }
         }
 
@@ -125,10 +125,10 @@ namespace renraNor.Tests
         {
             WithTabs(form =>
             {
-                string tbin = C("t.bin");
+                string tbin = CloudFile("t.bin");
                 Directory.CreateDirectory(TestHome.Cloud);
                 File.WriteAllLines(tbin, new[] { "https://start.example/", "https://school.example/lesson", "PDF_CLASS|s1|https://school.example/lesson" });
-                File.WriteAllText(C("ts.bin"), "https://school.example/lesson");
+                File.WriteAllText(CloudFile("ts.bin"), "https://school.example/lesson");
                 Priv.Get<HashSet<string>>(typeof(Form1), "openedUrls").UnionWith(new[] { "https://start.example/", "https://www.school.example/lesson/" });
                 Priv.Set(form, "preSelectedTab", "https://school.example/lesson");
                 Priv.Set(form, "suspendSelecting", true);
@@ -140,7 +140,7 @@ namespace renraNor.Tests
                 Assert.Equal(new[] { "https://start.example/" }, Priv.Get<HashSet<string>>(typeof(Form1), "openedUrls"));
                 // Closing the held tab releases the hold and drops ts.bin.
                 Assert.False(Priv.Get<bool>(form, "suspendSelecting"));
-                Assert.False(File.Exists(C("ts.bin")));
+                Assert.False(File.Exists(CloudFile("ts.bin")));
 
                 Priv.CallAsync(form, "CloseRemoteTabAsync", "https://nct.ontactedu.co.kr/room/7").Wait();
                 Assert.DoesNotContain("통합학습창", Titles(form));
@@ -195,7 +195,7 @@ namespace renraNor.Tests
             return run;
         }
 
-        private static string C(string name) => Path.Combine(TestHome.Cloud, name);
+        private static string CloudFile(string name) => Path.Combine(TestHome.Cloud, name);
 
         private static TabControl Tabs(Form1 form) => Priv.Get<TabControl>(form, "tabControl");
 
