@@ -17,8 +17,8 @@ namespace renraNor
     public partial class Form1 : Form
     {
         public static bool webys = false;
-        private static string searcher = "https://search.naver.com/search.naver?query=";
-        private static bool isWebSetupRunning = false;
+        private static string searchUrlPrefix = "https://search.naver.com/search.naver?query=";
+        private static bool isWebSetupStarted = false;
         private static bool isSetupRegistryCheckTimerRunning = false;
         private static bool SearchBoxOpened = false;
         private static bool preSearchLockRegistry = false;
@@ -42,7 +42,7 @@ namespace renraNor
         private static readonly object _zipLock = new object();
         private static bool kahootLoginPending = false;
 
-        private void hn()
+        private void ShowPdfClassTab()
         {
             // The method can be reached after the form has begun closing. Touching controls at
             // that point would throw.

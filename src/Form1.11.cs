@@ -203,7 +203,7 @@ namespace renraNor
                 Opacity = 1d;
                 WindowState = FormWindowState.Maximized;
 
-                if (isWebSetupRunning)
+                if (isWebSetupStarted)
                 {
                     // If setup is already running, waits at most 5000 ms for it and does not start
                     // a second WebSetup.

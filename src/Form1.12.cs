@@ -107,11 +107,11 @@ namespace renraNor
                 Registry.CurrentUser.CreateSubKey(@"Software\bratania");
 
             // Convert.ToString turns a missing value into an empty string, so only an explicit "1"
-            // hides button3.
+            // hides btnMinimize.
             string inClass = Convert.ToString(regKey.GetValue("inClass"));
             if (inClass == "1")
             {
-                button3.Visible = false;
+                btnMinimize.Visible = false;
             }
 
             regKey.Dispose();
@@ -153,7 +153,7 @@ namespace renraNor
                                 await UnZipFile();
                                 FolderWrite();
                                 FirstSet();
-                                FrmOpen();
+                                OpenInternetTab();
                                 await ExeCall();
                             }
                             else
@@ -191,7 +191,7 @@ namespace renraNor
                             await UnZipFile();
                             FolderWrite();
                             FirstSet();
-                            FrmOpen();
+                            OpenInternetTab();
                             await ExeCall();
                         }
                     }
@@ -218,7 +218,7 @@ namespace renraNor
                         await UnZipFile();
                         FolderWrite();
                         FirstSet();
-                        FrmOpen();
+                        OpenInternetTab();
                         await ExeCall();
                     }
                     else if (checkclfzipOk == true)
@@ -226,7 +226,7 @@ namespace renraNor
                         await UnZipFile();
                         FolderWrite();
                         FirstSet();
-                        FrmOpen();
+                        OpenInternetTab();
                         await ExeCall();
                     }
                     else if (firstPdfOnly)
@@ -290,11 +290,11 @@ namespace renraNor
 
             if (File.Exists(filePath))
             {
-                await unZip_files();
+                await UnZipSampleFiles();
             }
         }
 
-        private async Task<string> downFromWebPageTitle(string url)
+        private async Task<string> DownloadWebPageTitleAsync(string url)
         {
             try
             {

@@ -102,14 +102,14 @@ namespace renraNor
                     //파일의 이름을 잘라내서 원래 경로에 있는지 확인 
                     if (System.IO.File.Exists(casepath_ProgramList_xml))
                     {
-                        cc = "1";
+                        programListExists = "1";
                         // LastIndexOf returns -1 when there is no backslash, so +1 gives 0 and the
                         // whole string becomes the name. For example, "C:\Tools\app.exe" gives
                         // "app.exe".
                         string FileName = exeRunPath.Substring(exeRunPath.LastIndexOf('\\') + 1);
                         ProgramList_Path_Confirm(FileName);
 
-                        if (dd == "1") //프로그램이 설치 되어 있으있으면
+                        if (programListFound == "1") //프로그램이 설치 되어 있으있으면
                         {
                             if (System.IO.File.Exists(PLIST_DIR_EXE_PATH))
                             {
@@ -136,7 +136,7 @@ namespace renraNor
                     }
                     else
                     {
-                        cc = "0";
+                        programListExists = "0";
                         //파일이 원래 경로에 있는지 확인
                         if (System.IO.File.Exists(exeRunPath))
                         {
@@ -225,7 +225,7 @@ namespace renraNor
                 // falls through to branches that never call OpenToolHtml.
                 if (conToolHtml != "" && conHtml == "" && conPdf == "" && conExe == "")
                 {
-                    WindowSorting3();
+                    ArrangeToolOnly();
                     OpenToolHtml(conToolHtml);
                     tabControl1.SelectedTab = tabPage1;
                     if (tabControl1.TabPages.Contains(tabPage2))
@@ -237,7 +237,7 @@ namespace renraNor
                 else if (conToolHtml != "" && conHtml == "" && conPdf != "" && conExe == "")
                 {
                     _isAiPdfAnswerLayout = true;
-                    WindowSorting6();
+                    ArrangePdfAndTool();
                     ApplyAiPdfAnswerLayoutRatio();
                     // The first call sizes the panels now. BeginInvoke queues a second call that
                     // runs on the UI thread after this method returns, when the layout changes
@@ -255,14 +255,14 @@ namespace renraNor
                 }
                 else if (conToolHtml != "" && conHtml != "" && conPdf == "" && conExe == "")
                 {
-                    WindowSorting5();
+                    ArrangeHtmlAndTool();
                     OpenHtml(conHtml);
                     OpenToolHtml(conToolHtml);
                     tabControl1.SelectedTab = tabPage1;
                 }
                 else if (conToolHtml != "" && conHtml != "" && conPdf != "" && conExe == "")
                 {
-                    WindowSorting7();
+                    ArrangeAll();
                     OpenHtml(conHtml);
                     OpenBook();
                     OpenToolHtml(conToolHtml);
@@ -273,12 +273,12 @@ namespace renraNor
 
                     if (conInternet == "")
                     {
-                        WindowSorting1();
+                        ArrangeHtmlOnly();
                         OpenHtml(conHtml);
                     }
                     else if (conInternet != "")
                     {
-                        WindowSorting5();
+                        ArrangeHtmlAndTool();
                         OpenHtml(conHtml);
                         // 인터넷을 웹다른이름으로 열기
                         tabControl1.SelectedTab = tabPage2;
@@ -293,12 +293,12 @@ namespace renraNor
                 {
                     if (conInternet == "")
                     {
-                        WindowSorting2();
+                        ArrangePdfOnly();
                         OpenBook();           
                     }
                     else if (conInternet != "")
                     {
-                        WindowSorting6();
+                        ArrangePdfAndTool();
                         OpenBook();
                         // 인터넷을 웹다른이름으로 열기
                         tabControl1.SelectedTab = tabPage2;
@@ -310,7 +310,7 @@ namespace renraNor
                 {
                     if (conInternet == "")
                     {
-                        WindowSorting3();
+                        ArrangeToolOnly();
                         tabControl1.SelectedTab = tabPage1;
                         // This removes by position, so it depends on the designer's tab order and
                         // needs at least two tabs.
@@ -319,7 +319,7 @@ namespace renraNor
                     }
                     else if (conInternet != "")
                     {
-                        WindowSorting3();
+                        ArrangeToolOnly();
                         tabControl1.SelectedTab = tabPage1;
                     }
                 }
@@ -327,14 +327,14 @@ namespace renraNor
                 {
                     if (conInternet == "")
                     {
-                        WindowSorting4();
+                        ArrangeHtmlAndPdf();
 
                         OpenHtml(conHtml);
                         OpenBook();
                     }
                     else if (conInternet != "")
                     {
-                        WindowSorting7();
+                        ArrangeAll();
                         OpenHtml(conHtml);
                         OpenBook();
                         // 인터넷을 웹다른이름으로 열기
@@ -347,7 +347,7 @@ namespace renraNor
                 {
                     if (conInternet == "")
                     {
-                        WindowSorting5();
+                        ArrangeHtmlAndTool();
 
                         OpenHtml(conHtml);
                         tabControl1.SelectedTab = tabPage1;
@@ -356,7 +356,7 @@ namespace renraNor
                     }
                     else if (conInternet != "")
                     {                      
-                        WindowSorting5();
+                        ArrangeHtmlAndTool();
                         OpenHtml(conHtml);
                         tabControl1.SelectedTab = tabPage1;
                     }
@@ -365,7 +365,7 @@ namespace renraNor
                 {                   
                     if (conInternet == "")
                     {
-                        WindowSorting6();
+                        ArrangePdfAndTool();
                         OpenBook();
                         tabControl1.SelectedTab = tabPage1;
                         hiddenTabPage1 = tabControl1.TabPages[1];
@@ -373,7 +373,7 @@ namespace renraNor
                     }
                     else if (conInternet != "")
                     {
-                        WindowSorting6();
+                        ArrangePdfAndTool();
                         OpenBook();
                         tabControl1.SelectedTab = tabPage1;                       
                     }
@@ -382,7 +382,7 @@ namespace renraNor
                 {
                     if (conInternet == "")
                     {
-                        WindowSorting7();
+                        ArrangeAll();
 
                         OpenHtml(conHtml);
                         OpenBook();
@@ -392,7 +392,7 @@ namespace renraNor
                     }
                     else if (conInternet != "")
                     {
-                        WindowSorting7();
+                        ArrangeAll();
                         OpenHtml(conHtml);
                         OpenBook();
                         tabControl1.SelectedTab = tabPage1;                        
@@ -400,7 +400,7 @@ namespace renraNor
                 }
                 else if (conHtml == "" && conPdf == "" && conExe == "" && conInternet != "")
                 {
-                    WindowSorting3();
+                    ArrangeToolOnly();
                     // 인터넷을 웹다른이름으로 열기
                     tabControl1.SelectedTab = tabPage2;
                     hiddenTabPage0 = tabControl1.TabPages[0];
@@ -613,7 +613,7 @@ namespace renraNor
         }
 
         //윈도우 정렬 방식 선택
-        private void WindowSorting1()
+        private void ArrangeHtmlOnly()
         {
             splitContainer1.Panel2Collapsed = true;
             splitContainer2.Panel2Collapsed = true;
@@ -621,9 +621,9 @@ namespace renraNor
             btnGyojae.Visible = false;
             btnSW.Visible = false;
             btnGyosw.Visible = false;
-            button1.Visible = false;
+            btnRestartProgram.Visible = false;
         }
-        private void WindowSorting2()
+        private void ArrangePdfOnly()
         {
             splitContainer1.Panel2Collapsed = true;
             splitContainer2.Panel1Collapsed = true;
@@ -631,9 +631,9 @@ namespace renraNor
             btnGyojae.Visible = false;
             btnSW.Visible = false;
             btnGyosw.Visible = false;
-            button1.Visible = false;
+            btnRestartProgram.Visible = false;
         }
-        private void WindowSorting3()
+        private void ArrangeToolOnly()
         {
             splitContainer1.Panel1Collapsed = true;
             // Recorded after the collapse so that it holds panel2's width in this layout.
@@ -642,9 +642,9 @@ namespace renraNor
             btnGyojae.Visible = false;
             btnSW.Visible = false;
             btnGyosw.Visible = false;
-            button1.Visible = true;
+            btnRestartProgram.Visible = true;
         }
-        private void WindowSorting4()
+        private void ArrangeHtmlAndPdf()
         {
             splitContainer1.Panel1Collapsed = false;
             splitContainer1.Panel2Collapsed = false;
@@ -658,12 +658,13 @@ namespace renraNor
             btnGyojae.Visible = true;
             btnSW.Visible = false;
             btnGyosw.Visible = false;
-            button1.Visible = false;
+            btnRestartProgram.Visible = false;
         }
-        private void WindowSorting5()
+        private void ArrangeHtmlAndTool()
         {
             // All four collapse flags are reset to false before one is collapsed, so state left by
-            // an earlier layout is cleared. WindowSorting1 to 3 do not reset them.
+            // an earlier layout is cleared. ArrangeHtmlOnly, ArrangePdfOnly and ArrangeToolOnly do not
+            // reset them.
             splitContainer1.Panel1Collapsed = false;
             splitContainer1.Panel2Collapsed = false;
             splitContainer2.Panel1Collapsed = false;
@@ -675,9 +676,9 @@ namespace renraNor
             btnGyojae.Visible = false;
             btnSW.Visible = true;
             btnGyosw.Visible = false;
-            button1.Visible = true;
+            btnRestartProgram.Visible = true;
         }
-        private void WindowSorting6()
+        private void ArrangePdfAndTool()
         {
             splitContainer1.Panel1Collapsed = false;
             splitContainer1.Panel2Collapsed = false;
@@ -690,9 +691,9 @@ namespace renraNor
             btnGyojae.Visible = true;
             btnSW.Visible = true;
             btnGyosw.Visible = false;
-            button1.Visible = true;
+            btnRestartProgram.Visible = true;
         }
-        private void WindowSorting7()
+        private void ArrangeAll()
         {
             splitContainer1.Panel1Collapsed = false;
             splitContainer1.Panel2Collapsed = false;
@@ -703,7 +704,7 @@ namespace renraNor
             btnGyojae.Visible = true;
             btnSW.Visible = true;
             btnGyosw.Visible = true;
-            button1.Visible = true;
+            btnRestartProgram.Visible = true;
             tool_width = panel2.Width;
         }
 

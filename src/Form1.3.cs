@@ -307,9 +307,9 @@ namespace renraNor
 
         private async void SampleProcessSearch(string exeFile, string searchExe)
         {
-            // Order matters: Cmd_msg writes txtPid.txt, SplitTxt reads it, and only then does the
-            // window check start.
-            await Cmd_msg(exeFile);
+            // Order matters: RecordProgramProcesses writes txtPid.txt, SplitTxt reads it, and only then
+            // does the window check start.
+            await RecordProgramProcesses(exeFile);
             SplitTxt(exeFile);
             RunCheckWindow();
         }
@@ -441,7 +441,7 @@ namespace renraNor
 
         private async void ProcessSearch(string a, string b)
         {
-            await Cmd_msg(a);
+            await RecordProgramProcesses(a);
             Delay(100);
             SplitTxt(a);
             RunCheckWindow();
@@ -454,7 +454,7 @@ namespace renraNor
             EnableMenuItem(systemMenuHandle, SC_CLOSE, MF_BYCOMMAND | (enabled ? MF_ENABLED : MF_GRAYED));
         }
 
-        private static void SetMINIMIZEButtonEnabled(IntPtr windowHandle, bool enabled)
+        private static void SetMinimizeButtonEnabled(IntPtr windowHandle, bool enabled)
         {
             IntPtr systemMenuHandle = GetSystemMenu(windowHandle, false);
             EnableMenuItem(systemMenuHandle, SC_MINIMIZE, MF_BYCOMMAND | (enabled ? MF_ENABLED : MF_GRAYED));
@@ -484,7 +484,7 @@ namespace renraNor
                 {
                     try
                     {
-                        Formopen_close();
+                        CloseExamForm();
                     }
                     catch
                     {
@@ -507,7 +507,7 @@ namespace renraNor
                             timer.Tick += (sender, e) =>
                             {
                                 SetCloseButtonEnabled(Handle, true);
-                                SetMINIMIZEButtonEnabled(Handle, true);
+                                SetMinimizeButtonEnabled(Handle, true);
                             };
                             timer.Start();
                             _checkWindowTimer?.Dispose();
@@ -660,7 +660,7 @@ namespace renraNor
             return int.Parse(lastWord);
         }
 
-        async Task Cmd_msg(string exeFile)
+        async Task RecordProgramProcesses(string exeFile)
         {
             if (exeFile == "pythonw.exe")
             {
@@ -702,7 +702,7 @@ namespace renraNor
         /// <summary>
         /// frmExam창 종료
         /// </summary>
-        static void Formopen_close()
+        static void CloseExamForm()
         {
             try
             {
@@ -727,22 +727,22 @@ namespace renraNor
             }
         }
 
-        private void Test_size()
+        private void ResizeEmbeddedWindow()
         {
-            // Sizes the window behind ptr to panel2 at the panel's origin.
-            MoveWindow(this.ptr, 0, 0, this.panel2.Width, this.panel2.Height, true);
+            // Sizes the window behind embeddedWindowHandle to panel2 at the panel's origin.
+            MoveWindow(this.embeddedWindowHandle, 0, 0, this.panel2.Width, this.panel2.Height, true);
 
         }
 
-        private async void Button3_Click(object sender, EventArgs e)
+        private async void BtnMinimize_Click(object sender, EventArgs e)
         {
             if (this.WindowState != FormWindowState.Minimized)
                 this.WindowState = System.Windows.Forms.FormWindowState.Minimized;
         }
 
         /// <summary>
-        /// First asks the window behind tptr to close, waits 1 s, then kills the tracked pid if it
-        /// belongs to this session. A pid of 0 means use exe_txt_pid from the registry.
+        /// First asks the window behind programWindowHandle to close, waits 1 s, then kills the tracked
+        /// pid if it belongs to this session. A pid of 0 means use exe_txt_pid from the registry.
         /// </summary>
         public async Task KillProcess(int txt_pid)
         {
@@ -752,7 +752,7 @@ namespace renraNor
                 {
                     if (txt_pid == 0)
                     {
-                        try { SendMessage(this.tptr, WM_CLOSE, IntPtr.Zero, IntPtr.Zero); } catch { }
+                        try { SendMessage(this.programWindowHandle, WM_CLOSE, IntPtr.Zero, IntPtr.Zero); } catch { }
                         try
                         {
                             await Task.Delay(1000);
@@ -779,7 +779,7 @@ namespace renraNor
                     }
                     else
                     {
-                        try { SendMessage(this.tptr, WM_CLOSE, IntPtr.Zero, IntPtr.Zero); } catch { }
+                        try { SendMessage(this.programWindowHandle, WM_CLOSE, IntPtr.Zero, IntPtr.Zero); } catch { }
 
                         try
                         {

@@ -41,7 +41,7 @@ namespace renraNor
         /// </summary>
         private void ApplyPdfClassInternetOnlyLessonCondition()
         {
-            WindowSorting3();
+            ArrangeToolOnly();
 
             // Exact condition: internet lesson publish only.
             btnSam.Visible = false;
@@ -154,17 +154,17 @@ namespace renraNor
         /// </summary>
         private async Task WebSetup()
         {
-            LogPdfClassUiState($"WebSetup:entry running={isWebSetupRunning}");
-            if (isWebSetupRunning)
+            LogPdfClassUiState($"WebSetup:entry running={isWebSetupStarted}");
+            if (isWebSetupStarted)
             {
                 PdfClassDebugLog.Write("WebSetup skipped because another setup is running.");
                 return;
             }
             // The flag is never reset in this method, so any later call is skipped as well.
-            isWebSetupRunning = true;
+            isWebSetupStarted = true;
             
             
-            button1.Visible = false;
+            btnRestartProgram.Visible = false;
             isFirstTabAlive = true;
 
             try
@@ -179,7 +179,7 @@ namespace renraNor
             // DPI 값 가져오기
             int dpi = GetDpiForWindow(this.Handle);
             // DPI 배율 계산 (96 DPI 기준)
-            adjustedNumber = (float)dpi / 96;
+            dpiScale = (float)dpi / 96;
             if (paneltoolstrip != null && paneltabcontrol != null)
             {
                 // Panel 크기 설정
@@ -296,7 +296,7 @@ namespace renraNor
             urlTextBox.MouseDown += UrlTextBox_MouseDown;
             urlTextBox.MouseMove += UrlTextBox_MouseMove;
             urlTextBox.MouseUp += UrlTextBox_MouseUp;
-            urlTextBox.MouseHover += urlTextBox_MouseHover;
+            urlTextBox.MouseHover += UrlTextBox_MouseHover;
             urlTextBox.LostFocus += UrlTextBox_LostFocus;
 
             // 실행 파일 이름 추출
@@ -362,7 +362,7 @@ namespace renraNor
             paneltabcontrol.Location = new Point(0, paneltoolstrip.Height);
             // The height subtracts the toolbar height twice plus a margin scaled by font and DPI.
             // For example, urlfontsize 10 at 1.5 scale takes off int(10 * 5.25) = 52 px.
-            paneltabcontrol.Size = new Size(this.Width - defaultFontSize, this.Height - paneltoolstrip.Height - paneltoolstrip.Height - (int)(urlfontsize * (3.5 * adjustedNumber)));
+            paneltabcontrol.Size = new Size(this.Width - defaultFontSize, this.Height - paneltoolstrip.Height - paneltoolstrip.Height - (int)(urlfontsize * (3.5 * dpiScale)));
             paneltabcontrol.AutoScroll = true;
             panel5.Size = new Size(panel1.Width, paneltoolstrip.Height);
 
@@ -456,7 +456,7 @@ namespace renraNor
             if (paneltabcontrol != null && paneltoolstrip != null)
             {
                 paneltabcontrol.Location = new Point(0, paneltoolstrip.Height);
-                paneltabcontrol.Size = new Size(this.Width - defaultFontSize, this.Height - paneltoolstrip.Height - paneltoolstrip.Height - (int)(urlfontsize * (3.5 * adjustedNumber)));
+                paneltabcontrol.Size = new Size(this.Width - defaultFontSize, this.Height - paneltoolstrip.Height - paneltoolstrip.Height - (int)(urlfontsize * (3.5 * dpiScale)));
                 await AdjustUrlTextBoxSize();
                 if (backButton != null &&
                     forwardButton != null &&
@@ -561,7 +561,7 @@ namespace renraNor
                 else if (int.TryParse(withoutDots, out _))
                 {
                     // The whole input is escaped before it is appended to the search prefix.
-                    url = searcher + Uri.EscapeDataString(url);
+                    url = searchUrlPrefix + Uri.EscapeDataString(url);
 
                     UpdateCurrentTab(url);
                 }
@@ -599,7 +599,7 @@ namespace renraNor
                             }
                             else if (int.TryParse(withoutDots, out _))
                             {
-                                url = searcher + withoutScheme;
+                                url = searchUrlPrefix + withoutScheme;
                                 UpdateCurrentTab(url);
                             }
                             else
@@ -613,7 +613,7 @@ namespace renraNor
                                 }
                                 catch
                                 {
-                                    url = searcher + Uri.EscapeDataString(enteredUrl);
+                                    url = searchUrlPrefix + Uri.EscapeDataString(enteredUrl);
                                     UpdateCurrentTab(url);
                                 }
                             }
@@ -625,7 +625,7 @@ namespace renraNor
                         }
                     }
 
-                    url = searcher + Uri.EscapeDataString(enteredUrl);
+                    url = searchUrlPrefix + Uri.EscapeDataString(enteredUrl);
                     UpdateCurrentTab(url);
                 }
                 await RecordVisitAsync(url); // 방문 기록 업데이트
@@ -665,7 +665,7 @@ namespace renraNor
             }
             else if (int.TryParse(withoutDots, out _))
             {
-                url = searcher + Uri.EscapeDataString(url);
+                url = searchUrlPrefix + Uri.EscapeDataString(url);
 
                 return url;
             }
@@ -703,7 +703,7 @@ namespace renraNor
                         }
                         else if (int.TryParse(withoutDots, out _))
                         {
-                            url = searcher + withoutScheme;
+                            url = searchUrlPrefix + withoutScheme;
                             return url;
                         }
                         else
@@ -715,14 +715,14 @@ namespace renraNor
                             }
                             catch
                             {
-                                url = searcher + Uri.EscapeDataString(enteredUrl);
+                                url = searchUrlPrefix + Uri.EscapeDataString(enteredUrl);
                                 return url;
                             }
                         }
                     }
                 }
 
-                url = searcher + Uri.EscapeDataString(enteredUrl);
+                url = searchUrlPrefix + Uri.EscapeDataString(enteredUrl);
                 return url;
             }
         }

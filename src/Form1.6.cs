@@ -850,7 +850,7 @@ public partial class Form1 : Form
     /// Re-syncs the toggle with what is actually selected before the next click, e.g. after the
     /// text was selected by keyboard.
     /// </summary>
-    private void urlTextBox_MouseHover(object sender, EventArgs e)
+    private void UrlTextBox_MouseHover(object sender, EventArgs e)
     {
         if (urlTextBox.SelectionLength == urlTextBox.TextLength)
         {

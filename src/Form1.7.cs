@@ -233,7 +233,7 @@ public partial class Form1 : Form
             {
                 Rectangle tabRect = tabControl.GetTabRect(i);
                 // 닫기 버튼의 위치를 조정
-                Rectangle closeRect = new Rectangle(tabRect.Right - (int)(18 * adjustedNumber), tabRect.Top + (int)(3 * adjustedNumber), (int)(15 * adjustedNumber), (int)(15 * adjustedNumber));
+                Rectangle closeRect = new Rectangle(tabRect.Right - (int)(18 * dpiScale), tabRect.Top + (int)(3 * dpiScale), (int)(15 * dpiScale), (int)(15 * dpiScale));
 
                 if (closeRect.Contains(e.Location))
                 {

@@ -21,11 +21,11 @@ namespace renraNor
             this.btnGyojae = new System.Windows.Forms.Button();
             this.btnSW = new System.Windows.Forms.Button();
             this.btnGyosw = new System.Windows.Forms.Button();
-            this.button1 = new System.Windows.Forms.Button();
+            this.btnRestartProgram = new System.Windows.Forms.Button();
             this.btnSam = new System.Windows.Forms.Button();
             this.lblsam = new System.Windows.Forms.Label();
             this.btnSendBook = new System.Windows.Forms.Button();
-            this.button3 = new System.Windows.Forms.Button();
+            this.btnMinimize = new System.Windows.Forms.Button();
             this.tabControl1 = new System.Windows.Forms.TabControl();
             this.tabPage1 = new System.Windows.Forms.TabPage();
             this.splitContainer1 = new System.Windows.Forms.SplitContainer();
@@ -65,11 +65,11 @@ namespace renraNor
             this.flowLayoutPanelTop.Controls.Add(this.btnGyojae);
             this.flowLayoutPanelTop.Controls.Add(this.btnSW);
             this.flowLayoutPanelTop.Controls.Add(this.btnGyosw);
-            this.flowLayoutPanelTop.Controls.Add(this.button1);
+            this.flowLayoutPanelTop.Controls.Add(this.btnRestartProgram);
             this.flowLayoutPanelTop.Controls.Add(this.btnSam);
             this.flowLayoutPanelTop.Controls.Add(this.lblsam);
             this.flowLayoutPanelTop.Controls.Add(this.btnSendBook);
-            this.flowLayoutPanelTop.Controls.Add(this.button3);
+            this.flowLayoutPanelTop.Controls.Add(this.btnMinimize);
             this.flowLayoutPanelTop.Dock = System.Windows.Forms.DockStyle.Top;
             this.flowLayoutPanelTop.Name = "flowLayoutPanelTop";
             this.flowLayoutPanelTop.Padding = new System.Windows.Forms.Padding(3);
@@ -109,13 +109,13 @@ namespace renraNor
             this.btnGyosw.Text = "교재+SW";
             this.btnGyosw.Visible = false;
             //
-            // button1
+            // btnRestartProgram
             //
-            this.button1.AutoSize = true;
-            this.button1.Name = "button1";
-            this.button1.Text = "프로그램 다시실행";
-            this.button1.Visible = false;
-            this.button1.Click += async (s, e) => await this.SampleProgramExec(this.conExe);
+            this.btnRestartProgram.AutoSize = true;
+            this.btnRestartProgram.Name = "btnRestartProgram";
+            this.btnRestartProgram.Text = "프로그램 다시실행";
+            this.btnRestartProgram.Visible = false;
+            this.btnRestartProgram.Click += async (s, e) => await this.SampleProgramExec(this.conExe);
             //
             // btnSam
             //
@@ -138,12 +138,12 @@ namespace renraNor
             this.btnSendBook.Text = "제출한과제";
             this.btnSendBook.Visible = false;
             //
-            // button3
+            // btnMinimize
             //
-            this.button3.AutoSize = true;
-            this.button3.Name = "button3";
-            this.button3.Text = "최소화";
-            this.button3.Click += new System.EventHandler(this.Button3_Click);
+            this.btnMinimize.AutoSize = true;
+            this.btnMinimize.Name = "btnMinimize";
+            this.btnMinimize.Text = "최소화";
+            this.btnMinimize.Click += new System.EventHandler(this.BtnMinimize_Click);
             //
             // tabControl1
             //
@@ -199,7 +199,7 @@ namespace renraNor
             this.panel2.Controls.Add(this.sppython);
             this.panel2.Dock = System.Windows.Forms.DockStyle.Fill;
             this.panel2.Name = "panel2";
-            this.panel2.Resize += (s, e) => this.Test_size();
+            this.panel2.Resize += (s, e) => this.ResizeEmbeddedWindow();
             //
             // sppython
             //
@@ -296,11 +296,11 @@ namespace renraNor
         private System.Windows.Forms.Button btnGyojae;
         private System.Windows.Forms.Button btnSW;
         private System.Windows.Forms.Button btnGyosw;
-        private System.Windows.Forms.Button button1;
+        private System.Windows.Forms.Button btnRestartProgram;
         private System.Windows.Forms.Button btnSam;
         private System.Windows.Forms.Label lblsam;
         private System.Windows.Forms.Button btnSendBook;
-        private System.Windows.Forms.Button button3;
+        private System.Windows.Forms.Button btnMinimize;
         private System.Windows.Forms.TabControl tabControl1;
         private System.Windows.Forms.TabPage tabPage1;
         private System.Windows.Forms.SplitContainer splitContainer1;

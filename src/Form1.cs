@@ -39,14 +39,14 @@ namespace renraNor
         /// <summary>
         /// Runs on each poll: consumes the tab-close file (tc.bin), the selection files (ts.bin,
         /// tf.bin) and the open-tab list (t.bin) under the user profile's cloudplatform folder,
-        /// then syncs the tab control to them. While wormUp is positive, each call only counts it
+        /// then syncs the tab control to them. While warmUpPolls is positive, each call only counts it
         /// down, so the first polls are skipped.
         /// </summary>
         private async void CheckFileAndOpenNewTabs()
         {
-            if (wormUp >= 1)
+            if (warmUpPolls >= 1)
             {
-                wormUp -= 1;
+                warmUpPolls -= 1;
                 return;
             }
 

@@ -243,7 +243,7 @@ namespace renraNor
                 // When WebSetup is already running, this waits at most 5000 ms on the shell-ready
                 // task instead of starting a second setup. On timeout the method continues, and
                 // the check below leaves the OPEN to the pending path.
-                if (isWebSetupRunning)
+                if (isWebSetupStarted)
                 {
                     // WebSetup is already executing and owns its one-time UI
                     // initialization.  A second WebSetup here can falsely mark the

@@ -272,14 +272,14 @@ namespace renraNor.Tests
 
         private static IEnumerable<Control> Descendants(Control c) => c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Descendants(k)));
 
-        // A view set up by InitializeAsyncnew, in the form but in no tab.
+        // A view set up by InitializeTabWebViewAsync, in the form but in no tab.
         private static WebView2 NewHelperView(RunningForm run, string url)
         {
             return Ui.Run(() =>
             {
                 var view = new WebView2 { Visible = false };
                 run.Form.Controls.Add(view);
-                _ = Priv.CallAsync(run.Form, "InitializeAsyncnew", view, url, 0);
+                _ = Priv.CallAsync(run.Form, "InitializeTabWebViewAsync", view, url, 0);
                 return view;
             });
         }

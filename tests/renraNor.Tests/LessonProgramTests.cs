@@ -49,12 +49,12 @@ namespace renraNor.Tests
                 Assert.EndsWith("/cloudplatform\\sample.txt", CmdLine(second));
                 Assert.Equal("sample.txt", TestHome.Clf().GetValue("samplePath"));
 
-                Click(run, "button1");
+                Click(run, "btnRestartProgram");
                 int third = WaitTracked(run, second);
                 Assert.False(Alive(second));
                 Assert.EndsWith("/cloudplatform/sample.txt", CmdLine(third));
 
-                Assert.Equal(FormWindowState.Minimized, Asked(run, () => run.Get<Button>("button3").PerformClick()));
+                Assert.Equal(FormWindowState.Minimized, Asked(run, () => run.Get<Button>("btnMinimize").PerformClick()));
             });
         }
 
@@ -110,9 +110,9 @@ namespace renraNor.Tests
                 WaitTracked(run, 0);
                 Assert.Equal(listed, run.Get<string>("conExe"));
                 Ui.Run(() => Priv.Call(run.Form, "ProgramList_Path_Confirm", "other.EXE"));
-                Assert.Equal(("1", "/opt/other.exe"), (run.Get<string>("dd"), run.Get<string>("PLIST_DIR_EXE_PATH")));
+                Assert.Equal(("1", "/opt/other.exe"), (run.Get<string>("programListFound"), run.Get<string>("PLIST_DIR_EXE_PATH")));
                 Ui.Run(() => Priv.Call(run.Form, "ProgramList_Path_Confirm", "none.exe"));
-                Assert.Equal("0", run.Get<string>("dd"));
+                Assert.Equal("0", run.Get<string>("programListFound"));
                 KillLeft();
 
                 // The oldest is tracked; Hpdf/Acrobat track the second; python keeps the second apart. (Pids that cannot exist.)
@@ -166,7 +166,7 @@ namespace renraNor.Tests
             using (var run = new RunningForm())
             {
                 Assert.True(Ui.WaitUntil(() => run.Form.Opacity == 1));
-                Assert.False(Ui.Run(() => run.Get<Button>("button3").Visible));
+                Assert.False(Ui.Run(() => run.Get<Button>("btnMinimize").Visible));
                 Action close = () => Priv.Call(run.Form, "WndProc", Message.Create(run.Form.Handle, 0x0010, IntPtr.Zero, IntPtr.Zero));
                 Assert.Equal(FormWindowState.Minimized, Asked(run, close));
                 var args = new FormClosingEventArgs(CloseReason.UserClosing, false);
