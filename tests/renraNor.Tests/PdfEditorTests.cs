@@ -268,7 +268,9 @@ namespace renraNor.Tests
 
         private static List<Control> Canvases(Form editor, int count)
         {
-            Assert.True(Ui.WaitUntil(() => Priv.Get<IList>(editor, "_canvases").Count == count), "pages loaded");
+            // The load ends with the tool's hint in the status; its DoEvents would otherwise let a click run before that.
+            Assert.True(Ui.WaitUntil(() => Priv.Get<IList>(editor, "_canvases").Count == count
+                && !Priv.Get<Label>(editor, "_statusLabel").Text.StartsWith("PDF 불러오는 중")), "pages loaded");
             return Ui.Run(() => Priv.Get<IList>(editor, "_canvases").Cast<Control>().ToList());
         }
 
