@@ -403,29 +403,7 @@ namespace renraNor
             };
 
             await webView.CoreWebView2
-                .AddScriptToExecuteOnDocumentCreatedAsync(@"
-                (function(){
-                    function report(name, detail){
-                        try { chrome.webview.postMessage({ type:'pdfClassMediaLog', name:name, detail:String(detail||''), href:location.href }); } catch(e) {}
-                    }
-                    function attach(){
-                        var videos=document.querySelectorAll('video');
-                        for(var i=0;i<videos.length;i++){
-                            var v=videos[i];
-                            if(v.__aicMediaLogAttached) continue;
-                            v.__aicMediaLogAttached=true;
-                            ['loadedmetadata','canplay','playing','pause','stalled','waiting','error'].forEach(function(n){
-                                v.addEventListener(n,function(){
-                                    var d='readyState='+v.readyState+', networkState='+v.networkState+', currentTime='+v.currentTime;
-                                    if(v.error) d+=', mediaError='+v.error.code;
-                                    report(n,d);
-                                });
-                            });
-                        }
-                    }
-                    document.addEventListener('DOMContentLoaded',attach);
-                    setInterval(attach,1000);
-                })();");
+                .AddScriptToExecuteOnDocumentCreatedAsync(PdfClassMediaLogScript);
 
             // Renderer or browser process failures are only logged here; the state's Ready flag is
             // not changed.
