@@ -130,7 +130,7 @@ public partial class Form1 : Form
                    
                    // 0.5초 뒤 2차 클릭
                    setTimeout(function() {{ try {{ btn.click(); }} catch(e){{}} }}, 500);
-                   // ✅ 1.5초 뒤 3차 클릭 (버튼이 아직 있으면)
+                   // 1.5초 뒤 3차 클릭 (버튼이 아직 있으면)
                    setTimeout(function() {{ 
                      try {{ 
                        var b = document.querySelector('.form-container.is-active button.col-login--button') || document.querySelector('button.stdn_login_btn');
@@ -327,10 +327,10 @@ public partial class Form1 : Form
                        // 1차 클릭
                        hardClick(btn);
 
-                       // ✅ 2차 클릭 (0.5초 뒤)
+                       // 2차 클릭 (0.5초 뒤)
                        setTimeout(function() {{ try {{ hardClick(btn); }} catch(e){{}} }}, 500);
 
-                       // ✅ 3차 클릭 (추가 1초 뒤 - 총 1.5초)
+                       // 3차 클릭 (추가 1초 뒤 - 총 1.5초)
                        setTimeout(function() {{ 
                          try {{ 
                            var lastBtn = document.querySelector('.form-container.is-active button.col-login--button') || document.querySelector('button.stdn_login_btn');
@@ -635,7 +635,7 @@ public partial class Form1 : Form
       }}
   }} catch(e) {{}}
 
-  // ✅ 입력 감지 -> C#으로 tempCapturedId 보냄
+  // 입력 감지 -> C#으로 tempCapturedId 보냄
   if (idEl && idEl.dataset._chkMonitor !== '1') {{
       idEl.dataset._chkMonitor = '1';
       idEl.addEventListener('input', function() {{
