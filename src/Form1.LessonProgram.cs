@@ -322,6 +322,7 @@ namespace renraNor
                 exe_file = "javaw.exe";
             }
 
+            // Not read further: as in SampleProgramCall, a name without a '.' makes Substring throw.
             string imageName = exe_file.Substring(0, exe_file.LastIndexOf('.'));
 
             await KillProcess(txt_pid);
