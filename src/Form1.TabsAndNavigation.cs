@@ -608,10 +608,9 @@ public partial class Form1 : Form
                 return;
             }
 
-            // A teacher's tab goes to temphomepage, which the tab selection keeps per tab; a
-            // student's goes to conInternet. A malformed address throws UriFormatException and
-            // is only logged.
-            currentWebView.Source = new Uri(isTeacher ? temphomepage : conInternet);
+            // Home always goes to conInternet here, whatever temphomepage holds; a malformed
+            // address throws UriFormatException and is only logged.
+            currentWebView.Source = new Uri(conInternet);
         }
         catch (Exception ex)
         {

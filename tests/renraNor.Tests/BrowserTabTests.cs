@@ -21,7 +21,7 @@ namespace renraNor.Tests
         [Fact]
         public void ToolbarMovesThroughHistoryRefreshesAndGoesHome()
         {
-            using (var run = StartLesson(teacher: true))
+            using (var run = StartLesson(teacher: true, second: "book.pdf"))
             {
                 Form1 form = run.Form;
                 Ui.Run(() => Priv.Call(form, "UpdateCurrentTab", Site + "b"));
